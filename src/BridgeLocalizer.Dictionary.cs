@@ -16,7 +16,7 @@ internal static partial class BridgeLocalizer
         // Longer keys go first so "Connexion requise" is replaced before "Connexion", and "Non
         // autorisé" before "Autorisé".
         foreach (var pair in replacements.OrderByDescending(p => p.Key.Length))
-            result = result.Replace(pair.Key, pair.Value, StringComparison.Ordinal);
+            result = result.Replace(pair.Key, pair.Value);
         return result;
     }
 

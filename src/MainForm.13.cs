@@ -263,7 +263,7 @@ public partial class MainForm : Form
         if (_proShell == null) return;
         ShowProPage(index, true);
         // Page index 8 also starts a user-initiated update check each time it is opened.
-        if (index == 8) CheckForUpdatesAsync(userInitiated: true);
+        if (index == 8) CheckForUpdatesAsync(manual: true);
     }
 
     /// <summary>

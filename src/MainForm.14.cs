@@ -202,7 +202,7 @@ public partial class MainForm : Form
         if (!_bridge.IsAuthenticated || _bridge.AuthenticatedUserId <= 0 || string.IsNullOrWhiteSpace(_bridge.AuthenticatedUser))
             return;
 
-        var index = await RaceOsOfficialRatingClient.FetchRaceHistoryIndexAsync(pageLimit: 2, maxRaces: 25).ConfigureAwait(false);
+        var index = await RaceOsOfficialRatingClient.FetchRaceHistoryIndexAsync(maxPages: 2, take: 25).ConfigureAwait(false);
         Log($"RACEOS_HISTORY_INDEX auth={index.Authenticated} refs={index.References.Count} source={index.Source}");
         // The sync stops when the rating service is not signed in or lists no races.
         if (!index.Authenticated || index.References.Count == 0)

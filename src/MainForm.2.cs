@@ -321,7 +321,7 @@ public partial class MainForm : Form
         string numericPortion = value[..index].Trim('.');
         var parts = new List<int>();
 
-        foreach (string part in numericPortion.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string part in numericPortion.Split('.').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
             // A segment too large for int stops parsing. Only the segments before it count.
             if (!int.TryParse(part, out int parsed))

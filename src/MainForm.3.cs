@@ -362,12 +362,12 @@ public partial class MainForm : Form
             var repeated = string.Equals(_srhLastSafeNoise, message, StringComparison.Ordinal);
             if (repeated && (DateTime.UtcNow - _srhLastSafeNoticeAt).TotalSeconds < 60)
             {
-                _srhSafeSuppressed++;
+                _dorsanexSafeSuppressed++;
                 return;
             }
-            if (repeated && _srhSafeSuppressed > 0)
-                message += $" • {_srhSafeSuppressed} répétitions filtrées en 60 s";
-            _srhSafeSuppressed = 0;
+            if (repeated && _dorsanexSafeSuppressed > 0)
+                message += $" • {_dorsanexSafeSuppressed} répétitions filtrées en 60 s";
+            _dorsanexSafeSuppressed = 0;
             // Only the part before " • " is remembered. The suffix appended above therefore does
             // not stop the next identical notice from matching as a repeat.
             _srhLastSafeNoise = message.Split(new[] { " • " }, StringSplitOptions.None)[0];

@@ -36,7 +36,7 @@ public partial class MainForm : Form
 
         // Hero : stage courant en façade.
         var hero = new Panel { Dock = DockStyle.Fill, Margin = new Padding(6), BackColor = UiPanel, Padding = new Padding(18, 14, 18, 12) };
-        hero.Paint += (_, e) => DrawCardChrome(e.Graphics, hero.ClientRectangle, UiOrange, elevated: true);
+        hero.Paint += (_, e) => DrawCardChrome(e.Graphics, hero.ClientRectangle, UiOrange, orangeTop: true);
         var kicker = new Label
         {
             Dock = DockStyle.Top,
@@ -80,7 +80,7 @@ public partial class MainForm : Form
         detail.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
         var security = new Panel { Dock = DockStyle.Fill, Margin = new Padding(6), BackColor = UiPanel, Padding = new Padding(16) };
-        security.Paint += (_, e) => DrawCardChrome(e.Graphics, security.ClientRectangle, UiOrange, elevated: true);
+        security.Paint += (_, e) => DrawCardChrome(e.Graphics, security.ClientRectangle, UiOrange, orangeTop: true);
         security.Controls.Add(new Label
         {
             Dock = DockStyle.Fill,
@@ -100,7 +100,7 @@ public partial class MainForm : Form
         detail.Controls.Add(security, 0, 0);
 
         var destination = new Panel { Dock = DockStyle.Fill, Margin = new Padding(6), BackColor = UiPanel, Padding = new Padding(16) };
-        destination.Paint += (_, e) => DrawCardChrome(e.Graphics, destination.ClientRectangle, UiCyan, elevated: true);
+        destination.Paint += (_, e) => DrawCardChrome(e.Graphics, destination.ClientRectangle, UiCyan, orangeTop: true);
         destination.Controls.Add(new Label
         {
             Dock = DockStyle.Fill,
@@ -121,18 +121,18 @@ public partial class MainForm : Form
         root.Controls.Add(detail, 0, 2);
 
         var localSync = new Panel { Dock = DockStyle.Fill, Margin = new Padding(6), Padding = new Padding(15), BackColor = UiPanel };
-        localSync.Paint += (_, e) => DrawCardChrome(e.Graphics, localSync.ClientRectangle, UiOrange, elevated: true);
+        localSync.Paint += (_, e) => DrawCardChrome(e.Graphics, localSync.ClientRectangle, UiOrange, orangeTop: true);
         var syncTitle = new Label { Dock = DockStyle.Top, Height = 27, Text = "UPLOAD DES RÉSULTATS LOCAUX • XML LMU", ForeColor = UiOrange, Font = new Font("Segoe UI Black", 9.5f, FontStyle.Bold) };
         var syncButton = new Button { Dock = DockStyle.Bottom, Height = 32, Text = "SCANNER / SYNCHRONISER MAINTENANT", BackColor = UiPanel2, ForeColor = UiText, FlatStyle = FlatStyle.Flat };
         // The status text changes only when SyncLocalResultsNow returns true; a refused request
         // leaves the previous text in place. The label is checked for null because the handler can
         // fire before the field is assigned.
-        syncButton.Click += (_, _) => { if (_bridge.SyncLocalResultsNow() && _srhXmlUploadState is not null) _srhXmlUploadState.Text = "Scan local demandé • progression réelle à suivre"; };
-        _srhXmlUploadState = new Label { Dock = DockStyle.Top, Height = 30, Text = "En attente du premier scan local (tous les XML stables)", ForeColor = UiMuted, Font = new Font("Segoe UI", 8.8f) };
+        syncButton.Click += (_, _) => { if (_bridge.SyncLocalResultsNow() && _dorsanexXmlUploadState is not null) _dorsanexXmlUploadState.Text = "Scan local demandé • progression réelle à suivre"; };
+        _dorsanexXmlUploadState = new Label { Dock = DockStyle.Top, Height = 30, Text = "En attente du premier scan local (tous les XML stables)", ForeColor = UiMuted, Font = new Font("Segoe UI", 8.8f) };
         // Maximum is LiveBridgePollMs rather than a file count, so whatever updates this bar has
         // to scale its progress into 0..LiveBridgePollMs. Any Value outside that range makes
         // ProgressBar throw.
-        _srhXmlUploadBar = new ProgressBar { Dock = DockStyle.Top, Height = 15, Minimum = 0, Maximum = LiveBridgePollMs, Value = 0, Style = ProgressBarStyle.Continuous };
+        _dorsanexXmlUploadBar = new ProgressBar { Dock = DockStyle.Top, Height = 15, Minimum = 0, Maximum = LiveBridgePollMs, Value = 0, Style = ProgressBarStyle.Continuous };
         var syncHelp = new Label { Dock = DockStyle.Fill, Text = "Barre = XML acceptés + XML examinés (422). Les refus restent sans points. " +
             "Après correction des alias/XML, clique SCANNER pour les retenter.", ForeColor = UiMuted, Font = new Font("Segoe UI", 8.0f) };
         // WinForms docks controls in reverse order of addition, so the Fill help text goes in
@@ -140,15 +140,15 @@ public partial class MainForm : Form
         // the bottom.
         localSync.Controls.Add(syncHelp);
         localSync.Controls.Add(syncButton);
-        localSync.Controls.Add(_srhXmlUploadBar);
-        localSync.Controls.Add(_srhXmlUploadState);
+        localSync.Controls.Add(_dorsanexXmlUploadBar);
+        localSync.Controls.Add(_dorsanexXmlUploadState);
         localSync.Controls.Add(syncTitle);
         var resultsOwnersHost = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = UiBg };
         _proLmuResultsUploadPanel = localSync;
         _proLmuResultsUploadPanel.Dock = DockStyle.Fill;
 
         _proRf2ResultsNoticePanel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(6), BackColor = UiPanel, Padding = new Padding(20) };
-        _proRf2ResultsNoticePanel.Paint += (_, e) => DrawCardChrome(e.Graphics, _proRf2ResultsNoticePanel.ClientRectangle, UiCyan, elevated: true);
+        _proRf2ResultsNoticePanel.Paint += (_, e) => DrawCardChrome(e.Graphics, _proRf2ResultsNoticePanel.ClientRectangle, UiCyan, orangeTop: true);
         _proRf2ResultsNoticePanel.Controls.Add(new Label
         {
             Dock = DockStyle.Fill,
@@ -184,7 +184,7 @@ public partial class MainForm : Form
     private Label AddResultPipelineCard(TableLayoutPanel grid, int col, string step, string title, string value, Color accent)
     {
         var card = new Panel { Dock = DockStyle.Fill, Margin = new Padding(5), BackColor = UiPanel, Padding = new Padding(13, 11, 13, 10) };
-        card.Paint += (_, e) => DrawCardChrome(e.Graphics, card.ClientRectangle, accent, elevated: true);
+        card.Paint += (_, e) => DrawCardChrome(e.Graphics, card.ClientRectangle, accent, orangeTop: true);
         var stageLabel = new Label
         {
             Dock = DockStyle.Top,

@@ -224,9 +224,9 @@ namespace TalvaVik
             // "FAILED" and "BRIDGE_" shows red, not blue. All matches ignore case, so "failed"
             // counts too.
             if(l.Contains("_ERR",StringComparison.OrdinalIgnoreCase)||l.Contains("HTTP 422",StringComparison.OrdinalIgnoreCase)||l.Contains("HTTP 500",StringComparison.OrdinalIgnoreCase)||l.Contains("FAILED",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(255,108,113);
-            else if(l.Contains("SRH_XML_IMPORT_OK",StringComparison.OrdinalIgnoreCase)||l.Contains("_A_JOUR",StringComparison.OrdinalIgnoreCase)||l.Contains("RATING_SYNC_OK",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(47,219,148);
+            else if(l.Contains("DORSANEX_XML_IMPORT_OK",StringComparison.OrdinalIgnoreCase)||l.Contains("_A_JOUR",StringComparison.OrdinalIgnoreCase)||l.Contains("RATING_SYNC_OK",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(47,219,148);
             else if(l.Contains("BROADCAST_DIRECTOR_AI",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(255,176,83);
-            else if(l.Contains("SRH_XML_PROGRESS",StringComparison.OrdinalIgnoreCase)||l.Contains("BRIDGE_",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(85,184,255);
+            else if(l.Contains("DORSANEX_XML_PROGRESS",StringComparison.OrdinalIgnoreCase)||l.Contains("BRIDGE_",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(85,184,255);
             else if(l.Contains("WARNING",StringComparison.OrdinalIgnoreCase)||l.Contains("ignoré",StringComparison.OrdinalIgnoreCase)) c=Color.FromArgb(255,193,91);
             // The caret must sit at the end with an empty selection before SelectionColor is set,
             // or the colour would apply to whatever was selected instead of the text about to be

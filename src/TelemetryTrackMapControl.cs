@@ -386,7 +386,7 @@ internal sealed class TelemetryTrackMapControl : Control
         // sorted by progress. InterpolatePosition needs this ascending, duplicate-free order for
         // its binary search.
         return source
-            .Where(p => double.IsFinite(p.Progress) && double.IsFinite(p.X) && double.IsFinite(p.Z))
+            .Where(p => !double.IsNaN(p.Progress) && !double.IsInfinity(p.Progress) && !double.IsNaN(p.X) && !double.IsInfinity(p.X) && !double.IsNaN(p.Z) && !double.IsInfinity(p.Z))
             .Select(p => (Math.Clamp(p.Progress, 0, 1), p.X, p.Z))
             .GroupBy(p => Math.Round(p.Item1, 5))
             .Select(g => (Progress: g.Average(p => p.Item1), X: g.Average(p => p.X), Z: g.Average(p => p.Z)))

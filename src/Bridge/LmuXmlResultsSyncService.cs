@@ -460,7 +460,7 @@ internal sealed class LmuXmlResultsSyncService
             var material = new byte[prefix.Length + bytes.Length];
             Buffer.BlockCopy(prefix, 0, material, 0, prefix.Length);
             Buffer.BlockCopy(bytes, 0, material, prefix.Length, bytes.Length);
-            var signature = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("REPLACE_WITH_SIGNING_SECRET"), material)).ToLowerInvariant();
+            var signature = Convert.ToHexString(new HMACSHA256(Encoding.UTF8.GetBytes("REPLACE_WITH_SIGNING_SECRET")).ComputeHash(material)).ToLowerInvariant();
             using var request = new HttpRequestMessage(HttpMethod.Post, UploadUrl)
             {
                 Content = new ByteArrayContent(bytes)

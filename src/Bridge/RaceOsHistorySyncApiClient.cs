@@ -39,7 +39,7 @@ namespace TalvaVik.Bridge
             public List<string> MissingKeys { get; set; } = new List<string>();
         }
 
-        public async Task<(bool ok, string message, HashSet<string> missingKeys)> GetMissingAsync(
+        public async Task<(bool Ok, string Message, HashSet<string> Missing)> GetMissingAsync(
             IReadOnlyCollection<RaceOsOfficialRatingClient.RaceHistoryReference> refs,
             string authenticatedUser,
             int authenticatedUserId)
@@ -99,7 +99,7 @@ namespace TalvaVik.Bridge
             }
         }
 
-        public async Task<(bool ok, string message)> ImportAsync(
+        public async Task<(bool Ok, string Message)> ImportAsync(
             IReadOnlyCollection<RaceOsOfficialRatingClient.RaceHistoryRace> races,
             string authenticatedUser,
             int authenticatedUserId)

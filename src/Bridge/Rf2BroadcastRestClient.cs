@@ -115,7 +115,7 @@ internal sealed class Rf2BroadcastRestClient
             return TryValue(document.RootElement, "currentEventTime", out var value)
                 && value.ValueKind == System.Text.Json.JsonValueKind.Number
                 && value.TryGetDouble(out var seconds)
-                && double.IsFinite(seconds) && seconds is > 0 and < 604_800
+                && !double.IsNaN(seconds) && !double.IsInfinity(seconds) && seconds is > 0 and < 604_800
                     ? seconds
                     : null;
         }
@@ -160,7 +160,7 @@ internal sealed class Rf2BroadcastRestClient
     public async Task<(bool Accepted, string Reason)> SetReplayTimeAsync(double eventSeconds)
     {
         // Unlike CurrentEventTimeAsync, 0 and exactly 604800 are accepted here.
-        if (!double.IsFinite(eventSeconds) || eventSeconds is < 0 or > 604_800)
+        if (double.IsNaN(eventSeconds) || double.IsInfinity(eventSeconds) || eventSeconds is < 0 or > 604_800)
             return (false, "rf2_replay_time_invalid");
         var active = await ReplayActiveAsync().ConfigureAwait(false);
         if (active != true)

@@ -144,6 +144,6 @@ internal sealed class Rf2NativeReader
 		if (nul < 0) nul = data.Length;
 		return System.Text.Encoding.UTF8.GetString(data, 0, nul).Trim();
 	}
-	private static double Finite(double v) => double.IsFinite(v) ? v : 0;
+	private static double Finite(double v) => !double.IsNaN(v) && !double.IsInfinity(v) ? v : 0;
 	private static double Positive(double v) => Math.Max(0, Finite(v));
 }

@@ -40,7 +40,7 @@ internal sealed class Rf2RestTelemetryClient
     private static float Float(JsonElement root, string name)
     {
         return Field(root, name, out var value) && value.ValueKind == JsonValueKind.Number &&
-               value.TryGetSingle(out var number) && float.IsFinite(number) ? number : 0f;
+               value.TryGetSingle(out var number) && !float.IsNaN(number) && !float.IsInfinity(number) ? number : 0f;
     }
 
     private static int Int(JsonElement root, string name)

@@ -167,7 +167,7 @@ namespace TalvaVik.Bridge
             var extractDir = Path.Combine(Path.GetDirectoryName(manifestPath)!, "extract");
             if (Directory.Exists(extractDir)) Directory.Delete(extractDir, recursive: true);
             Directory.CreateDirectory(extractDir);
-            ZipFile.ExtractToDirectory(apply.PackagePath, extractDir, overwriteFiles: true);
+            ZipFile.ExtractToDirectory(apply.PackagePath, extractDir);
 
             var sourceRoot = ResolvePackageRoot(extractDir);
             var pkg = ReadPackageManifest(sourceRoot);

@@ -542,7 +542,7 @@ internal sealed class HudPanel : Panel
     /// <summary>
     /// The radius must be at most half the width and half the height, or the corner arcs overlap.
     /// </summary>
-    private static GraphicsPath RoundedRect(Rectangle bounds, int radius)
+    internal static GraphicsPath RoundedRect(Rectangle bounds, int radius)
     {
         int diameter = radius * 2;
         var path = new GraphicsPath();
