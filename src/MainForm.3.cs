@@ -473,6 +473,7 @@ public partial class MainForm : Form
         _bridge.RestEnrichmentEnabled = managed ? (chkRestEnrich.Checked && _modulePermissions.RestEnrichment) : _bridge.IsAuthenticated;
         _bridge.RaceControlPollingEnabled = managed ? (chkRaceControlPolling.Checked && _modulePermissions.RaceControlReceive) : _bridge.IsAuthenticated;
         _bridge.HeavyDebugLogsEnabled = chkShowLogs.Checked;
+        TalvaVik.Utils.BridgeDebugLog.Enabled = chkShowLogs.Checked;
         _bridge.AutoStreamEnabled = chkAutoStream.Checked && _modulePermissions.BroadcastDirector;
         // Replay needs the director switch as well. Unchecking auto-stream therefore turns replay
         // off even if its own box stays checked.

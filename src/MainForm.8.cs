@@ -543,7 +543,7 @@ public partial class MainForm : Form
         }));
     }
 
-    private void OpenAdvancedTelemetryComparison()
+    private void OpenOwnProAdvancedComparison()
     {
         var ownLap = GetSelectedLocalTelemetryLap();
         if (ownLap == null)

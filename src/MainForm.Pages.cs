@@ -178,7 +178,7 @@ public partial class MainForm
             // The setting is saved on every toggle, so the choice survives a restart even if the
             // app exits abnormally.
             _settings.ShareTelemetryLapsEnabled = _proTelemetryShareToggle.Checked;
-            _settings.Save();
+            SettingsService.Save(_settings);
             UpdateTelemetrySharePanel();
         };
         upload.Controls.Add(_proTelemetryShareToggle, 0, 1);

@@ -105,16 +105,16 @@ namespace TalvaVik.Bridge
             return new LmuBuildInfo(string.Empty, "unavailable");
         }
 
+        internal static readonly string[] LmuProcessNames =
+        {
+            "Le Mans Ultimate",
+            "Le Mans Ultimate-Win64-Shipping",
+            "LeMansUltimate"
+        };
+
         private static string TryGetRunningLmuExecutable()
         {
-            string[] candidates =
-            {
-                "Le Mans Ultimate",
-                "Le Mans Ultimate-Win64-Shipping",
-                "LeMansUltimate"
-            };
-
-            foreach (var name in candidates)
+            foreach (var name in LmuProcessNames)
             {
                 // Initialised empty so the finally block can dispose safely when
                 // GetProcessesByName throws.

@@ -78,7 +78,7 @@ internal sealed class RatingResultsApiClient
 
     private static string DetectServerKind(JsonElement root)
     {
-        var name = GetString(root, "server_name").ToLowerInvariant();
+        var name = GetString(root, "serverName").ToLowerInvariant();
         // Lowercased matching on the server name; for example "Weekly Race #3" gives "official",
         // and a missing name gives "host".
         return name.Contains("official") || name.Contains("officiel") || name.Contains("daily race") || name.Contains("weekly race")
@@ -93,7 +93,7 @@ internal sealed class RatingResultsApiClient
             : string.Empty;
     }
 
-    private static string ComputeSignature(string json, string timestamp, string nonce, string secret)
+    internal static string ComputeSignature(string json, string timestamp, string nonce, string secret)
     {
         // The server has to rebuild exactly this text: timestamp, newline, nonce, newline, body;
         // the fresh nonce and timestamp keep each request's signature different.

@@ -167,7 +167,7 @@ internal static class RaceResultArchiveService
         var json = JsonSerializer.Serialize(payload, options);
         File.WriteAllText(filePath, json);
 
-        log?.Invoke("RACE_ARCHIVE_OK " + filePath);
+        log?.Invoke("LIVE_RESET_ARCHIVE " + filePath);
         return true;
     }
 }

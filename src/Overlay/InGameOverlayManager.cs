@@ -949,7 +949,7 @@ internal sealed class InGameOverlayManager : IDisposable
     /// Maps several flag spellings to one code. Checks run in order of importance, so red beats a
     /// sector yellow. Sector values "1" and "2" also count as yellow. Anything unmatched is GREEN.
     /// </summary>
-    private static string GetRaceControlFlag(TelemetrySnapshot? snapshot)
+    internal static string GetRaceControlFlag(TelemetrySnapshot? snapshot)
     {
         var flag = (snapshot?.FlagState ?? string.Empty).Trim().ToUpperInvariant();
         var yellow = snapshot?.YellowFlagState ?? 0;

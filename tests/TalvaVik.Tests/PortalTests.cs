@@ -1,0 +1,182 @@
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using TalvaVik;
+using TalvaVik.Bridge;
+using TalvaVik.Models;
+using Xunit;
+
+/// <summary>
+/// Account and portal jobs through the program's own clients, against the portal stand-in
+/// (bash stubs/portal/start must be running; users from stubs/portal/data/users.json).
+/// </summary>
+public class PortalTests
+{
+    [Fact]
+    public async Task SignIn_AcceptsStandInUser_AndShowsThePortalRefusal()
+    {
+        var client = new BridgeAuthClient();
+        var ok = await client.LoginAsync("pilote", "pilote-pass");
+        var refused = await client.LoginAsync("pilote", "wrong");
+
+        Assert.True(ok.Ok);
+        Assert.Equal(2, ok.UserId);
+        Assert.Equal("user:2", ok.RaceControlScope);
+        Assert.True(ok.Permissions!.PermissionsLoaded);
+        Assert.True(ok.Permissions.RaceLivePublish);
+        Assert.False(ok.Permissions.OverlayTv);
+        Assert.False(refused.Ok);
+        Assert.Equal("Identifiant ou mot de passe incorrect", refused.Message);
+    }
+
+    [Fact]
+    public async Task Permissions_AbsentFromLogin_AreLoadedFromTheSite()
+    {
+        var login = await new BridgeAuthClient().LoginAsync("diffuseur", "diffuseur-pass");
+        Assert.Null(login.Permissions);
+
+        var perms = await new BridgePermissionApiClient().GetPermissionsAsync(login.UserId, login.Username, login.RaceControlScope);
+
+        Assert.True(perms.PermissionsLoaded);
+        Assert.Equal("BROADCASTER", perms.ActiveRole);
+        Assert.True(perms.BroadcastDirector);
+        Assert.False(perms.Hotlaps);
+    }
+
+    [Fact]
+    public async Task ProfileStats_ComeFromTheSite()
+    {
+        var stats = await new DriverSiteStatsApiClient().GetAsync("pilote");
+
+        Assert.Equal("Camille Pilote", stats!.DriverName);
+        Assert.Equal("be", stats.Country);
+        Assert.True(stats.HasSrh);
+        Assert.Equal("G2", stats.SrhDrBadge);
+        Assert.Null(await new DriverSiteStatsApiClient().GetAsync("nobody-" + Guid.NewGuid().ToString("N")));
+    }
+
+    [Fact]
+    public async Task HomeFeed_ListsScheduleAndAPostedHotlap()
+    {
+        string driver = "Feed Test " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        using (var http = new HttpClient())
+        {
+            var post = new HttpRequestMessage(HttpMethod.Post, ApiConfig.SubmitHotlapUrl)
+            {
+                Content = new StringContent(JsonSerializer.Serialize(new { game = "lmu", driver_name = driver, track_name = "Test Ring", vehicle_class = "GT3", car_display_name = "Test Car", lap_time_ms = 95123, valid_lap = true }), Encoding.UTF8, "application/json")
+            };
+            post.Headers.Add("X-Hotlap-Api-Key", ApiConfig.HotlapsApiKey);
+            (await http.SendAsync(post)).EnsureSuccessStatusCode();
+        }
+
+        var feed = await new HomeDynamicApiClient().FetchAsync();
+
+        Assert.True(feed.Ok, feed.Message);
+        Assert.True(feed.ScheduleTabs["daily"].Races.Count > 0);
+        Assert.Contains(feed.LatestChronos, h => h.Driver == driver && h.LapTime == "1:35.123");
+    }
+
+    [Fact]
+    public async Task Realtime_ReceivesASignalWhenTheSiteChanges()
+    {
+        using var client = new BridgeRealtimeClient();
+        var signal = new TaskCompletionSource<string>();
+        client.SignalReceived += topic => signal.TrySetResult(topic);
+        var connected = new TaskCompletionSource<bool>();
+        client.StateChanged += (up, _) => { if (up) connected.TrySetResult(true); };
+        client.Start();
+        await Task.WhenAny(connected.Task, Task.Delay(10000));
+        Assert.True(client.IsConnected);
+
+        using (var http = new HttpClient())
+            await http.PostAsync("https://portal.example/admin/signal", new StringContent("{\"topic\":\"test_signal\"}"));
+
+        Assert.Same(signal.Task, await Task.WhenAny(signal.Task, Task.Delay(10000)));
+        Assert.Equal("test_signal", await signal.Task);
+    }
+
+    [Fact]
+    public async Task UpdateCheck_DownloadsThePackageWithItsHash()
+    {
+        var client = new BridgeUpdateClient();
+        var update = await client.CheckLatestAsync();
+        var package = client.SelectFullPackage(update!);
+        double last = -1;
+
+        var path = await client.DownloadUpdateAsync(update!, package, new SyncProgress(v => last = v));
+
+        Assert.Equal(package.Sha256, BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(path))).Replace("-", ""), StringComparer.OrdinalIgnoreCase);
+        Assert.Equal(100, last);
+    }
+
+    [Fact]
+    public async Task UpdateDownload_RefusesABadHash()
+    {
+        var client = new BridgeUpdateClient();
+        var update = await client.CheckLatestAsync();
+        var good = client.SelectFullPackage(update!);
+        var bad = new BridgeUpdatePackage { DownloadUrl = good.DownloadUrl, Sha256 = new string('0', 64) };
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.DownloadUpdateAsync(update!, bad, new SyncProgress(_ => { })));
+
+        Assert.Contains("SHA-256", error.Message);
+    }
+
+    [Fact]
+    public void PermissionParsing_RolesAndModules()
+    {
+        var super = BridgePermissionApiClient.Parse(Json("{\"role\":\"SuperAdmin\",\"modules\":{\"Overlay-TV\":false}}"));
+        var driver = BridgePermissionApiClient.Parse(Json("{\"role\":\"driver\",\"modules\":[\"overlay tv\"]}"));
+
+        Assert.Equal("SUPERADMIN", super.ActiveRole);
+        Assert.True(super.RaceControlSend && super.BroadcastDirector);
+        Assert.False(super.OverlayTv);
+        Assert.True(driver.OverlayTv);
+        Assert.False(driver.Hotlaps || driver.RestSnapshot);
+        Assert.Throws<FormatException>(() => BridgePermissionApiClient.Parse(Json("{\"ok\":true,\"username\":\"x\"}")));
+    }
+
+    [Theory]
+    [InlineData("v1.16.19", "v1.16.18", 1)]
+    [InlineData("1.10", "v1.9.9", 1)]
+    [InlineData("v1.16.18-beta", "1.16.18.0", 0)]
+    [InlineData("v1.16.17", "v1.16.18", -1)]
+    public void VersionComparison_OffersOnlyNewerReleases(string latest, string current, int expected)
+    {
+        var compare = typeof(MainForm).GetMethod("CompareBridgeVersions", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        Assert.Equal(expected, Math.Sign((int)compare.Invoke(null, new object[] { latest, current })!));
+    }
+
+    private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
+
+    private sealed class SyncProgress : IProgress<double>
+    {
+        private readonly Action<double> _report;
+        public SyncProgress(Action<double> report) => _report = report;
+        public void Report(double value) => _report(value);
+    }
+}
+
+/// <summary>The settings page's plugin install, on a MainForm with its settings in a temp folder.</summary>
+[Collection("settings")]
+public class PortalFormTests
+{
+    [Fact]
+    public void PluginInstall_WritesTheSiteCopyIntoTheChosenFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "talvavik-plugin-" + Guid.NewGuid().ToString("N"));
+        SettingsStore.FilePath = Path.Combine(dir, "settings.json");
+        using var form = new MainForm();
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        ((TextBox)typeof(MainForm).GetField("txtPluginPath", flags)!.GetValue(form)!).Text = dir;
+
+        var install = (Task)typeof(MainForm).GetMethod("SyncSharedMemoryPluginFromSiteAsync", flags)!.Invoke(form, new object[] { true, false })!;
+        for (var until = DateTime.UtcNow.AddSeconds(20); !install.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
+            Application.DoEvents();
+
+        Assert.True(File.Exists(Path.Combine(dir, "rFactor2SharedMemoryMapPlugin64.dll")));
+        Assert.StartsWith("Shared memory installée • ", ((Label)typeof(MainForm).GetField("lblPluginStatusValue", flags)!.GetValue(form)!).Text);
+    }
+}

@@ -1,0 +1,105 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using TalvaVik;
+using TalvaVik.Bridge;
+using TalvaVik.Utils;
+using Xunit;
+
+[CollectionDefinition("settings", DisableParallelization = true)]
+public class SettingsCollection { }
+
+[Collection("settings")]
+public class SettingsTests
+{
+    private static string UseTempSettings(AppSettings settings)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "talvavik-settings-" + Guid.NewGuid().ToString("N"));
+        SettingsStore.FilePath = Path.Combine(dir, "settings.json");
+        SettingsStore.Save(settings);
+        return dir;
+    }
+
+    private static T Find<T>(Control root, Func<T, bool> match) where T : Control
+        => root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null)!;
+
+    [Fact]
+    public void StartWithWindows_WritesRunValueWithExeAndMinimizedFlag_UntickRemovesIt()
+    {
+        UseTempSettings(new AppSettings());
+        using var form = new MainForm();
+        var startup = Find<CheckBox>(form, c => c.Text == "Démarrer avec Windows");
+        var minimized = Find<CheckBox>(form, c => c.Text == "Démarrer réduit");
+
+        minimized.Checked = true;
+        startup.Checked = true;
+        var command = StartupManager.ReadRunValue(StartupManager.RunValueName);
+        Assert.Equal($"\"{Application.ExecutablePath}\" --minimized", command);
+        Assert.True(SettingsStore.Load().StartWithWindows);
+
+        startup.Checked = false;
+        Assert.Null(StartupManager.ReadRunValue(StartupManager.RunValueName));
+        Assert.False(SettingsStore.Load().StartWithWindows);
+    }
+
+    [Fact]
+    public void ChoosingALanguage_TranslatesTheNavigationAtOnce_AndIsSaved()
+    {
+        UseTempSettings(new AppSettings { UiLanguage = "fr" });
+        try
+        {
+            using var form = new MainForm();
+            typeof(MainForm).GetMethod("ShowProPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { 7, false });
+            var sidebarSettings = Find<Button>(form, b => b.Text == "Paramètres");
+            var languages = Find<ComboBox>(form, c => c.Items.Contains("de"));
+
+            languages.SelectedIndex = languages.Items.IndexOf("de");
+
+            Assert.Equal("Einstellungen", sidebarSettings.Text);
+            Assert.Equal("de", SettingsStore.Load().UiLanguage);
+        }
+        finally
+        {
+            BridgeLocalizer.SetLanguage("fr");
+        }
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void HeavyDebugLogsSetting_GatesTheDebugLogFile(bool heavyLogs)
+    {
+        var dir = UseTempSettings(new AppSettings { HeavyDebugLogsEnabled = heavyLogs });
+        BridgeDebugLog.FilePath = Path.Combine(dir, "bridge_debug.log");
+        using (new MainForm())
+        {
+        }
+
+        // The LMU reader logs its diagnostic to the debug file when no game memory is there.
+        new LmuNativeReader().TryReadSnapshot(string.Empty, out _, out _);
+
+        Assert.Equal(heavyLogs, File.Exists(BridgeDebugLog.FilePath));
+    }
+
+    [Fact]
+    public void Settings_RoundTrip_AndADamagedFileGivesDefaults()
+    {
+        var saved = new AppSettings
+        {
+            UiLanguage = "de",
+            StartMinimized = true,
+            LaunchBridgeWithLmuOrRf2 = true,
+            PluginFolderPath = @"D:\Games\LMU\Plugins",
+            RaceResultsExportFolder = @"D:\Exports",
+            OverlayFontSize = 17
+        };
+        saved.SimulatorOverlayLmu["OverlayFontSize"] = "17";
+        UseTempSettings(saved);
+
+        var loaded = SettingsStore.Load();
+        Assert.Equal(System.Text.Json.JsonSerializer.Serialize(saved), System.Text.Json.JsonSerializer.Serialize(loaded));
+
+        File.WriteAllText(SettingsStore.FilePath, "{ not json");
+        Assert.Equal("auto", SettingsStore.Load().UiLanguage);
+    }
+}
