@@ -5,15 +5,28 @@ namespace TalvaVik;
 public partial class MainForm : Form
 {
     /// <summary>
-    /// Start-up: per-simulator overlay profiles, the manager on the active game, the saved layout
-    /// and the master switch.
+    /// Time of the last snapshot handed to the overlays. The form hides them itself while no game
+    /// runs, another game runs or nobody is signed in; a gap in the snapshots tells they must be
+    /// laid out again.
+    /// </summary>
+    private DateTime _overlaySnapshotUtc = DateTime.MinValue;
+
+    private bool OverlaysLive => (DateTime.UtcNow - _overlaySnapshotUtc).TotalSeconds <= 3;
+
+    /// <summary>
+    /// Start-up: per-simulator overlay profiles, the master switch, the manager on the active game
+    /// with the saved layout (nothing shows before the first snapshot).
     /// </summary>
     private void InitializeOverlays()
     {
         OverlaySimulatorProfiles.Initialize(_settings);
-        _overlayManager.ResetForSimulatorSwitch(_settings.SimulatorOverlayActiveGame);
-        _overlayManager.ApplyConfig(OverlayControlForm.BuildConfig(_settings));
+        // Loading the saved value must not run the handler's save (the sign-in fields are not restored yet).
+        bool loading = _initializingSettings;
+        _initializingSettings = true;
         chkOverlayMaster.Checked = _settings.OverlayMasterEnabled;
+        _initializingSettings = loading;
+        _overlayManager.ResetForSimulatorSwitch(_settings.SimulatorOverlayActiveGame);
+        _overlayManager.ApplyConfig(OverlayConfig());
     }
 
     /// <summary>
@@ -27,18 +40,19 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// The settings' layout; the master also needs the switch on, which a missing permission clears.
+    /// The settings' layout; the master also needs the switch on (a missing permission clears it)
+    /// and snapshots coming in.
     /// </summary>
     private OverlayLayoutConfig OverlayConfig()
     {
         var config = OverlayControlForm.BuildConfig(_settings);
-        config.MasterEnabled &= chkOverlayMaster.Checked;
+        config.MasterEnabled &= chkOverlayMaster.Checked && OverlaysLive;
         return config;
     }
 
     private void chkOverlayMaster_CheckedChanged(object? sender, EventArgs e)
     {
-        if (_switchingOverlaySimulator)
+        if (_initializingSettings || _switchingOverlaySimulator)
             return;
         // A permission change that clears the switch hides the overlays but keeps the saved choice.
         if (!_applyingPermissions)
@@ -58,13 +72,22 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Runs on every accepted snapshot; only a change of game stores the current layout in the
-    /// outgoing profile, loads the other one and resets the manager.
+    /// Runs on every accepted snapshot, before the manager gets it. After a gap the overlays are laid
+    /// out again; a change of game stores the current layout in the outgoing profile, loads the
+    /// other one and resets the manager.
     /// </summary>
     private void SwitchOverlaySimulator(string game)
     {
-        if (_switchingOverlaySimulator || OverlaySimulatorProfiles.Normalize(game) == OverlaySimulatorProfiles.Normalize(_settings.SimulatorOverlayActiveGame))
+        bool resume = !OverlaysLive;
+        _overlaySnapshotUtc = DateTime.UtcNow;
+        if (_switchingOverlaySimulator)
             return;
+        if (OverlaySimulatorProfiles.Normalize(game) == OverlaySimulatorProfiles.Normalize(_settings.SimulatorOverlayActiveGame))
+        {
+            if (resume)
+                _overlayManager.ApplyConfig(OverlayConfig());
+            return;
+        }
         _switchingOverlaySimulator = true;
         try
         {

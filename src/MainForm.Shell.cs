@@ -52,6 +52,9 @@ public partial class MainForm
         BuildBottomHealthStrip();
 
         Resize += (_, _) => LayoutProShellBounds();
+        // The settings page moves the plugin panel into its grid; its path box and buttons are laid
+        // out again whenever the panel changes size, not only when the form does.
+        pluginPanel.Resize += MainForm_Resize;
         LayoutProShellBounds();
         SetProfileAvatarImage(null);
         RenderDriverSiteStats(null);
@@ -121,8 +124,8 @@ public partial class MainForm
         };
         _proSimulatorTopLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80));
         _proSimulatorTopLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        _proSimulatorTopLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 336));
-        _proSimulatorTopLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 262));
+        _proSimulatorTopLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 320));
+        _proSimulatorTopLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 300));
         _proSimulatorTopLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
         _proProfileAvatarFrame = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Padding = new Padding(4) };
@@ -205,7 +208,7 @@ public partial class MainForm
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 0, 6, 0),
             FlatStyle = FlatStyle.Flat,
-            Font = new Font("Bahnschrift SemiCondensed", 9.2f, FontStyle.Bold),
+            Font = new Font("Bahnschrift SemiCondensed", 8.6f, FontStyle.Bold),
             Cursor = Cursors.Hand
         };
         tab.FlatAppearance.BorderSize = 1;

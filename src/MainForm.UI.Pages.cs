@@ -204,6 +204,8 @@ namespace TalvaVik
         private RichTextBox CreateColorLogBox()
         {
             RichTextBox box=new RichTextBox{Dock=DockStyle.Fill,Multiline=true,ReadOnly=true,WordWrap=false,ScrollBars=RichTextBoxScrollBars.Vertical,BorderStyle=BorderStyle.None,BackColor=Color.FromArgb(3,9,15),ForeColor=Color.FromArgb(202,219,236),Font=new Font("Consolas",8.9f,FontStyle.Regular)};
+            // The handle is made now: colours given to lines appended before it exists are lost.
+            _=box.Handle;
             return box;
         }
 

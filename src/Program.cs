@@ -10,6 +10,8 @@ internal static class Program
         // Updater mode: the same exe applies a downloaded package and never opens the window.
         if (UpdateBootstrapper.TryHandleCommandLine(args))
             return;
+        if (StartupManager.TryRunGameWatchdog(args))
+            return;
 
         var tokenIndex = Array.FindIndex(args, a => string.Equals(a, "--update-token", StringComparison.OrdinalIgnoreCase));
         if (tokenIndex >= 0 && tokenIndex + 1 < args.Length)

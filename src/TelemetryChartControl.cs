@@ -37,7 +37,6 @@ internal sealed class TelemetryChartControl : Control
     public string ContextLabel { get; set; } = string.Empty;
     public double ViewMinX { get; private set; }
     public double ViewMaxX { get; private set; } = 1d;
-    public IReadOnlyList<TelemetryPlotSeries> Series => _series;
 
     /// <summary>Raised when the user moves the cursor (null when the mouse leaves the chart).</summary>
     public event Action<double?>? CursorMoved;

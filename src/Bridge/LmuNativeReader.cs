@@ -148,9 +148,8 @@ namespace TalvaVik.Bridge
 
                     snapshot.FuelLiters = SafeFloat(telem.mFuel, 0, 500);
                     snapshot.FuelCapacityLiters = SafeFloat(telem.mFuelCapacity, 0, 500);
-                    // The fraction arrives as a percentage and is scaled to 0–1. Values outside
-                    // that range become 0.
-                    snapshot.FuelFraction = SafeFloat(scoring.mFuelFraction / 100.0, 0, 1);
+                    // The fraction arrives as 0–255 (0xFF = 100 %) and is scaled to 0–1.
+                    snapshot.FuelFraction = SafeFloat(scoring.mFuelFraction / 255.0, 0, 1);
                     snapshot.SpeedKph = CalcSpeedKph(telem);
                     snapshot.ElapsedTimeSeconds = SafeFloat(telem.mElapsedTime, 0, 999999);
 
@@ -220,7 +219,7 @@ namespace TalvaVik.Bridge
                     LmuWeatherState weather = ResolveLmuWeather(info, rf2WeatherAvailable ? rf2Weather : null);
                     snapshot.WeatherCondition = weather.Condition;
                     snapshot.WeatherIcon = weather.Icon;
-                    snapshot.TimeOfDay = SafeFloat(info.mTimeOfDay, 0, 24);
+                    snapshot.TimeOfDay = SafeFloat(info.mTimeOfDay, 0, 86400);
                     snapshot.SessionTimeRemaining = SafeFloat(info.mSessionTimeRemaining, 0, 999999);
                     snapshot.WindX = SafeWindComponent(info.mWind.x);
                     snapshot.WindZ = SafeWindComponent(info.mWind.z);

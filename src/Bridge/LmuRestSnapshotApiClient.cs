@@ -146,11 +146,11 @@ internal sealed class LmuRestSnapshotApiClient
             // use only the caller's token, not this cap.
             cts.CancelAfter(TimeSpan.FromMilliseconds(900));
 
-            var focusUrl = $"http://localhost:6397/rest/watch/focus/{cameraType}/1/false";
+            var focusUrl = $"http://localhost:6397/rest/watch/focus/{slotId}";
             using var req = new HttpRequestMessage(HttpMethod.Put, focusUrl);
             req.Headers.Accept.Clear();
             req.Headers.Accept.ParseAdd("application/json,text/plain,*/*");
-            // The URL carries only the camera type, a group of 1 and advance=false.
+            // The URL carries only the slot id; the camera stays as it is.
             using var res = await LocalHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token);
 
             await Task.Delay(120, cancellationToken);

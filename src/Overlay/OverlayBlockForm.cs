@@ -331,7 +331,7 @@ internal sealed class OverlayBlockForm : Form
                 if (focus != null)
                 {
                     rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), focus.DriverCountryCode }, true, focus.TyreCompound, focus.CarBrandLogoPath));
-                    rows.Add(new Row(new[] { "", string.Join(" · ", new[] { focus.TeamName, focus.CarDisplayName, focus.CarCategory }.Where(x => !string.IsNullOrWhiteSpace(x))), "" }));
+                    rows.Add(new Row(new[] { "", string.Join(" · ", new[] { focus.TeamName, focus.CarDisplayName, focus.CarCategory }.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()), "" }));
                     rows.Add(new Row(new[] { "", $"Meilleur {Lap(focus.BestLapMs)}  Dernier {Lap(focus.LastLapMs)}", LeaderGap(focus) }));
                 }
                 break;

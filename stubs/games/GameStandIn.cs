@@ -276,7 +276,8 @@ public static class Maps
             mDarkCloud = w.DarkCloud, mRaining = w.Rain, mAmbientTemp = w.AmbientC, mTrackTemp = w.TrackC,
             mWind = new LMUVect3 { x = w.WindX, z = w.WindZ }, mMinPathWetness = w.Wetness, mMaxPathWetness = w.Wetness, mAvgPathWetness = w.Wetness,
             mMaxPlayers = s.Cars.Count, mServerName = s.ServerName, mSessionTimeRemaining = (float)f.Remaining,
-            mTimeOfDay = (float)((s.TimeOfDay + f.Time / 3600) % 24), mTrackGripLevel = (byte)(w.Wetness > 0.3 ? 4 : 2), mCloudCoverage = w.CloudCoverage,
+            mTimeOfDay = (float)((s.TimeOfDay * 3600 + f.Time) % 86400), // header: seconds, 0 to 86400
+            mTrackGripLevel = (byte)(w.Wetness > 0.3 ? 4 : 2), mCloudCoverage = w.CloudCoverage,
         };
         data.scoring.vehScoringInfo = new LMUVehicleScoring[104];
         data.telemetry.telemInfo = new LMUVehicleTelemetry[104];
@@ -301,7 +302,7 @@ public static class Maps
                 mLapStartET = f.Time - c.TimeIntoLap, mPos = new LMUVect3 { x = c.X, z = c.Z }, mLocalVel = vel,
                 mServerScored = 1, mQualification = c.Place, mTimeIntoLap = c.TimeIntoLap, mEstimatedLapTime = c.Spec.LapTime,
                 mPitGroup = c.Spec.Team, mUnderYellow = f.Yellow(c.Sector), mSteamID = c.Spec.SteamId,
-                mFuelFraction = (byte)Math.Round(100 * c.Fuel / c.Spec.FuelCapacity),
+                mFuelFraction = (byte)Math.Round(255 * c.Fuel / c.Spec.FuelCapacity), // header: 0xFF = 100 %
             };
             double gear = Math.Min(7, 1 + Math.Floor(c.SpeedMs / 12));
             var wheels = new LMUWheel[4];

@@ -306,6 +306,12 @@ def h_image(s, req):
     return 200, ("image/png", png_bytes(req.host + "/" + name))
 
 
+def countdown(minutes):
+    if minutes >= 1440:
+        return "Dans %d j %02d h" % (minutes // 1440, minutes % 1440 // 60)
+    return "Dans %d h %02d" % divmod(minutes, 60) if minutes >= 60 else "Dans %d min" % minutes
+
+
 def schedule_group(group, now):
     races = []
     for r in group.get("races", []):
@@ -326,7 +332,7 @@ def schedule_group(group, now):
         until = int((start - now).total_seconds() // 60)
         race = {k: v for k, v in r.items() if k not in ("every_minutes", "offset_minutes", "start_iso")}
         race.update(next_start_iso=iso(start), session_end_iso=iso(end), is_live=live, race_minutes=minutes,
-                    countdown_label="En cours" if live else ("Dans %d h %02d" % divmod(until, 60) if until >= 60 else "Dans %d min" % until))
+                    countdown_label="En cours" if live else countdown(until))
         if left is not None:
             race["minutes_remaining"] = left
         races.append(race)
@@ -338,9 +344,9 @@ def h_home_dynamic(s, req):
     now = now_utc()
     schedule = load_data("schedule.json", {})
     with s.store.lock:
-        posted = [{"game": h.get("game", "lmu"), "driver": h.get("driver_name", ""), "circuit": h.get("track_name", ""),
-                   "category": h.get("vehicle_class", ""), "car": h.get("car_display_name") or h.get("vehicle_name", ""),
-                   "lap_ms": int(h.get("lap_time_ms") or 0), "country": h.get("country_code", ""), "created_at": h["created_at"]}
+        posted = [{"game": h.get("game") or "lmu", "driver": h.get("driver_name") or "", "circuit": h.get("track_name") or "",
+                   "category": h.get("vehicle_class") or "", "car": h.get("car_display_name") or h.get("vehicle_name") or "",
+                   "lap_ms": int(h.get("lap_time_ms") or 0), "country": h.get("country_code") or "", "created_at": h["created_at"]}
                   for h in s.store.data["hotlaps"] if h.get("valid_lap", True) and int(h.get("lap_time_ms") or 0) > 0]
     laps = [dict(l, lap_ms=int(l.get("lap_ms", 0))) for l in load_data("hotlaps.json", [])] + posted
     records = {}
@@ -806,6 +812,10 @@ class Handler(BaseHTTPRequestHandler):
     def setup(self):
         self.request.do_handshake()
         super().setup()
+
+    def log_error(self, fmt, *args):
+        if not fmt.startswith("Request timed out"):  # idle keep-alive connections end quietly
+            super().log_error(fmt, *args)
 
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %s %s\n" % (iso(), self.headers.get("Host", "-") if hasattr(self, "headers") and self.headers else "-", fmt % args))

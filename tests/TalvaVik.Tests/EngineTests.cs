@@ -165,6 +165,40 @@ public class EngineTests
     }
 
     [Fact]
+    public void Rf2RestFrame_MakesRf2TheActiveGame()
+    {
+        using var rest = new System.Net.HttpListener();
+        rest.Prefixes.Add("http://127.0.0.1:5397/");
+        rest.Start();
+        _ = Task.Run(() =>
+        {
+            while (rest.IsListening)
+            {
+                var context = rest.GetContext();
+                var body = context.Request.Url.AbsolutePath switch
+                {
+                    "/rest/watch/sessionInfo" => "{\"trackName\":\"Silverstone GP\",\"session\":\"RACE1\",\"numberOfVehicles\":2,\"inRealtime\":true,\"gamePhase\":5}",
+                    "/rest/watch/standings" => "[{\"slotID\":0,\"driverName\":\"Ana Costa\",\"position\":1,\"carPosition\":{\"x\":1,\"z\":2},\"hasFocus\":true}," +
+                                               "{\"slotID\":1,\"driverName\":\"Jonas Weber\",\"position\":2,\"carPosition\":{\"x\":3,\"z\":4}}]",
+                    _ => "[]"
+                };
+                var bytes = Encoding.UTF8.GetBytes(body);
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        });
+        var rig = new Rig(signedIn: false);
+
+        rig.Tick();
+
+        Assert.Equal("rf2", rig.Engine.ActiveGame);
+        Assert.True(rig.Engine.IsRf2ProcessDetected && rig.Engine.Rf2NativeOverlaySpectatorSafe);
+        var s = Assert.Single(rig.Snapshots);
+        Assert.Equal(("rf2", "Silverstone GP", 2, 0), (s.Game, s.TrackName, s.RaceLiveEntries.Count, s.Rf2OverlayFocusSlotId));
+        Assert.StartsWith("rf2_", s.TelemetrySessionUid);
+    }
+
+    [Fact]
     public void SessionEnd_ArchivesTheRace_AndSendsTheSignedResult()
     {
         var rig = new Rig();

@@ -78,11 +78,12 @@ public class PortalTests
     }
 
     [Fact]
-    public async Task Realtime_ReceivesASignalWhenTheSiteChanges()
+    public async Task Realtime_ConnectsAndReceivesTheSiteSignals()
     {
         using var client = new BridgeRealtimeClient();
         var signal = new TaskCompletionSource<string>();
-        client.SignalReceived += topic => signal.TrySetResult(topic);
+        // Other tests' uploads raise their own signals meanwhile: only this test's topic counts.
+        client.SignalReceived += topic => { if (topic == "test_signal") signal.TrySetResult(topic); };
         var connected = new TaskCompletionSource<bool>();
         client.StateChanged += (up, _) => { if (up) connected.TrySetResult(true); };
         client.Start();
@@ -93,7 +94,6 @@ public class PortalTests
             await http.PostAsync("https://portal.example/admin/signal", new StringContent("{\"topic\":\"test_signal\"}"));
 
         Assert.Same(signal.Task, await Task.WhenAny(signal.Task, Task.Delay(10000)));
-        Assert.Equal("test_signal", await signal.Task);
     }
 
     [Fact]

@@ -14,10 +14,12 @@ public class TelemetryCollection { }
 // The telemetry page of MainForm, driven frame by frame as UpdateSnapshot does. The tests that talk to the
 // portal need stubs/portal/start running (portal.example on this machine).
 [Collection("telemetry")]
-public class TelemetryTests
+public class TelemetryTests : IDisposable
 {
-    private static readonly string Session = "lmu_" + Guid.NewGuid().ToString("N").Substring(0, 16);
-    private readonly string Track = "Test Track " + Guid.NewGuid().ToString("N").Substring(0, 8);
+    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _previousSettings = SettingsStore.FilePath;
+    private readonly string _session = "lmu_" + Guid.NewGuid().ToString("N").Substring(0, 16);
+    private readonly string _track = "Test Track " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
     public TelemetryTests()
     {
@@ -25,6 +27,12 @@ public class TelemetryTests
         var dir = Path.Combine(Path.GetTempPath(), "talvavik-telemetry-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         SettingsStore.FilePath = Path.Combine(dir, "settings.json");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
+        SettingsStore.FilePath = _previousSettings;
     }
 
     private static object? Call(MainForm form, string name, params object?[] args)
@@ -35,7 +43,7 @@ public class TelemetryTests
 
     private TelemetrySnapshot Frame(int lap, double pct, int elapsedMs, string driver, double lastLapSeconds = 0, bool valid = true) => new()
     {
-        Game = "lmu", HasTelemetry = true, TelemetrySessionUid = Session, TrackName = Track, VehicleName = "Oreca 07",
+        Game = "lmu", HasTelemetry = true, TelemetrySessionUid = _session, TrackName = _track, VehicleName = "Oreca 07",
         VehicleClass = "LMP2", DriverName = driver, LapNumber = lap, LapPct = pct, CurrentLapElapsedMs = elapsedMs,
         SpeedKph = 120 + 150 * pct, Throttle = pct, Brake = 1 - pct, Steering = pct - 0.5, EngineRpm = 6000 + 2000 * pct,
         PosX = 500 * Math.Cos(pct * 2 * Math.PI), PosZ = 300 * Math.Sin(pct * 2 * Math.PI),
@@ -135,7 +143,7 @@ public class TelemetryTests
 
         var shared = Field<TelemetryShareApiClient.SharedLapData>(form, "_proTelemetryComparison");
         Assert.Equal("1:01.234", shared.LapTime);
-        Assert.Equal(Track, shared.CircuitName);
+        Assert.Equal(_track, shared.CircuitName);
         Assert.True(shared.Points.Count >= 20);
     }
 
@@ -147,7 +155,7 @@ public class TelemetryTests
         PumpUntil(() => false, 1500);
 
         Assert.Empty(Field<List<TelemetryLocalLap>>(form, "_proTelemetryCompletedLaps"));
-        Assert.Empty(Await(new TelemetryShareApiClient().ListAsync("lmu", Track, "", "", 0, 60)));
+        Assert.Empty(Await(new TelemetryShareApiClient().ListAsync("lmu", _track, "", "", 0, 60)));
     }
 
     [Fact]
@@ -163,7 +171,7 @@ public class TelemetryTests
         PumpUntil(() => again.IsCompleted);
 
         Assert.Contains("partage refusé", Field<string>(form, "_proTelemetryLastPublishMessage"));
-        Assert.Single(Await(new TelemetryShareApiClient().ListAsync("lmu", Track, "", "", 0, 60)));
+        Assert.Single(Await(new TelemetryShareApiClient().ListAsync("lmu", _track, "", "", 0, 60)));
     }
 
     [Fact]
