@@ -38,6 +38,7 @@ public partial class MainForm : Form
       BackColor = Color.FromArgb(13, 17, 24),
       TrackBackgroundImage = trackBackground,
       Cursor = Cursors.Hand,
+      Tag = ev.Url,
       Padding = Padding.Empty
     };
 

@@ -87,7 +87,8 @@ public partial class MainForm : Form
         AutoSize = true,
         Location = new Point(x, y),
         ForeColor = UiText,
-        BackColor = Color.Transparent,
+        // Option boxes sit on the option zones (MakeOptionZone), which are siblings, not parents.
+        BackColor = UiPanel2,
         Font = new Font("Segoe UI", 9.5f, FontStyle.Regular),
         FlatStyle = FlatStyle.Flat,
         Cursor = Cursors.Hand

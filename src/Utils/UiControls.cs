@@ -490,8 +490,9 @@ internal class DorsanexRatingBadge : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         var accent = Accent;
         var rect = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
-        using (var fill = new SolidBrush(Color.FromArgb(40, accent))) g.FillRoundedRectangleSafe(fill, rect, Height / 2f);
-        using (var pen = new Pen(Color.FromArgb(170, accent), 1f)) g.DrawRoundedRectangleSafe(pen, rect, Height / 2f);
+        float radius = Math.Min(Height / 2f, 12f);
+        using (var fill = new SolidBrush(Color.FromArgb(40, accent))) g.FillRoundedRectangleSafe(fill, rect, radius);
+        using (var pen = new Pen(Color.FromArgb(170, accent), 1f)) g.DrawRoundedRectangleSafe(pen, rect, radius);
         var text = !_available ? $"{_label} —"
             : _badge.Length > 0 ? $"{_label} {_badge} · {_score:0}" : $"{_label} {_score:0}";
         using var font = new Font("Segoe UI Semibold", 8.4f, FontStyle.Bold);
@@ -534,7 +535,8 @@ internal class SiteProgressBar : Control
         using (var brush = new SolidBrush(_accent)) g.FillRoundedRectangleSafe(brush, fill, Height / 2f);
         if (Text.Length == 0) return;
         using var font = new Font("Segoe UI Semibold", Math.Max(6f, Height * 0.45f), FontStyle.Bold);
-        TextRenderer.DrawText(g, Text, font, ClientRectangle, ForeColor,
+        // Dark text once the fill reaches the centred caption, so it stays readable on light accents.
+        TextRenderer.DrawText(g, Text, font, ClientRectangle, _percent >= 50 ? Color.FromArgb(12, 14, 22) : ForeColor,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
     }
 }

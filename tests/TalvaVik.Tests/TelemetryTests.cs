@@ -8,12 +8,10 @@ using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Models;
 using Xunit;
 
-[CollectionDefinition("telemetry", DisableParallelization = true)]
-public class TelemetryCollection { }
-
 // The telemetry page of MainForm, driven frame by frame as UpdateSnapshot does. The tests that talk to the
 // portal need stubs/portal/start running (portal.example on this machine).
-[Collection("telemetry")]
+// In the "settings" collection: these tests also point SettingsStore.FilePath at a temp file.
+[Collection("settings")]
 public class TelemetryTests : IDisposable
 {
     private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
