@@ -28,7 +28,9 @@ public class StartupTests
     {
         using var form = NewForm();
         var sidebar = Buttons(form).Where(b => b.Tag is int).ToList();
-        foreach (var button in sidebar) Click(button);
+        // The update page's button also starts a manual update check, whose answer is a modal box.
+        foreach (var button in sidebar.Where(b => !Equals(b.Tag, 8))) Click(button);
+        typeof(MainForm).GetMethod("ShowProPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { 8, false });
 
         Assert.Equal(Enumerable.Range(0, 12), sidebar.Select(b => (int)b.Tag!).OrderBy(i => i));
         Assert.Equal(12, ((IDictionary)Field(form, "_proPages")!).Count);
