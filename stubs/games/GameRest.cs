@@ -14,6 +14,10 @@ public static class GameRest
     public static int Port;
 
     static readonly object Gate = new();
+    static HttpListener _listener;
+
+    /// <summary>Closes the listener started by Start (used by the tests, so the port is free afterwards).</summary>
+    public static void Stop() => _listener?.Close();
     static int _focus = -1;
     static bool _replay;
     static string _camera = "", _cameraGroup = "", _replayCommand = "";
@@ -28,7 +32,7 @@ public static class GameRest
         // A comma-separated list of loopback host names; LMU is called on both localhost and 127.0.0.1.
         Bind = string.IsNullOrWhiteSpace(s.Bind) ? (rf2 ? "127.0.0.1" : "localhost,127.0.0.1") : s.Bind;
         Port = s.Port > 0 ? s.Port : rf2 ? 5397 : 6397;
-        var listener = new HttpListener();
+        var listener = _listener = new HttpListener();
         foreach (var host in Bind.Split(','))
             listener.Prefixes.Add($"http://{host.Trim()}:{Port}/");
         listener.Start();
@@ -36,7 +40,9 @@ public static class GameRest
         {
             while (true)
             {
-                var context = listener.GetContext();
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
                 ThreadPool.QueueUserWorkItem(_ => Handle(context, s));
             }
         }) { IsBackground = true }.Start();

@@ -1,4 +1,6 @@
+using GameStandIn;
 using TalvaVik;
+using TalvaVik.Bridge;
 using TalvaVik.Models;
 
 /// <summary>In the engine collection: the rF2 REST stand-in must not be seen by the engine tests.</summary>
@@ -28,6 +30,44 @@ public class Rf2BroadcastTests
     {
         for (int t = from; t <= to; t++) { var c = p.Next(s, cfg, T0.AddSeconds(t), replay); if (c != null) return (c, t); }
         return (null, -1);
+    }
+
+    /// <summary>
+    /// The automation job on the rF2 game stand-in: slot 0 (focused at start) laps twice as fast and pulls
+    /// away, slots 1 and 2 run 0.6 s apart. The planner, fed with snapshots read from the stand-in's REST,
+    /// asks to focus the chaser of that duel; FocusSlotAsync moves the game's focus; once REST reports it,
+    /// the native 1V1 BATTLE follows.
+    /// </summary>
+    [Fact]
+    public async Task Automation_FocusesTheClosestBattle_OnTheRf2StandIn()
+    {
+        var scenario = new Scenario { Game = "rf2", Track = "Test Ring", TrackLength = 4000, Session = "race", SessionMinutes = 600, GamePhase = 5, TimeScale = 20 };
+        scenario.Cars.AddRange(new[] { new CarSpec { Slot = 0, Driver = "Fast", Class = "GT3", LapTime = 50 }, new CarSpec { Slot = 1, Driver = "Lead", Class = "GT3", LapTime = 100 }, new CarSpec { Slot = 2, Driver = "Chaser", Class = "GT3", LapTime = 100 } });
+        Sim.Scenario = scenario;
+        GameRest.Start(scenario);
+        try
+        {
+            await Task.Delay(1000);
+            var reader = new Rf2RestTelemetryClient(); var rest = new Rf2BroadcastRestClient();
+            var planner = new Rf2NativeBroadcastAutomationPlanner(); var cfg = Cfg();
+            var commands = new List<string>();
+            for (int t = 1; t <= 20 && !commands.Contains("battle"); t++)
+            {
+                var snap = Rf2RestTelemetryClient.SpectatorSnapshot(await reader.FetchAsync());
+                var cmd = planner.Next(snap, cfg, T0.AddSeconds(t), await rest.ReplayActiveAsync());
+                if (cmd is null) continue;
+                commands.Add(cmd);
+                if (cmd == "battlefocus:2:battle")
+                {
+                    Assert.Equal(0, snap.Rf2OverlayFocusSlotId);
+                    Assert.True((await rest.FocusSlotAsync(2)).Accepted);
+                    Assert.Equal(2, Rf2RestTelemetryClient.SpectatorSnapshot(await reader.FetchAsync()).Rf2OverlayFocusSlotId);
+                }
+                planner.Record(cmd, true, T0.AddSeconds(t));
+            }
+            Assert.Equal(new[] { "live", "battlefocus:2:battle", "battle" }, commands);
+        }
+        finally { GameRest.Stop(); }
     }
 
     [Fact]
