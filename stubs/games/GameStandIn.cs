@@ -159,8 +159,9 @@ public static class Sim
             if (c.Sector >= 1) c.CurS1 = c.LapTime * SectorShare[0];
             if (c.Sector >= 2) c.CurS2 = c.LapTime * (SectorShare[0] + SectorShare[1]);
             c.Progress = c.Laps + c.LapDist / s.TrackLength;
-            // The scenario's invalid lap is lost in sector 2 (track limits) and stays invalid to the line.
-            c.Invalid = spec.Player && s.InvalidLap == c.Laps + 1 && c.Sector >= 1;
+            // The scenario's invalid lap is lost in sector 2 (track limits) and stays invalid to the line,
+            // and for the first 2 s of the next lap, while the lap just finished is read.
+            c.Invalid = spec.Player && (s.InvalidLap == c.Laps + 1 && c.Sector >= 1 || s.InvalidLap == c.Laps && c.TimeIntoLap < 2);
             double radius = s.TrackLength / (2 * Math.PI), angle = 2 * Math.PI * c.LapDist / s.TrackLength;
             c.X = radius * Math.Cos(angle);
             c.Z = radius * Math.Sin(angle);

@@ -18,19 +18,21 @@ public class TelemetryTests : IDisposable
     private readonly string _previousSettings = SettingsStore.FilePath;
     private readonly string _session = "lmu_" + Guid.NewGuid().ToString("N").Substring(0, 16);
     private readonly string _track = "Test Track " + Guid.NewGuid().ToString("N").Substring(0, 8);
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "talvavik-telemetry-" + Guid.NewGuid().ToString("N"));
 
     public TelemetryTests()
     {
         // The lap cache lives under LocalApplicationData (XDG_DATA_HOME under Mono): a fresh temp folder per test.
-        var dir = Path.Combine(Path.GetTempPath(), "talvavik-telemetry-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
-        SettingsStore.FilePath = Path.Combine(dir, "settings.json");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+        SettingsStore.FilePath = Path.Combine(_dir, "settings.json");
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
         SettingsStore.FilePath = _previousSettings;
+        if (Directory.Exists(_dir))
+            Directory.Delete(_dir, true);
     }
 
     private static object? Call(MainForm form, string name, params object?[] args)
