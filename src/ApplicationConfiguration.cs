@@ -8,8 +8,5 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        // .NET Framework allows two connections per host by default; the portal clients run
-        // side by side (uploads, polls, the realtime socket), as on newer runtimes with no cap.
-        System.Net.ServicePointManager.DefaultConnectionLimit = int.MaxValue;
     }
 }

@@ -326,7 +326,8 @@ public partial class MainForm : Form
 
         try
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+            // Mono reads a rooted path such as /media/x.png as an absolute file URI.
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.IsFile)
             {
                 // A relative path is resolved against the portal base after its leading slashes
                 // are stripped.

@@ -182,6 +182,7 @@ public partial class MainForm : Form
     {
         try
         {
+            StopRealtimeUiTransport();
             _overlayControlForm?.Dispose();
             _overlayManager.Dispose();
             _rf2ReplayStinger?.Dispose();

@@ -896,6 +896,13 @@ class TlsServer(ThreadingHTTPServer):
         sock.settimeout(60)
         return self.ctx.wrap_socket(sock, server_side=True, do_handshake_on_connect=False), addr
 
+    def handle_error(self, request, client_address):
+        error = sys.exc_info()[1]
+        if isinstance(error, (ssl.SSLError, ConnectionError, TimeoutError)):  # a client that left mid-handshake
+            sys.stderr.write("%s connection %s: %s\n" % (iso(), client_address[0], type(error).__name__))
+        else:
+            super().handle_error(request, client_address)
+
 
 class App:
     def __init__(self):
