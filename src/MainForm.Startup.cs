@@ -37,7 +37,8 @@ public partial class MainForm : Form
 
     /// <summary>
     /// Puts the saved values into the option controls and hands the start-up flags to the engine;
-    /// runs with _initializingSettings raised so the handlers do not save half-loaded values.
+    /// runs with _initializingSettings raised so the handlers do not save half-loaded values. The
+    /// module switches reach the engine through RestoreAuthenticationUiState's permission pass.
     /// </summary>
     private void LoadSettingsIntoControls()
     {
@@ -64,7 +65,6 @@ public partial class MainForm : Form
             _settings.RaceResultsExportFolder = RaceResultArchiveService.GetDefaultExportFolder();
         _bridge.RaceResultsExportFolder = _settings.RaceResultsExportFolder;
         _bridge.LmuXmlResultsPluginFolder = _settings.PluginFolderPath;
-        ApplyModuleSwitchesToBridge();
     }
 
     protected override async void OnShown(EventArgs e)
