@@ -119,7 +119,7 @@ namespace TalvaVik
                 "RACEGUARD",
                 "RaceGuardSystem • protection, intégrité et preuves temps réel.",
                 out var content,
-                useGlassPanel: false);
+                scrollable: false);
 
             // The root has a fixed height of 580 and is docked to the top, so a shorter window
             // scrolls instead of squeezing the rows.

@@ -452,14 +452,10 @@ public partial class MainForm : Form
         return lapGame == CurrentProSimulatorGame;
     }
 
-    private Panel BuildPageFrame(string title, string subtitle, out Panel body, bool scrollable, bool useGlassPanel = false)
+    private Panel BuildPageFrame(string title, string subtitle, out Panel body, bool scrollable, bool showBack = false)
     {
-        var frame = BuildPageFrame(title, subtitle, out body);
+        var frame = BuildPageFrame(title, subtitle, out body, showBack);
         body.AutoScroll = scrollable;
-        if (useGlassPanel) body.BackColor = Color.FromArgb(210, UiPanel);
         return frame;
     }
-
-    private Panel BuildPageFrame(string title, string subtitle, out Panel body, bool? useGlassPanel) =>
-        BuildPageFrame(title, subtitle, out body, false, useGlassPanel == true);
 }

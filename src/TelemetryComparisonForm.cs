@@ -29,7 +29,7 @@ internal sealed class TelemetryComparisonForm : Form
             Padding = new Padding(12, 0, 0, 0),
             TextAlign = ContentAlignment.MiddleLeft,
             Font = new Font("Segoe UI Semibold", 10f, FontStyle.Bold),
-            Text = $"MOI • Tour {ownLap.LapNumber} • {TelemetryLocalLap.FormatLapTime(ownLap.LapTimeMs)} • {ownLap.VehicleName}     VS     " +
+            Text = $"MOI • Tour {ownLap.LapNumber} • {MainForm.FormatMsOrDash(ownLap.LapTimeMs)} • {ownLap.VehicleName}     VS     " +
                    $"{comparison.DriverName} • {comparison.LapTime} • {comparison.CarName}" +
                    (comparison.LapTimeMs > 0 ? $"     Écart {(delta >= 0 ? "+" : "-")}{Math.Abs(delta) / 1000d:0.000}s" : string.Empty)
         };

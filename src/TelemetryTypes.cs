@@ -1,4 +1,3 @@
-using System.Globalization;
 
 namespace TalvaVik;
 
@@ -54,17 +53,9 @@ public sealed class TelemetryLocalLap
     public int SharedLapId { get; set; }
     public DateTime SharedAtUtc { get; set; }
 
-    internal static string FormatLapTime(int ms)
-    {
-        if (ms <= 0)
-            return "--:--.---";
-        var t = TimeSpan.FromMilliseconds(ms);
-        return string.Format(CultureInfo.InvariantCulture, "{0}:{1:00}.{2:000}", (int)t.TotalMinutes, t.Seconds, t.Milliseconds);
-    }
-
     // Text of the "TOUR LOCAL" combo entry.
     public override string ToString()
-        => $"Tour {LapNumber} • {FormatLapTime(LapTimeMs)} • {VehicleName}{(SharedOnSite ? " • partagé ✓" : string.Empty)}";
+        => $"Tour {LapNumber} • {MainForm.FormatMsOrDash(LapTimeMs)} • {VehicleName}{(SharedOnSite ? " • partagé ✓" : string.Empty)}";
 }
 
 public readonly record struct TelemetryPlotPoint(double X, double Y);

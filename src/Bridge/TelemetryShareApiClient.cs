@@ -54,7 +54,6 @@ public sealed class TelemetryShareApiClient
     public sealed class SharedPoint
     {
         public double Distance { get; set; }
-        public int TimeMs { get; set; }
         public double PosX { get; set; }
         public double PosZ { get; set; }
         public double Speed { get; set; }
@@ -62,7 +61,6 @@ public sealed class TelemetryShareApiClient
         public double Brake { get; set; }
         public double Steering { get; set; }
         public double Rpm { get; set; }
-        public int Gear { get; set; }
     }
 
     public sealed class SharedLapData
@@ -94,7 +92,7 @@ public sealed class TelemetryShareApiClient
             ["pilot_uid"] = PayloadHelpers.BuildPilotUid(s),
             ["lap_number"] = lapNumber,
             ["lap_time_ms"] = lapTimeMs,
-            ["lap_time"] = TelemetryLocalLap.FormatLapTime(lapTimeMs),
+            ["lap_time"] = MainForm.FormatMsOrDash(lapTimeMs),
             ["circuit_name"] = s.TrackName,
             ["driver_name"] = s.DriverName,
             ["car_name"] = s.VehicleName,

@@ -33,15 +33,8 @@ internal static class GraphicsRoundedExtensions
 
     private static GraphicsPath? Path(RectangleF r, float radius)
     {
-        float d = Math.Min(radius * 2f, Math.Min(r.Width, r.Height));
-        if (d <= 0.5f) return null;
-        var path = new GraphicsPath();
-        path.AddArc(r.Left, r.Top, d, d, 180, 90);
-        path.AddArc(r.Right - d, r.Top, d, d, 270, 90);
-        path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        path.AddArc(r.Left, r.Bottom - d, d, d, 90, 90);
-        path.CloseFigure();
-        return path;
+        int d = (int)Math.Min(radius, Math.Min(r.Width, r.Height) / 2f);
+        return d < 1 ? null : TalvaVik.Utils.HudPanel.RoundedRect(Rectangle.Round(r), d);
     }
 }
 
