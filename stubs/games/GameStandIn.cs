@@ -1,9 +1,9 @@
 // Game stand-in for Le Mans Ultimate and rFactor 2 (neither runs here). It plays a scenario file:
 // (a) creates the games' shared memory in this process ("LMU_Data"; "$rFactor2SMMP_Scoring$",
-//     "$rFactor2SMMP_Telemetry$", "$rFactor2SMMP_Weather$") and writes a frame every 100 ms with the
-//     interop structs of TalvaVik.Interop;
+//     "$rFactor2SMMP_Weather$") and writes a frame every 100 ms with the interop structs of
+//     src/Interop (compiled in here too);
 // (b) serves the game's local REST API from the same state (GameRest.cs);
-// (c) runs TalvaVik's Program.Main in this process, because under Mono a named map is only seen
+// (c) runs TalvaVik's entry point in this process, because under Mono a named map is only seen
 //     inside the process that created it.
 // Usage: mono GameStandIn.exe <scenario.json> [TalvaVik arguments...]
 using System.IO.MemoryMappedFiles;
@@ -185,7 +185,7 @@ public static class Sim
 public static class Maps
 {
     static readonly List<MemoryMappedFile> Keep = new();
-    static MemoryMappedViewAccessor _lmu, _rf2Scoring, _rf2Telemetry, _rf2Weather;
+    static MemoryMappedViewAccessor _lmu, _rf2Scoring, _rf2Weather;
     static uint _version;
 
     static MemoryMappedViewAccessor Create(string name, int size)
@@ -201,7 +201,6 @@ public static class Maps
         {
             // rF2Scoring: 12-byte header, rF2ScoringInfo, 128 vehicles of 584 bytes (left empty: nothing reads them).
             _rf2Scoring = Create("$rFactor2SMMP_Scoring$", 12 + Marshal.SizeOf<Rf2ScoringInfo>() + 128 * 584);
-            _rf2Telemetry = Create("$rFactor2SMMP_Telemetry$", 16 + 128 * Marshal.SizeOf<Rf2VehicleTelemetry>());
         }
         else
         {
@@ -239,13 +238,6 @@ public static class Maps
                 mLapDist = s.TrackLength, mNumVehicles = f.Cars.Count, mGamePhase = (byte)f.Phase, mInRealtime = (byte)(f.InRealtime ? 1 : 0),
                 mAmbientTemp = s.Weather.AmbientC, mTrackTemp = s.Weather.TrackC, mRaining = s.Weather.Rain,
             }));
-        if (_rf2Telemetry != null)
-            Versioned(_rf2Telemetry, () =>
-            {
-                _rf2Telemetry.Write(12, f.Cars.Count);
-                for (int i = 0; i < f.Cars.Count; i++)
-                    Put(_rf2Telemetry, 16 + (long)i * Marshal.SizeOf<Rf2VehicleTelemetry>(), new Rf2VehicleTelemetry { mID = f.Cars[i].Slot });
-            });
         if (_rf2Weather != null)
             Put(_rf2Weather, 0, new RF2WeatherData
             {
@@ -359,7 +351,7 @@ public static class Entry
         GameRest.Start(scenario);
         Console.WriteLine($"GameStandIn: {scenario.Game} on {scenario.Track}, REST {GameRest.Bind} port {GameRest.Port}");
 
-        TalvaVik.Program.Main(args.Skip(1).ToArray());
+        System.Reflection.Assembly.Load("TalvaVik").EntryPoint.Invoke(null, new object[] { args.Skip(1).ToArray() });
         Environment.Exit(0);
     }
 }

@@ -7,9 +7,10 @@ results.example and events-site.example, plus the realtime websocket
 wss://portal.example/ws/bridge/realtime/. Python 3 standard library only.
 
 - Serves HTTPS on 127.0.0.1:443 (certificate made by ./start) and routes on Host + path (ROUTES below).
-- Reads its data from the JSON files in ./data on every request (edits show up at once and are
-  announced on the websocket): users.json (logins, roles, module permissions, profile stats),
-  schedule.json (recurring upcoming races), events.json (events and awards), hotlaps.json (laps
+- Reads its data from the JSON files in ./data on every request (edits show up at once; those of users,
+  schedule, events, hotlaps, release and plugin are also announced on the websocket): users.json (logins, roles, module permissions, profile stats),
+  schedule.json (recurring upcoming races), events.json (events and awards; "start_in_hours" here and in
+  schedule.json counts from the stand-in's start hour), hotlaps.json (laps
   already on the site), release.json (latest bridge release; its zip is built here), plugin.json
   (+ the plugin file it names; "sha256" empty = computed from the file), shared_laps.json (shared telemetry
   laps already on the site, with their points), brands.json (brand logo files served).
@@ -33,14 +34,19 @@ HOTLAPS_API_KEY = "YOUR_HOTLAPS_API_KEY"
 BRIDGE_KEY = "YOUR_BRIDGE_KEY"
 BRIDGE_SIGNING_SECRET = "YOUR_BRIDGE_SIGNING_SECRET"
 RESULTS_SECRET = "REPLACE_WITH_SIGNING_SECRET"
-RACEOS_HISTORY_SECRET = "<HMAC_SECRET>"
-RACEOS_SYNC_SECRET = "REPLACE_WITH_BRIDGE_SIGNING_SECRET"
 PLUGIN_FILE = "rFactor2SharedMemoryMapPlugin64.dll"
 WS_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
 
 
 def now_utc():
     return datetime.datetime.now(datetime.timezone.utc)
+
+
+STARTED = None  # set at start: dated data ("start_in_hours") counts from it, so it stays upcoming whenever the stand-in runs
+
+
+def starts_at(item):
+    return STARTED + datetime.timedelta(hours=float(item["start_in_hours"]))
 
 
 def iso(dt=None):
@@ -63,8 +69,8 @@ def lap_text(ms):
 # ---------------------------------------------------------------- store (what the program posted)
 class Store:
     KINDS = ("hotlaps", "race_live", "telemetry", "snapshots", "xml_results", "rating_results", "race_control",
-             "raceguard_sessions", "raceguard_registrations", "raceguard_telemetry", "shared_laps", "identities",
-             "director_requests", "raceos_history", "raceos_schedule", "raceos_stats", "network_joins")
+             "raceguard_sessions", "raceguard_registrations", "raceguard_telemetry", "shared_laps",
+             "director_requests")
     LIMITS = {"hotlaps": 2000, "xml_results": 500, "rating_results": 500, "shared_laps": 300,
               "raceguard_telemetry": 200, "director_requests": 50, "raceguard_registrations": 100}
 
@@ -76,7 +82,7 @@ class Store:
         except (FileNotFoundError, ValueError):
             self.data = {}
         for k in self.KINDS:
-            self.data.setdefault(k, {} if k in ("race_live", "telemetry", "snapshots", "raceguard_sessions", "identities", "raceos_history") else [])
+            self.data.setdefault(k, {} if k in ("race_live", "telemetry", "snapshots", "raceguard_sessions") else [])
         self.data.setdefault("next_id", 1)
         threading.Thread(target=self._saver, daemon=True).start()
 
@@ -316,8 +322,8 @@ def schedule_group(group, now):
     races = []
     for r in group.get("races", []):
         minutes = int(r.get("race_minutes", 20))
-        if r.get("start_iso"):
-            start = datetime.datetime.fromisoformat(r["start_iso"].replace("Z", "+00:00"))
+        if "start_in_hours" in r:
+            start = starts_at(r)
         else:  # recurring: every N minutes from offset_minutes after 1970-01-01 00:00 UTC
             period, offset = int(r.get("every_minutes", 60)) * 60, int(r.get("offset_minutes", 0)) * 60
             k = math.floor((now.timestamp() - offset) / period)
@@ -330,7 +336,7 @@ def schedule_group(group, now):
         live = start <= now
         left = int((end - now).total_seconds() // 60) if live else None
         until = int((start - now).total_seconds() // 60)
-        race = {k: v for k, v in r.items() if k not in ("every_minutes", "offset_minutes", "start_iso")}
+        race = {k: v for k, v in r.items() if k not in ("every_minutes", "offset_minutes", "start_in_hours")}
         race.update(next_start_iso=iso(start), session_end_iso=iso(end), is_live=live, race_minutes=minutes,
                     countdown_label="En cours" if live else countdown(until))
         if left is not None:
@@ -364,7 +370,7 @@ def h_home_dynamic(s, req):
                              (game, l["circuit"].lower(), l["category"].lower())) is l, "created_at": l["created_at"]}
         games[game] = {"latest_chronos": [fmt(l) for l in latest], "records": [fmt(l) for l in best]}
     events = load_data("events.json", {})
-    upcoming = [e for e in events.get("events", []) if e.get("start_date", "") >= iso(now - datetime.timedelta(days=1))]
+    upcoming = [dict(e, start_date=iso(starts_at(e))) for e in events.get("events", []) if starts_at(e) >= now - datetime.timedelta(days=1)]
     return 200, {"generated_at": iso(now),
                  "schedule_tabs": {tab: schedule_group(schedule.get(tab, {}), now) for tab in ("daily", "weekly", "special")},
                  "performance": {"games": games},
@@ -460,29 +466,12 @@ def bridge_post(kind, topic, throttle=0.0, keyed=None, api_key="required"):
     return handler
 
 
-def h_identity_post(s, req):
-    body = req.json or {}
-    need(isinstance(body, dict), 400, {"ok": False})
-    item = dict(body, received_at=iso())
-    for key in (body.get("steam_id"), body.get("driver_name"), body.get("player_name")):
-        if key:
-            s.store.put("identities", str(key).strip().lower(), item)
-    s.realtime.push("driver_identity", 5)
-    return 200, {"ok": True}
-
-
 def h_identity_get(s, req):
-    with s.store.lock:
-        ids = s.store.data["identities"]
-        item = ids.get(req.q.get("steam_id", "").strip().lower()) or ids.get(req.q.get("driver_name", "").strip().lower())
-    if item is None:
-        name = req.q.get("driver_name", "").strip().lower()
-        user = next((u for u in load_data("users.json", []) if name and name == str(u.get("display_name", "")).lower()), None)
-        item = {"driver_name": user.get("display_name"), "team_name": user.get("team_name", ""), "country_code": user.get("country", "")} if user else None
-    need(item is not None, 404, {"ok": False, "message": "pilote inconnu"})
-    return 200, {"ok": True, "driver_name": item.get("driver_name") or item.get("player_name", ""),
-                 "team_name": item.get("team_name") or item.get("team", ""),
-                 "country_code": item.get("country_code") or item.get("nationality", "")}
+    name = req.q.get("driver_name", "").strip().lower()
+    user = next((u for u in load_data("users.json", []) if name and name == str(u.get("display_name", "")).lower()), None)
+    need(user is not None, 404, {"ok": False, "message": "pilote inconnu"})
+    return 200, {"ok": True, "driver_name": user.get("display_name"), "team_name": user.get("team_name", ""),
+                 "country_code": user.get("country", "")}
 
 
 def rc_matches(msg, q):
@@ -662,32 +651,6 @@ def h_rating_result(s, req):
     return 200, {"ok": True, "id": item["id"]}
 
 
-@signed(RACEOS_HISTORY_SECRET)
-def h_raceos_status(s, req):
-    refs = (req.json or {}).get("refs", [])
-    with s.store.lock:
-        known = s.store.data["raceos_history"]
-        missing = [r.get("history_key") for r in refs if r.get("history_key") not in known]
-    return 200, {"ok": True, "message": "%d manquantes" % len(missing), "missing_keys": missing}
-
-
-@signed(RACEOS_HISTORY_SECRET)
-def h_raceos_import(s, req):
-    races = (req.json or {}).get("races", [])
-    for race in races:
-        s.store.put("raceos_history", str(race.get("history_key")), dict(race, received_at=iso()))
-    s.realtime.push("rating_history")
-    return 200, {"ok": True, "message": "%d courses importées" % len(races), "rated": len(races)}
-
-
-@signed(RACEOS_SYNC_SECRET)
-def h_raceos_sync(s, req):
-    kind = "raceos_schedule" if req.path.endswith("raceos-schedule/") else "raceos_stats"
-    s.store.append(kind, dict(req.json or {}, received_at=iso()))
-    s.realtime.push("schedule" if kind == "raceos_schedule" else "rating_stats")
-    return 200, {"ok": True}
-
-
 # ---- live telemetry and shared telemetry laps
 FRAMES = {}  # user -> recent /api/telemetry/submit/ frames (memory only), used to verify a published lap
 
@@ -755,18 +718,17 @@ def h_shared_detail(s, req):
 
 
 # ---------------------------------------------------------------- route table: (method, hosts, path regex, handler)
-PORTAL, RACE_PORTAL, RACING, DRIVER, HUB, RESULTS, EVENTS = ("portal.example", "race-portal.example", "racing-portal.example",
-                                                             "driver-portal.example", "simrace-hub.example", "results.example",
-                                                             "events-site.example")
+PORTAL, RACE_PORTAL, DRIVER, HUB, RESULTS, EVENTS = ("portal.example", "race-portal.example", "driver-portal.example",
+                                                     "simrace-hub.example", "results.example", "events-site.example")
 ANY = None
 ROUTES = [
-    ("POST", (RACE_PORTAL, PORTAL), r"/api/bridge/login/", h_login),
+    ("POST", (RACE_PORTAL,), r"/api/bridge/login/", h_login),
     ("GET", (PORTAL,), r"/api/bridge/me/", h_me),
     ("GET", (DRIVER,), r"/api/bridge/driver-stats/", h_driver_stats),
     ("GET", (DRIVER,), r"/(?:media|static)/(?P<kind>avatars)/(?P<name>[\w.-]+\.png)", h_image),
     ("GET", (RACE_PORTAL,), r"/(?:static|staticfiles|images|static/images|staticfiles/images)/(?P<kind>marques)/(?P<name>[\w.-]+)", h_image),
     ("GET", (EVENTS,), r"/(?:media|static)/(?P<kind>events)/(?P<name>[\w.-]+\.png)", h_image),
-    ("GET", (HUB, PORTAL), r"/api/home/dynamic/", h_home_dynamic),
+    ("GET", (HUB,), r"/api/home/dynamic/", h_home_dynamic),
     ("GET", (PORTAL,), r"/api/bridge/latest-release/", h_latest_release),
     ("GET", (PORTAL,), r"/downloads/(?P<name>TalvaVik_[\w.-]+\.zip)", h_download),
     ("GET", (PORTAL,), r"/api/bridge/shared-memory-plugin/", h_plugin_info),
@@ -775,8 +737,6 @@ ROUTES = [
     ("POST", (PORTAL,), r"/api/race-live/submit/", bridge_post("race_live", "racelive_update", 2.0, keyed="session_uid")),
     ("POST", (PORTAL,), r"/api/telemetry/submit/", h_telemetry_submit),
     ("POST", (PORTAL,), r"/api/lmu-rest/snapshot/submit/", bridge_post("snapshots", "rest_snapshot", 2.0, keyed="session_uid", api_key="optional")),
-    ("POST", (PORTAL,), r"/api/bridge/network/join/", bridge_post("network_joins", "network_join", api_key="optional")),
-    ("POST", (PORTAL,), r"/api/racelive/driver-identity/", h_identity_post),
     ("GET", (PORTAL,), r"/api/racelive/driver-identity/", h_identity_get),
     ("POST", (PORTAL,), r"/api/ai/broadcast-director/next/", h_director),
     ("POST", (PORTAL,), r"/api/telemetry/shared/publish/", h_shared_publish),
@@ -791,10 +751,7 @@ ROUTES = [
     ("POST", (PORTAL,), r"/api/raceguard/telemetry/", h_rg_telemetry),
     ("POST", (PORTAL,), r"/api/raceguard/session/finish/", h_rg_finish),
     ("POST", (RESULTS,), r"/api/bridge/xml-results/upload/", h_xml_upload),
-    ("POST", (RESULTS, PORTAL), r"/api/bridge/rating/signed-result/", h_rating_result),
-    ("POST", (RACING, PORTAL), r"/api/bridge/raceos-history/status/", h_raceos_status),
-    ("POST", (RACING, PORTAL), r"/api/bridge/raceos-history/import/", h_raceos_import),
-    ("POST", (RACING, PORTAL), r"/api/bridge/raceos-(?:schedule|stats)/", h_raceos_sync),
+    ("POST", (RESULTS,), r"/api/bridge/rating/signed-result/", h_rating_result),
     ("POST", ANY, r"/admin/race-control", h_admin_rc),
     ("POST", ANY, r"/admin/signal", h_admin_signal),
     ("GET", ANY, r"/admin/store", h_admin_store),
@@ -825,9 +782,6 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         self.dispatch("POST")
-
-    def do_PUT(self):
-        self.dispatch("PUT")
 
     def read_body(self):
         if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
@@ -929,6 +883,8 @@ class App:
 
 
 def main():
+    global STARTED
+    STARTED = now_utc().replace(minute=0, second=0, microsecond=0)
     ap = argparse.ArgumentParser()
     ap.add_argument("--host", default="127.0.0.1")
     ap.add_argument("--port", type=int, default=443)
