@@ -102,6 +102,10 @@ namespace TalvaVik.Bridge
 
             var launcher = Path.Combine(updaterDir, "TalvaVik.Updater.exe");
             File.Copy(mainExe, launcher, overwrite: true);
+            // Under net48 the copy loads its DLLs and its binding redirects (.exe.config) from its own folder.
+            foreach (var dll in Directory.GetFiles(appDir, "*.dll"))
+                File.Copy(dll, Path.Combine(updaterDir, Path.GetFileName(dll)), overwrite: true);
+            if (File.Exists(mainExe + ".config")) File.Copy(mainExe + ".config", launcher + ".config", overwrite: true);
 
             var manifest = new ApplyManifest
             {
@@ -351,8 +355,15 @@ namespace TalvaVik.Bridge
             try
             {
                 using var process = Process.GetProcessById(pid);
-                if (!process.WaitForExit((int)timeout.TotalMilliseconds))
-                    throw new TimeoutException("L'ancienne instance du Bridge ne se ferme pas.");
+                // Under Mono WaitForExit returns false at once while a process that is not our child
+                // still runs, so it is asked again until the timeout.
+                var sw = Stopwatch.StartNew();
+                while (!process.WaitForExit(500))
+                {
+                    if (sw.Elapsed >= timeout)
+                        throw new TimeoutException("L'ancienne instance du Bridge ne se ferme pas.");
+                    Thread.Sleep(250);
+                }
             }
             catch (ArgumentException)
             {
