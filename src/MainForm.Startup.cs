@@ -32,7 +32,6 @@ public partial class MainForm : Form
 
         _timer = new System.Windows.Forms.Timer { Interval = IdleBridgePollMs };
         _timer.Tick += async (_, _) => await PollAsync();
-        RaiseStartupStatus("Connexion au jeu et au site…");
     }
 
     /// <summary>
@@ -70,6 +69,7 @@ public partial class MainForm : Form
     protected override async void OnShown(EventArgs e)
     {
         base.OnShown(e);
+        RaiseStartupStatus("Connexion au jeu et au site…");
         ShowProPage(0, false);
         _timer.Start();
         StartRealtimeUiTransport();
