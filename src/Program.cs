@@ -12,6 +12,8 @@ internal static class Program
             return;
         if (StartupManager.TryRunGameWatchdog(args))
             return;
+        // Held while this Bridge runs: the game watchdog starts a Bridge only when none holds it.
+        using var bridgeLock = StartupManager.LockBridgeRunning();
 
         var tokenIndex = Array.FindIndex(args, a => string.Equals(a, "--update-token", StringComparison.OrdinalIgnoreCase));
         if (tokenIndex >= 0 && tokenIndex + 1 < args.Length)

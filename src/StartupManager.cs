@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Win32;
+using TalvaVik.Bridge;
+using TalvaVik.Bridge.DorsanexLmu;
 
 namespace TalvaVik;
 
@@ -15,7 +17,7 @@ internal static class StartupManager
     internal const string RunValueName = "TalvaVik";
     internal const string WatchdogValueName = "TalvaVikGameWatchdog";
     internal const string WatchdogArgument = "--game-watchdog";
-    private static readonly string[] GameProcessNames = { "Le Mans Ultimate", "Le Mans Ultimate-Win64-Shipping", "LeMansUltimate", "rFactor2" };
+    private static readonly string[] GameProcessNames = LmuBuildDetector.LmuProcessNames.Append(BridgeEngine.Rf2ProcessName).ToArray();
 
     public static void SetLaunchOnStartup(bool enabled, string exePath, bool minimized)
         => SetRunValue(RunValueName, enabled ? $"\"{exePath}\"" + (minimized ? " --minimized" : "") : null);
@@ -52,7 +54,7 @@ internal static class StartupManager
         while (IsGameWatchdogOnStartupEnabled())
         {
             var running = IsGameRunning();
-            if (running && !wasRunning)
+            if (running && !wasRunning && !IsBridgeRunning())
             {
                 try { Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = false }); }
                 catch (Exception) { }
@@ -72,6 +74,26 @@ internal static class StartupManager
             if (processes.Length > 0) return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// Locks the file a running Bridge holds for its whole life (Program.Main); null when another
+    /// process holds it. Under Mono every managed process is named mono-sgen and named mutexes are
+    /// per process, but this lock (fcntl) is seen by other processes, as LockFile is on Windows.
+    /// </summary>
+    internal static FileStream? LockBridgeRunning()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalvaVik", "bridge.lock");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { file.Lock(0, 1); return file; }
+        catch (IOException) { file.Dispose(); return null; }
+    }
+
+    internal static bool IsBridgeRunning()
+    {
+        using var file = LockBridgeRunning();
+        return file == null;
     }
 
     internal static string? ReadRunValue(string name)

@@ -14,7 +14,7 @@ namespace TalvaVik.Bridge.DorsanexLmu;
 /// </summary>
 internal sealed class BridgeEngine
 {
-    private const string Rf2ProcessName = "rFactor2";
+    internal const string Rf2ProcessName = "rFactor2";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
 
     public event Action<TelemetrySnapshot>? SnapshotUpdated;
