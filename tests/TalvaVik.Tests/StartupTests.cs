@@ -1,7 +1,11 @@
 using System.Collections;
+using System.Diagnostics;
+using System.IO.Compression;
 using System.Reflection;
+using System.Text.Json;
 using TalvaVik;
 using TalvaVik.Bridge;
+using TalvaVik.Bridge.DorsanexLmu;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -45,5 +49,68 @@ public class StartupTests
             .Invoke(form, new object[] { "DORSANEX_XML_PROGRESS done=1 total=4 sent=1 errors=0 blocked=1 scope=all" });
 
         Assert.Equal(50, ((ProgressBar)Field(form, "_dorsanexXmlUploadBar")!).Value);
+    }
+
+    private static readonly string ProgramExe = Path.Combine(AppContext.BaseDirectory, "TalvaVik.exe");
+
+    // The updater mode as the program starts it: the exe with --apply-update, in a process of its own. Without a
+    // display the relaunched version stops right after confirming its start, at its first window.
+    private static Process StartUpdate(string root, string[] packageFiles, int waitPid)
+    {
+        Directory.CreateDirectory(Path.Combine(root, "app"));
+        File.WriteAllText(Path.Combine(root, "app", "TalvaVik.exe"), "old");
+        using (var zip = ZipFile.Open(Path.Combine(root, "package.zip"), ZipArchiveMode.Create))
+            foreach (var file in packageFiles) zip.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, file), file);
+        File.WriteAllText(Path.Combine(root, "apply.json"), JsonSerializer.Serialize(new
+        {
+            Token = "t", PackagePath = Path.Combine(root, "package.zip"), AppDirectory = Path.Combine(root, "app"),
+            ExecutablePath = Path.Combine(root, "app", "TalvaVik.exe"), CurrentVersion = "v1", TargetVersion = "v2",
+            BackupDirectory = Path.Combine(root, "rollback", "v2"), ConfirmMarkerPath = Path.Combine(root, "TalvaVik", "update-confirm-t.ok")
+        }));
+        var start = new ProcessStartInfo(ProgramExe, $"--apply-update \"{Path.Combine(root, "apply.json")}\" --wait-pid {waitPid}") { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = root;
+        start.EnvironmentVariables.Remove("DISPLAY");
+        return Process.Start(start)!;
+    }
+
+    [Fact]
+    public void UpdaterMode_InstallsAFullPackage_AndRollsBackAVersionThatNeverConfirms()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "talvavik-update-" + Guid.NewGuid().ToString("N"));
+        // Without its DLLs the new exe cannot start, so it never confirms.
+        using var broken = StartUpdate(Path.Combine(root, "broken"), new[] { "TalvaVik.exe" }, 0);
+        // The full package waits for the first updater to end, as for the closing Bridge, which is not its child either.
+        var full = Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Select(Path.GetFileName).Append("TalvaVik.exe").Append("TalvaVik.exe.config");
+        using var complete = StartUpdate(Path.Combine(root, "full"), full.ToArray()!, broken.Id);
+        Assert.True(broken.WaitForExit(60000) && complete.WaitForExit(60000));
+
+        Assert.Equal("old", File.ReadAllText(Path.Combine(root, "broken", "app", "TalvaVik.exe")));
+        Assert.Contains("\"success\": false", File.ReadAllText(Path.Combine(root, "broken", "TalvaVik", "last_update.json")));
+        Assert.Equal(File.ReadAllBytes(ProgramExe), File.ReadAllBytes(Path.Combine(root, "full", "app", "TalvaVik.exe")));
+        Assert.Contains("\"success\": true", File.ReadAllText(Path.Combine(root, "full", "TalvaVik", "last_update.json")));
+    }
+
+    [Fact]
+    public void GameWatchdog_SeesAGameStart_AndTheBridgeAlreadyRunning()
+    {
+        // A process carrying rFactor 2's name, as the game's exe would (a copy of sleep: the tests run on Linux).
+        var game = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talvavik-game-" + Guid.NewGuid().ToString("N"))).FullName, BridgeEngine.Rf2ProcessName);
+        File.Copy("/bin/sleep", game);
+        using var gameProcess = Process.Start(game, "30");
+        using var bridge = new Process { StartInfo = new ProcessStartInfo(ProgramExe) { UseShellExecute = false } };
+        try
+        {
+            Assert.True(StartupManager.IsGameRunning());
+            Assert.False(StartupManager.IsBridgeRunning());
+            bridge.Start();
+            var sw = Stopwatch.StartNew();
+            while (!StartupManager.IsBridgeRunning() && sw.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
+            Assert.True(StartupManager.IsBridgeRunning());
+        }
+        finally
+        {
+            gameProcess.Kill();
+            try { bridge.Kill(); } catch (InvalidOperationException) { }
+        }
     }
 }
