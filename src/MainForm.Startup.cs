@@ -32,6 +32,8 @@ public partial class MainForm : Form
 
         _timer = new System.Windows.Forms.Timer { Interval = IdleBridgePollMs };
         _timer.Tick += async (_, _) => await PollAsync();
+        // Raised on Load, once Program listens; DoEvents lets the splash paint it before this window shows.
+        Load += (_, _) => { RaiseStartupStatus("Connexion au jeu et au site…"); Application.DoEvents(); };
     }
 
     /// <summary>
@@ -69,7 +71,6 @@ public partial class MainForm : Form
     protected override async void OnShown(EventArgs e)
     {
         base.OnShown(e);
-        RaiseStartupStatus("Connexion au jeu et au site…");
         ShowProPage(0, false);
         _timer.Start();
         StartRealtimeUiTransport();
