@@ -32,7 +32,8 @@ public partial class MainForm : Form
 
         _timer = new System.Windows.Forms.Timer { Interval = IdleBridgePollMs };
         _timer.Tick += async (_, _) => await PollAsync();
-        RaiseStartupStatus("Connexion au jeu et au site…");
+        // Raised on Load, once Program listens; DoEvents lets the splash paint it before this window shows.
+        Load += (_, _) => { RaiseStartupStatus("Connexion au jeu et au site…"); Application.DoEvents(); };
     }
 
     /// <summary>
