@@ -90,27 +90,39 @@ public class StartupTests
         Assert.Contains("\"success\": true", File.ReadAllText(Path.Combine(root, "full", "TalvaVik", "last_update.json")));
     }
 
+    // Bridges running the program's exe: under Mono each is a mono-sgen process with the exe on its command line.
+    private static int[] Bridges() => Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(id => id.All(char.IsDigit))
+        .Where(id => { try { var cmd = File.ReadAllText($"/proc/{id}/cmdline").Split('\0'); return cmd.Contains(ProgramExe) && !cmd.Contains(StartupManager.WatchdogArgument); } catch (IOException) { return false; } })
+        .Select(int.Parse).ToArray();
+
     [Fact]
-    public void GameWatchdog_SeesAGameStart_AndTheBridgeAlreadyRunning()
+    public void GameWatchdog_StartsTheBridgeOnce_WhenAGameStarts()
     {
         // A process carrying rFactor 2's name, as the game's exe would (a copy of sleep: the tests run on Linux).
         var game = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talvavik-game-" + Guid.NewGuid().ToString("N"))).FullName, BridgeEngine.Rf2ProcessName);
         File.Copy("/bin/sleep", game);
-        using var gameProcess = Process.Start(game, "30");
-        using var bridge = new Process { StartInfo = new ProcessStartInfo(ProgramExe) { UseShellExecute = false } };
+        var games = new List<Process>();
+        // The settings switch: the Run entry is written and the watchdog starts at once; it stops when the entry goes.
+        StartupManager.SetGameWatchdogOnStartup(true, ProgramExe);
         try
         {
-            Assert.True(StartupManager.IsGameRunning());
-            Assert.False(StartupManager.IsBridgeRunning());
-            bridge.Start();
+            Thread.Sleep(2000);
+            games.Add(Process.Start(game, "60"));
             var sw = Stopwatch.StartNew();
-            while (!StartupManager.IsBridgeRunning() && sw.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
-            Assert.True(StartupManager.IsBridgeRunning());
+            while (!StartupManager.IsBridgeRunning() && sw.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(200);
+            Assert.Single(Bridges());
+            // The game restarts while that Bridge is open: no second Bridge.
+            games[0].Kill();
+            Thread.Sleep(4000);
+            games.Add(Process.Start(game, "60"));
+            Thread.Sleep(7000);
+            Assert.Single(Bridges());
         }
         finally
         {
-            gameProcess.Kill();
-            try { bridge.Kill(); } catch (InvalidOperationException) { }
+            StartupManager.SetGameWatchdogOnStartup(false, ProgramExe);
+            foreach (var p in games) try { p.Kill(); } catch (InvalidOperationException) { }
+            foreach (var id in Bridges()) Process.GetProcessById(id).Kill();
         }
     }
 }
