@@ -26,6 +26,7 @@ public partial class MainForm : Form
 
         BuildProShell();
         InitializeOverlays();
+        Task.Run(Rf2OverlayStudioIntegration.EnsureOnStartup);
         RestoreAuthenticationUiState();
         if (_launchMinimized)
             WindowState = FormWindowState.Minimized;
