@@ -114,6 +114,7 @@ public partial class MainForm : Form
     {
         var (ok, detail) = await EnsureRf2HiddenControlHost().RunCommandAsync(command, () => !IsDisposed);
         Log($"RF2_NATIVE_COMMAND command={command} sent={ok} detail={detail}");
+        if (_rf2AutoStatus is not null) _rf2AutoStatus.Text = $"rF2 {command} : {(ok ? "envoye" : "non envoye")} · {detail}";
     }
 
     private async Task TestRf2NativeOverlayConnectionAsync()

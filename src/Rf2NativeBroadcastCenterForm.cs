@@ -33,6 +33,6 @@ internal sealed class Rf2NativeBroadcastCenterForm : Form
     public static void OpenExternal(string path)
     {
         try { Process.Start(new ProcessStartInfo(BaseUrl + path) { UseShellExecute = true }); }
-        catch { }
+        catch (Exception ex) { MessageBox.Show("Ouverture du navigateur impossible : " + BaseUrl + path + "\n" + ex.Message, "rFactor 2", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 }

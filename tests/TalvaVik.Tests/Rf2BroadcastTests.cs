@@ -1,6 +1,8 @@
+using System.Reflection;
 using GameStandIn;
 using TalvaVik;
 using TalvaVik.Bridge;
+using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Models;
 
 /// <summary>In the engine collection: the rF2 REST stand-in must not be seen by the engine tests.</summary>
@@ -32,11 +34,20 @@ public class Rf2BroadcastTests
         return (null, -1);
     }
 
+    private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    private static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, Flags)!.GetValue(form)!;
+
+    private static MainForm NewForm()
+    {
+        SettingsStore.FilePath = Path.Combine(Path.GetTempPath(), "talvavik-rf2-" + Guid.NewGuid().ToString("N"), "settings.json");
+        return new MainForm();
+    }
+
     /// <summary>
-    /// The automation job on the rF2 game stand-in: slot 0 (focused at start) laps twice as fast and pulls
-    /// away, slots 1 and 2 run 0.6 s apart. The planner, fed with snapshots read from the stand-in's REST,
-    /// asks to focus the chaser of that duel; FocusSlotAsync moves the game's focus; once REST reports it,
-    /// the native 1V1 BATTLE follows.
+    /// The automation job on the rF2 game stand-in, as the form runs it on each snapshot: slot 0 (focused at
+    /// start) laps twice as fast and pulls away, slots 1 and 2 run 0.6 s apart. The automation focuses the
+    /// chaser of that duel in the game; once REST reports it, the native 1V1 BATTLE follows.
     /// </summary>
     [Fact]
     public async Task Automation_FocusesTheClosestBattle_OnTheRf2StandIn()
@@ -47,27 +58,68 @@ public class Rf2BroadcastTests
         GameRest.Start(scenario);
         try
         {
-            await Task.Delay(1000);
-            var reader = new Rf2RestTelemetryClient(); var rest = new Rf2BroadcastRestClient();
-            var planner = new Rf2NativeBroadcastAutomationPlanner(); var cfg = Cfg();
-            var commands = new List<string>();
-            for (int t = 1; t <= 20 && !commands.Contains("battle"); t++)
+            using var form = NewForm();
+            typeof(MainForm).GetField("_settings", Flags)!.SetValue(form, Cfg());
+            var engine = Field<BridgeEngine>(form, "_bridge");
+            TelemetrySnapshot? snapshot = null;
+            engine.SnapshotUpdated += s => snapshot = s;
+            var logs = Field<TextBox>(form, "txtLogs");
+            // The automation evaluates at most once a second.
+            for (int t = 0; t < 30 && !logs.Text.Contains("RF2_NATIVE_AUTO command=battle "); t++, await Task.Delay(1000))
             {
-                var snap = Rf2RestTelemetryClient.SpectatorSnapshot(await reader.FetchAsync());
-                var cmd = planner.Next(snap, cfg, T0.AddSeconds(t), await rest.ReplayActiveAsync());
-                if (cmd is null) continue;
-                commands.Add(cmd);
-                if (cmd == "battlefocus:2:battle")
-                {
-                    Assert.Equal(0, snap.Rf2OverlayFocusSlotId);
-                    Assert.True((await rest.FocusSlotAsync(2)).Accepted);
-                    Assert.Equal(2, Rf2RestTelemetryClient.SpectatorSnapshot(await reader.FetchAsync()).Rf2OverlayFocusSlotId);
-                }
-                planner.Record(cmd, true, T0.AddSeconds(t));
+                await engine.TickAsync();
+                if (snapshot != null) typeof(MainForm).GetMethod("DispatchRf2NativeAutomationAsync", Flags)!.Invoke(form, new object[] { snapshot });
             }
-            Assert.Equal(new[] { "live", "battlefocus:2:battle", "battle" }, commands);
+            var live = logs.Text.IndexOf("RF2_NATIVE_AUTO command=live ", StringComparison.Ordinal);
+            var focus = logs.Text.IndexOf("RF2_BATTLE_FOCUS slot=2 ok=True", StringComparison.Ordinal);
+            Assert.True(live >= 0 && focus > live && logs.Text.IndexOf("RF2_NATIVE_AUTO command=battle ", StringComparison.Ordinal) > focus, logs.Text);
         }
         finally { GameRest.Stop(); }
+    }
+
+    /// <summary>A manual command from the OBS page answers on the page's status line (no WebView2 here: not sent).</summary>
+    [Fact]
+    public void ManualCommand_AnswerShowsOnThePage()
+    {
+        using var form = NewForm();
+        typeof(MainForm).GetMethod("ShowProPage", Flags)!.Invoke(form, new object[] { 6, false });
+        static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+        var live = All(form).OfType<Button>().First(b => b.Text == "Retour LIVE rF2");
+        typeof(Control).GetMethod("OnClick", Flags)!.Invoke(live, new object[] { EventArgs.Empty });
+
+        Assert.StartsWith("rF2 live : non envoye · ", Field<Label>(form, "_rf2AutoStatus").Text);
+    }
+
+    /// <summary>
+    /// The official theme on an rF2 folder found through the remembered game path: confirmed, the shipped
+    /// profile is checked against its manifest and copied to overlays/BrinoDex.
+    /// </summary>
+    [Fact]
+    public void OfficialTheme_InstallsTheShippedProfile()
+    {
+        var userFolder = (string)typeof(Rf2OverlayStudioIntegration).GetField("UserFolder", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var game = Path.Combine(Path.GetTempPath(), "talvavik-rf2game-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(game, "Bin64"));
+        Directory.CreateDirectory(Path.Combine(game, "UserData", "player"));
+        Directory.CreateDirectory(userFolder);
+        File.WriteAllText(Path.Combine(userFolder, "rf2_game_path.txt"), game);
+        // Each message box is answered with its first button (Yes / OK); its caption is kept.
+        var captions = new List<string>();
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                captions.Add(box.Text);
+                box.Controls.OfType<Button>().First().PerformClick();
+            }
+        };
+        answer.Start();
+        try { Rf2OverlayStudioIntegration.ApplyOfficialProfile(null!); }
+        finally { File.Delete(Path.Combine(userFolder, "rf2_game_path.txt")); }
+
+        Assert.Equal(new[] { "Confirmer le theme officiel RF2", "SimRace Hub RF2 1.16.18" }, captions);
+        Assert.Equal(15, Directory.GetFiles(Path.Combine(game, "overlays", "BrinoDex"), "*", SearchOption.AllDirectories).Length);
     }
 
     [Fact]
