@@ -111,10 +111,6 @@ internal sealed class OverlayBlockForm : Form
 
     public OverlayBlockKind Kind { get; }
 
-    /// <summary>Title and rows as drawn, one string per row (cells joined by two spaces).</summary>
-    internal string Title => _title;
-    internal IReadOnlyList<string> ContentLines => _rows.Select(r => string.Join("  ", r.Cells.Where(c => c.Length > 0))).ToList();
-
     protected override bool ShowWithoutActivation => true;
 
     /// <summary>
@@ -157,9 +153,11 @@ internal sealed class OverlayBlockForm : Form
         _standingLogoPath = standingLogoPath ?? string.Empty;
         BackColor = transparent ? TransparencyKey : _pack.BackgroundBottomColor;
         Opacity = Math.Max(0.2, Math.Min(1.0, opacityPercent / 100.0));
-        // OBS window capture only lists windows that have a taskbar entry.
-        bool recreate = locked != _locked;
+        // OBS window capture only lists windows that have a taskbar entry. Mono shows a recreated
+        // window even while the block is hidden: a hidden block drops its handle, Show makes a new one.
+        bool recreate = locked != _locked || ShowInTaskbar != obsCaptureMode;
         _locked = locked;
+        if (recreate && IsHandleCreated && !Visible) DestroyHandle();
         if (ShowInTaskbar != obsCaptureMode) ShowInTaskbar = obsCaptureMode;
         else if (recreate && IsHandleCreated) RecreateHandle();
         Cursor = locked ? Cursors.Default : Cursors.SizeAll;
@@ -271,8 +269,6 @@ internal sealed class OverlayBlockForm : Form
         => string.Equals(snapshot.SessionMode, "q", StringComparison.OrdinalIgnoreCase)
             || (snapshot.SessionName ?? "").IndexOf("QUAL", StringComparison.OrdinalIgnoreCase) >= 0;
 
-    private static string Lap(int ms) => ms > 0 ? $"{ms / 60000}:{ms % 60000 / 1000:00}.{ms % 1000:000}" : "--:--.---";
-
     private static string Gap(double seconds) => seconds > 0 && !double.IsNaN(seconds) && !double.IsInfinity(seconds) ? $"+{seconds:0.000}" : "-";
 
     private static string Clock(double seconds)
@@ -332,7 +328,7 @@ internal sealed class OverlayBlockForm : Form
                 {
                     rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), focus.DriverCountryCode }, true, focus.TyreCompound, focus.CarBrandLogoPath));
                     rows.Add(new Row(new[] { "", string.Join(" · ", new[] { focus.TeamName, focus.CarDisplayName, focus.CarCategory }.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()), "" }));
-                    rows.Add(new Row(new[] { "", $"Meilleur {Lap(focus.BestLapMs)}  Dernier {Lap(focus.LastLapMs)}", LeaderGap(focus) }));
+                    rows.Add(new Row(new[] { "", $"Meilleur {TelemetryLocalLap.FormatLapTime(focus.BestLapMs)}  Dernier {TelemetryLocalLap.FormatLapTime(focus.LastLapMs)}", LeaderGap(focus) }));
                 }
                 break;
             case OverlayBlockKind.OnboardTrackMap:
@@ -347,7 +343,7 @@ internal sealed class OverlayBlockForm : Form
                 lock (StaticLock) lap = index < QualiHolds.Count ? QualiHolds[index].Entry : null;
                 if (lap != null)
                 {
-                    rows.Add(new Row(new[] { "P" + lap.Position, Driver(lap), Lap(lap.BestLapMs) }, true, "", lap.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + lap.Position, Driver(lap), TelemetryLocalLap.FormatLapTime(lap.BestLapMs) }, true, "", lap.CarBrandLogoPath));
                     rows.Add(new Row(new[] { "", string.Join(" · ", new[] { lap.TeamName, lap.CarCategory }.Where(x => !string.IsNullOrWhiteSpace(x))), LeaderGap(lap) }));
                 }
                 break;
@@ -367,15 +363,15 @@ internal sealed class OverlayBlockForm : Form
                 if (focus != null && ahead != null)
                 {
                     title += "  ·  Écart " + Gap(focus.GapToAhead);
-                    rows.Add(new Row(new[] { "P" + ahead.Position, Driver(ahead), Lap(ahead.LastLapMs) }, false, ahead.TyreCompound, ahead.CarBrandLogoPath));
-                    rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), Lap(focus.LastLapMs) }, true, focus.TyreCompound, focus.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + ahead.Position, Driver(ahead), TelemetryLocalLap.FormatLapTime(ahead.LastLapMs) }, false, ahead.TyreCompound, ahead.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), TelemetryLocalLap.FormatLapTime(focus.LastLapMs) }, true, focus.TyreCompound, focus.CarBrandLogoPath));
                 }
                 break;
             case OverlayBlockKind.FastestLap:
                 title = "TOUR LE PLUS RAPIDE";
                 var fastest = entries.Where(e => e.BestLapMs > 0).OrderBy(e => e.BestLapMs).FirstOrDefault();
                 if (fastest != null)
-                    rows.Add(new Row(new[] { "P" + fastest.Position, Driver(fastest), Lap(fastest.BestLapMs) }, true, "", fastest.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + fastest.Position, Driver(fastest), TelemetryLocalLap.FormatLapTime(fastest.BestLapMs) }, true, "", fastest.CarBrandLogoPath));
                 break;
             case OverlayBlockKind.RaceControl:
                 title = "DIRECTION DE COURSE";

@@ -1,3 +1,5 @@
+using System.Reflection;
+using TalvaVik.Bridge;
 using TalvaVik.Models;
 using TalvaVik.Overlay;
 
@@ -26,6 +28,10 @@ public class OverlayTests
 
     private static List<OverlayBlockForm> Shown() => Application.OpenForms.OfType<OverlayBlockForm>().Where(f => f.Visible).ToList();
 
+    /// <summary>The rows the block paints, one string per row (cells joined by two spaces).</summary>
+    private static List<string> Lines(OverlayBlockForm form)
+        => ((List<OverlayBlockForm.Row>)typeof(OverlayBlockForm).GetField("_rows", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!).Select(r => string.Join("  ", r.Cells.Where(c => c.Length > 0))).ToList();
+
     [Fact]
     public void Snapshot_ShowsEnabledBlocksWithLeaderGapsAndFlag()
     {
@@ -34,12 +40,12 @@ public class OverlayTests
         manager.UpdateSnapshot(Race("YELLOW"));
 
         var shown = Shown();
-        var standings = shown.Single(f => f.Kind == OverlayBlockKind.Standings).ContentLines;
+        var standings = Lines(shown.Single(f => f.Kind == OverlayBlockKind.Standings));
         Assert.Equal("1  #7 Ada Leader  Leader", standings[0]);
         Assert.Equal("2  #51 Bea Second  +1.234  +1.234", standings[1]);
-        Assert.Equal("DRAPEAU JAUNE", shown.Single(f => f.Kind == OverlayBlockKind.RaceControl).ContentLines.Single());
-        Assert.Equal("1:02:05", shown.Single(f => f.Kind == OverlayBlockKind.SessionTime).ContentLines.Single());
-        Assert.Contains(shown.Single(f => f.Kind == OverlayBlockKind.Relative).ContentLines, l => l == "P2  #51 Bea Second");
+        Assert.Equal("DRAPEAU JAUNE", Lines(shown.Single(f => f.Kind == OverlayBlockKind.RaceControl)).Single());
+        Assert.Equal("1:02:05", Lines(shown.Single(f => f.Kind == OverlayBlockKind.SessionTime)).Single());
+        Assert.Contains(Lines(shown.Single(f => f.Kind == OverlayBlockKind.Relative)), l => l == "P2  #51 Bea Second");
         foreach (var form in shown)
         {
             using var bitmap = new Bitmap(form.Width, form.Height);
@@ -61,17 +67,65 @@ public class OverlayTests
         Assert.Empty(Shown());
     }
 
-    [Fact]
-    public void BlockSwitchedOff_ClosesOnlyItsWindow()
-    {
-        var settings = MasterOn();
-        using var manager = new InGameOverlayManager();
-        manager.ApplyConfig(OverlayControlForm.BuildConfig(settings));
-        settings.OverlayStandingsEnabled = false;
-        manager.ApplyConfig(OverlayControlForm.BuildConfig(settings));
+    private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-        Assert.DoesNotContain(Shown(), f => f.Kind == OverlayBlockKind.Standings);
-        Assert.Contains(Shown(), f => f.Kind == OverlayBlockKind.SessionTime);
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    /// <summary>The program with overlays live on LMU (master on, a snapshot just in) and its overlay settings dialog open.</summary>
+    private static (MainForm Form, InGameOverlayManager Manager, OverlayControlForm Dialog) SettingsDialog()
+    {
+        SettingsStore.FilePath = Path.Combine(Path.GetTempPath(), "talvavik-overlay-" + Guid.NewGuid().ToString("N"), "settings.json");
+        var form = new MainForm();
+        var settings = Field<AppSettings>(form, "_settings");
+        settings.OverlayStandingsEnabled = settings.OverlaySessionTimeEnabled = true;
+        typeof(MainForm).GetMethod("SwitchOverlaySimulator", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { "lmu" });
+        Field<CheckBox>(form, "chkOverlayMaster").Checked = true;
+        typeof(MainForm).GetMethod("btnOverlayManager_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object?[] { null, EventArgs.Empty });
+        return (form, Field<InGameOverlayManager>(form, "_overlayManager"), Field<OverlayControlForm>(form, "_overlayControlForm"));
+    }
+
+    /// <summary>The dialog's check box for an option, or a block's "Affiché" box beside its label.</summary>
+    private static CheckBox Box(OverlayControlForm dialog, string text)
+    {
+        if (All(dialog).OfType<CheckBox>().FirstOrDefault(c => c.Text == text) is { } box) return box;
+        var label = All(dialog).OfType<Label>().First(l => l.Text == text);
+        var table = (TableLayoutPanel)label.Parent!;
+        return (CheckBox)table.GetControlFromPosition(1, table.GetRow(label))!;
+    }
+
+    [Fact]
+    public void SettingsDialog_BlockSwitchedOff_ClosesOnlyItsWindow()
+    {
+        var (form, manager, dialog) = SettingsDialog();
+        using (form) using (manager) using (dialog)
+        {
+            var blocks = Field<Dictionary<OverlayBlockKind, OverlayBlockForm>>(manager, "_forms");
+            Assert.True(blocks[OverlayBlockKind.Standings].Visible);
+            Box(dialog, "Classement").Checked = false;
+
+            Assert.False(blocks[OverlayBlockKind.Standings].Visible);
+            Assert.True(blocks[OverlayBlockKind.SessionTime].Visible);
+        }
+    }
+
+    /// <summary>Placing shows every block; once placed, the quali lap cards hide again and stay off screen through lock and unlock.</summary>
+    [Fact]
+    public void LockAndUnlock_LeaveHiddenBlocksOffScreen()
+    {
+        var (form, manager, dialog) = SettingsDialog();
+        using (form) using (manager) using (dialog)
+        {
+            var card = Field<Dictionary<OverlayBlockKind, OverlayBlockForm>>(manager, "_forms")[OverlayBlockKind.QualiLapCard1];
+            Box(dialog, "Mode placement").Checked = true;
+            Box(dialog, "Mode placement").Checked = false;
+            Box(dialog, "Verrouiller (clics traversants)").Checked = true;
+            Box(dialog, "Verrouiller (clics traversants)").Checked = false;
+
+            // Mono's own record of the native window, which Visible does not follow.
+            var mapped = card.IsHandleCreated && (bool)Type.GetType("System.Windows.Forms.XplatUI, System.Windows.Forms")!
+                .GetMethod("IsVisible", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { card.Handle })!;
+            Assert.False(card.Visible || mapped);
+        }
     }
 
     [Fact]
