@@ -328,7 +328,7 @@ internal sealed class OverlayBlockForm : Form
                 {
                     rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), focus.DriverCountryCode }, true, focus.TyreCompound, focus.CarBrandLogoPath));
                     rows.Add(new Row(new[] { "", string.Join(" · ", new[] { focus.TeamName, focus.CarDisplayName, focus.CarCategory }.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()), "" }));
-                    rows.Add(new Row(new[] { "", $"Meilleur {TelemetryLocalLap.FormatLapTime(focus.BestLapMs)}  Dernier {TelemetryLocalLap.FormatLapTime(focus.LastLapMs)}", LeaderGap(focus) }));
+                    rows.Add(new Row(new[] { "", $"Meilleur {MainForm.FormatMsOrDash(focus.BestLapMs)}  Dernier {MainForm.FormatMsOrDash(focus.LastLapMs)}", LeaderGap(focus) }));
                 }
                 break;
             case OverlayBlockKind.OnboardTrackMap:
@@ -343,7 +343,7 @@ internal sealed class OverlayBlockForm : Form
                 lock (StaticLock) lap = index < QualiHolds.Count ? QualiHolds[index].Entry : null;
                 if (lap != null)
                 {
-                    rows.Add(new Row(new[] { "P" + lap.Position, Driver(lap), TelemetryLocalLap.FormatLapTime(lap.BestLapMs) }, true, "", lap.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + lap.Position, Driver(lap), MainForm.FormatMsOrDash(lap.BestLapMs) }, true, "", lap.CarBrandLogoPath));
                     rows.Add(new Row(new[] { "", string.Join(" · ", new[] { lap.TeamName, lap.CarCategory }.Where(x => !string.IsNullOrWhiteSpace(x))), LeaderGap(lap) }));
                 }
                 break;
@@ -363,15 +363,15 @@ internal sealed class OverlayBlockForm : Form
                 if (focus != null && ahead != null)
                 {
                     title += "  ·  Écart " + Gap(focus.GapToAhead);
-                    rows.Add(new Row(new[] { "P" + ahead.Position, Driver(ahead), TelemetryLocalLap.FormatLapTime(ahead.LastLapMs) }, false, ahead.TyreCompound, ahead.CarBrandLogoPath));
-                    rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), TelemetryLocalLap.FormatLapTime(focus.LastLapMs) }, true, focus.TyreCompound, focus.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + ahead.Position, Driver(ahead), MainForm.FormatMsOrDash(ahead.LastLapMs) }, false, ahead.TyreCompound, ahead.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + focus.Position, Driver(focus), MainForm.FormatMsOrDash(focus.LastLapMs) }, true, focus.TyreCompound, focus.CarBrandLogoPath));
                 }
                 break;
             case OverlayBlockKind.FastestLap:
                 title = "TOUR LE PLUS RAPIDE";
                 var fastest = entries.Where(e => e.BestLapMs > 0).OrderBy(e => e.BestLapMs).FirstOrDefault();
                 if (fastest != null)
-                    rows.Add(new Row(new[] { "P" + fastest.Position, Driver(fastest), TelemetryLocalLap.FormatLapTime(fastest.BestLapMs) }, true, "", fastest.CarBrandLogoPath));
+                    rows.Add(new Row(new[] { "P" + fastest.Position, Driver(fastest), MainForm.FormatMsOrDash(fastest.BestLapMs) }, true, "", fastest.CarBrandLogoPath));
                 break;
             case OverlayBlockKind.RaceControl:
                 title = "DIRECTION DE COURSE";
