@@ -124,10 +124,12 @@ public partial class MainForm : Form
 
         var account = _bridge.AuthenticatedUser;
         // The disk cache is read only when the account changes. This lets a new account show its
-        // last saved profile before the network answers.
+        // last saved profile before the network answers; its fetch does not wait out the previous
+        // account's 60-second limit.
         if (!string.Equals(_proProfileCacheAccount, account, StringComparison.OrdinalIgnoreCase))
         {
             _proProfileCacheAccount = account;
+            _proDriverSiteStatsLastFetchUtc = DateTime.MinValue;
             var cached = BridgeProfileCache.Load(account);
             _proDriverSiteStats = cached;
             if (cached is not null && !IsDisposed && IsHandleCreated)

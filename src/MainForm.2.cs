@@ -417,8 +417,9 @@ public partial class MainForm : Form
     {
         // Snapshots can arrive off the UI thread and are marshalled to it.
         if (InvokeRequired) { BeginInvoke(new Action(() => UpdateSnapshot(s))); return; }
-        // Without authentication, neither overlays nor panels are updated.
-        if (!_bridge.IsAuthenticated) { ShowLockedBridgeState(); return; }
+        // Without authentication, the overlays are hidden (laid out again by the next signed-in
+        // snapshot) and the panels are not updated.
+        if (!_bridge.IsAuthenticated) { _overlayManager.HideAll(); _overlaySnapshotUtc = DateTime.MinValue; ShowLockedBridgeState(); return; }
 
         string snapshotGame = OverlaySimulatorProfiles.Normalize(s.Game);
         // A snapshot from a game other than the one the bridge is tracking hides all overlays

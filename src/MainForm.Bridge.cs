@@ -390,6 +390,8 @@ namespace TalvaVik
             btnBridgeLogout.Enabled = isAuthenticated;
 
             UpdateAuthRequiredBridgeState();
+            // Without a live session no snapshot follows, so the status refresh runs now.
+            if (!_bridge.IsLiveSessionActive) UpdateNoGameState();
 
             // Any signed-out state drops to DriverSafe permissions, so modules granted in a
             // previous session do not stay enabled.

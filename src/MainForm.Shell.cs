@@ -75,8 +75,7 @@ public partial class MainForm
             BackColor = UiPanel2,
             ForeColor = UiRed,
             Font = new Font("Segoe UI Semibold", 9f, FontStyle.Bold),
-            Cursor = Cursors.Hand,
-            Visible = _bridge.IsAuthenticated
+            Cursor = Cursors.Hand
         };
         _proLogoutButton.FlatAppearance.BorderColor = UiBorder;
         _proLogoutButton.Click += (_, _) => LogoutBridge();

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using TalvaVik;
 using TalvaVik.Bridge;
+using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Models;
 using Xunit;
 
@@ -159,10 +160,98 @@ public class PortalTests
     }
 }
 
-/// <summary>The settings page's plugin install, on a MainForm with its settings in a temp folder.</summary>
+/// <summary>
+/// The settings page's plugin install and the sign-in panel, on a MainForm with its settings, stored
+/// sign-in and profile cache in a temp folder.
+/// </summary>
 [Collection("settings")]
-public class PortalFormTests
+public class PortalFormTests : IDisposable
 {
+    private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "talvavik-portal-" + Guid.NewGuid().ToString("N"));
+    private MainForm? _shown;
+
+    public PortalFormTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+
+    // Closed as the user closes it, which also stops its realtime link and its overlays.
+    public void Dispose()
+    {
+        _shown?.Close();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        if (Directory.Exists(_dir))
+            Directory.Delete(_dir, true);
+    }
+
+    private static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, Flags)!.GetValue(form)!;
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < until; Thread.Sleep(10))
+            Application.DoEvents();
+    }
+
+    // Shown with the session-time overlay on; the poll timer is stopped, so only the test's snapshots
+    // reach the form, not a game running on this machine.
+    private MainForm ShownForm()
+    {
+        SettingsStore.FilePath = Path.Combine(_dir, "settings.json");
+        SettingsStore.Save(new AppSettings { EnableAutoUpdateCheck = false, OverlayMasterEnabled = true, OverlaySessionTimeEnabled = true });
+        _shown = new MainForm();
+        _shown.Show();
+        Field<System.Windows.Forms.Timer>(_shown, "_timer").Stop();
+        return _shown;
+    }
+
+    // The account typed into the login panel, then the login the "Connexion" button runs.
+    private static void SignIn(MainForm form, string user, string password)
+    {
+        Field<TextBox>(form, "txtBridgeLogin").Text = user;
+        Field<TextBox>(form, "txtBridgePassword").Text = password;
+        var login = (Task)typeof(MainForm).GetMethod("TryBridgeLoginAsync", Flags)!.Invoke(form, new object[] { true })!;
+        PumpUntil(() => login.IsCompleted);
+    }
+
+    private static bool OverlaysShown() => Application.OpenForms.OfType<TalvaVik.Overlay.OverlayBlockForm>().Any(f => f.Visible);
+
+    [Fact]
+    public void SignOut_LocksTheDashboard_AndHidesItsButtonAndTheOverlays()
+    {
+        var form = ShownForm();
+        var race = new TelemetrySnapshot { Game = "lmu", GamePhase = 5, InRealtime = true, HasTelemetry = true, SessionTimeRemaining = 600 };
+        var update = typeof(MainForm).GetMethod("UpdateSnapshot", Flags)!;
+        var bridge = Field<BridgeEngine>(form, "_bridge");
+        SignIn(form, "pilote", "pilote-pass");
+        var signOut = Field<Button>(form, "_proLogoutButton");
+        Assert.True(signOut.Visible);
+        // A game session is live, as the engine's tick reports it, and its snapshots keep coming.
+        typeof(BridgeEngine).GetProperty("IsLiveSessionActive")!.SetValue(bridge, true);
+        update.Invoke(form, new object[] { race });
+        Assert.True(OverlaysShown());
+
+        signOut.PerformClick();
+        update.Invoke(form, new object[] { race });
+
+        Assert.False(bridge.IsAuthenticated);
+        Assert.True(Field<Panel>(form, "authPanel").Visible);
+        Assert.False(signOut.Visible);
+        Assert.False(OverlaysShown());
+    }
+
+    [Fact]
+    public void SignInAsAnotherAccount_ShowsItsOwnProfileAtOnce()
+    {
+        var form = ShownForm();
+        var header = Field<Label>(form, "_proHeaderAccount");
+        SignIn(form, "pilote", "pilote-pass");
+        PumpUntil(() => header.Text == "Camille Pilote");
+        Field<Button>(form, "_proLogoutButton").PerformClick();
+        SignIn(form, "admin", "admin-pass");
+        PumpUntil(() => header.Text == "Alex Admin");
+
+        Assert.Equal("Alex Admin", header.Text);
+    }
+
     [Fact]
     public void PluginInstall_WritesTheSiteCopyIntoTheChosenFolder()
     {
