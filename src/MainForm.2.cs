@@ -376,6 +376,8 @@ public partial class MainForm : Form
         {
             await _bridge.TickAsync();
             UpdateProSimulatorTabs();
+            // Texts the tick's status refresh wrote in French follow the chosen language again.
+            RefreshLocalizedUi();
             // The poll rate depends on state: a live session uses its own rate, no supported game
             // uses a fixed 2500 ms, and otherwise the idle rate depends on whether the window is
             // minimized.

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using TalvaVik;
 using TalvaVik.Bridge;
+using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Utils;
 using Xunit;
 
@@ -43,13 +44,15 @@ public class SettingsTests
     }
 
     [Fact]
-    public void ChoosingALanguage_TranslatesTheNavigationAtOnce_AndIsSaved()
+    public void ChoosingALanguage_TranslatesTheNavigationAtOnce_IsSaved_AndTheStatusRefreshFollowsIt()
     {
         UseTempSettings(new AppSettings { UiLanguage = "fr" });
         try
         {
             using var form = new MainForm();
-            typeof(MainForm).GetMethod("ShowProPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { 7, false });
+            object? Field(string name) => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+            object? Call(string name, params object[] args) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, args);
+            Call("ShowProPage", 7, false);
             var sidebarSettings = Find<Button>(form, b => b.Text == "Paramètres");
             var languages = Find<ComboBox>(form, c => c.Items.Contains("de"));
 
@@ -57,6 +60,18 @@ public class SettingsTests
 
             Assert.Equal("Einstellungen", sidebarSettings.Text);
             Assert.Equal("de", SettingsStore.Load().UiLanguage);
+
+            // Signed in, the status refresh writes its French text; the next poll, past the 850 ms
+            // between two localization passes, puts it in the chosen language.
+            ((BridgeEngine)Field("_bridge")!).SetAuthenticationState(true, "pilote", 2, "user:2");
+            Call("UpdateNoGameState");
+            Thread.Sleep(900);
+            var poll = (Task)Call("PollAsync")!;
+            for (var until = DateTime.UtcNow.AddSeconds(10); !poll.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
+                Application.DoEvents();
+            ((System.Windows.Forms.Timer)Field("_timer")!).Stop();
+
+            Assert.Equal("● Verbunden", ((Label)Field("_proHeaderConnectionState")!).Text);
         }
         finally
         {
