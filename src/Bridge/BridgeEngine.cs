@@ -104,6 +104,9 @@ internal sealed class BridgeEngine
         // A new sign-in (or another account) registers RaceGuard again.
         if (!isAuthenticated || !string.Equals(username, AuthenticatedUser, StringComparison.OrdinalIgnoreCase) || userId != AuthenticatedUserId)
         {
+            // A running session is finished first, signed for the account that started it (the
+            // call reads the account before its first await).
+            if (RaceGuardHasActiveSession && _last != null) _ = RaceGuardFinishAsync(RaceGuardSessionUid, _last, "sign_out");
             RaceGuardRegistered = false;
             RaceGuardHasActiveSession = false;
             RaceGuardSessionUid = "";
@@ -213,7 +216,7 @@ internal sealed class BridgeEngine
                 _lastRaceFinished = s.RaceFinished;
             }
             if (s.RaceFinished && !_lastRaceFinished)
-                Archive(s);
+                OnSessionEnded(s, "race_finished");
             _lastRaceFinished = s.RaceFinished;
             _last = s;
 
@@ -288,7 +291,7 @@ internal sealed class BridgeEngine
         s.StreamAutoReplayActive = _streamReplayActive;
     }
 
-    /// <summary>A session ends when its uid changes or the game goes: archive it and finish RaceGuard.</summary>
+    /// <summary>A session ends when the race finishes, its uid changes or the game goes: archive it and finish RaceGuard.</summary>
     private void OnSessionEnded(TelemetrySnapshot last, string reason)
     {
         Archive(last);
@@ -637,7 +640,7 @@ internal sealed class BridgeEngine
     {
         if (!IsAuthenticated) return;
         var needRegister = !RaceGuardRegistered && now >= _rgNextRegisterUtc;
-        var needSession = RaceGuardRegistered && s != null && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid);
+        var needSession = RaceGuardRegistered && s != null && !s.RaceFinished && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid);
         var needHeartbeat = RaceGuardHasActiveSession && (now - _rgLastHeartbeatUtc).TotalSeconds >= RaceGuardHeartbeatIntervalSeconds;
         var needTelemetry = RaceGuardHasActiveSession && s != null && (now - _rgLastTelemetryUtc).TotalSeconds >= 5;
         if (!(needRegister || needSession || needHeartbeat || needTelemetry)) return;
@@ -672,7 +675,7 @@ internal sealed class BridgeEngine
                     }
                 }
 
-                if (RaceGuardRegistered && s != null && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid))
+                if (RaceGuardRegistered && s != null && !s.RaceFinished && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid))
                 {
                     if (RaceGuardHasActiveSession)
                     {
