@@ -200,7 +200,9 @@ internal sealed class BridgeEngine
             _lastStateLine = "";
             if (lmu && RestEnrichmentEnabled)
             {
-                try { await LmuRestValuesEnricher.EnrichAsync(s).ConfigureAwait(false); }
+                // The enricher applies its REST values only when it reads or every 3 s; in between
+                // the new snapshot keeps those of the last one.
+                try { if (!(await LmuRestValuesEnricher.EnrichAsync(s).ConfigureAwait(false)).Updated && _last != null) KeepRestValues(_last, s); }
                 catch (Exception ex) { RaiseLog("REST_ENRICH_ERR " + ex.Message); }
             }
             Complete(s, lmu);
@@ -292,6 +294,15 @@ internal sealed class BridgeEngine
     }
 
     /// <summary>A session ends when the race finishes, its uid changes or the game goes: archive it and finish RaceGuard.</summary>
+    /// <summary>The values only LMU REST gives (game state, start, drivers' nationality, skill and pit state).</summary>
+    private static void KeepRestValues(TelemetrySnapshot from, TelemetrySnapshot to)
+    {
+        (to.RaceFinished, to.RestGamePhase, to.RaceAllowedToStart, to.StartLightFrame, to.NumRedLights) = (from.RaceFinished, from.RestGamePhase, from.RaceAllowedToStart, from.StartLightFrame, from.NumRedLights);
+        foreach (var e in to.RaceLiveEntries)
+            if (from.RaceLiveEntries.Find(p => p.VehicleUid == e.VehicleUid) is { } p)
+                (e.DriverCountryCode, e.DriverSkill, e.PitState) = (p.DriverCountryCode, p.DriverSkill, p.PitState);
+    }
+
     private void OnSessionEnded(TelemetrySnapshot last, string reason)
     {
         Archive(last);
@@ -589,7 +600,9 @@ internal sealed class BridgeEngine
     private void RunRestSnapshot(TelemetrySnapshot s, DateTime now)
     {
         if (!IsAuthenticated || !SendRestSnapshotEnabled) return;
-        if ((now - _lastRestUtc).TotalSeconds < 5 || Interlocked.Exchange(ref _restBusy, 1) != 0) return;
+        // The client reads at most 2 due endpoints per call and its endpoints fall due about 2.7
+        // times a second in all: a call every 500 ms lets every endpoint's own interval hold.
+        if ((now - _lastRestUtc).TotalMilliseconds < 500 || Interlocked.Exchange(ref _restBusy, 1) != 0) return;
         _lastRestUtc = now;
         var user = AuthenticatedUser;
         _ = Task.Run(async () =>
