@@ -331,7 +331,7 @@ internal sealed class BridgeEngine
         }
         catch (Exception ex)
         {
-            RaiseLog("LIVE_RESET_ARCHIVE_ERR " + ex.Message);
+            RaiseLog("RACE_ARCHIVE_ERR " + ex.Message);
         }
     }
 
