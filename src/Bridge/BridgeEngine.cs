@@ -396,7 +396,7 @@ internal sealed class BridgeEngine
             team_name = s.TeamName,
             brand,
             brand_logo_url = PayloadHelpers.GetBrandLogoPath(brand, s.VehicleName, s.VehicleModel),
-            lap_number = s.LapNumber,
+            lap_number = s.LapNumber - 1,
             lap_time_ms = s.LapTimeMs,
             best_lap_ms = s.BestLapMs,
             sector1_ms = s.Sector1Ms,
