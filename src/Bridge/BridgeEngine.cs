@@ -188,7 +188,8 @@ internal sealed class BridgeEngine
         IsSupportedGameRunning = game.Length > 0;
         ActiveGame = game;
         IsRf2ProcessDetected = rf2;
-        Rf2NativeOverlaySpectatorSafe = rf2Frame;
+        // The rF2 automation drives the focus only while no local player is on track.
+        Rf2NativeOverlaySpectatorSafe = rf2Frame && !s!.RaceLiveEntries.Any(e => e.IsPlayer && !e.InGarage);
         IsLiveSessionActive = s != null;
         RaceOsPostRaceScheduler.SetLmuRunning(lmu);
 

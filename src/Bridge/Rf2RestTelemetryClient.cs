@@ -19,7 +19,7 @@ internal sealed class Rf2RestTelemetryClient
     public sealed record TrackPoint(float X, float Z);
     public sealed record CarPoint(int SlotId, string Driver, string Number, string CarClass,
         int Position, float X, float Z, bool Pitting, bool Focus,
-        float LapMeters, int Laps, float SpeedKph, bool InGarage);
+        float LapMeters, int Laps, float SpeedKph, bool InGarage, bool Player);
     public sealed record Frame(string Circuit, string Session, bool InRealtime,
         int DeclaredVehicles, float CircuitMeters, float ElapsedSeconds,
         string Server, int GamePhase, List<TrackPoint> Track, List<CarPoint> Cars, DateTime CapturedUtc);
@@ -155,7 +155,7 @@ internal sealed class Rf2RestTelemetryClient
                     Int(row, "slotID"), Text(row, "driverName"), Text(row, "carNumber"), Text(row, "carClass"),
                     Int(row, "position"), Float(pose, "x"), Float(pose, "z"), Bool(row, "pitting"),
                     Bool(row, "hasFocus") || Bool(row, "focus") || Bool(row, "isFocused"), Float(row, "lapDistance"), Int(row, "lapsCompleted"),
-                    CarSpeedKph(row), Bool(row, "inGarageStall")));
+                    CarSpeedKph(row), Bool(row, "inGarageStall"), Bool(row, "player")));
             }
         }
 
@@ -205,7 +205,7 @@ internal sealed class Rf2RestTelemetryClient
                 SpeedKph = car.SpeedKph,
                 InPits = car.Pitting,
                 InGarage = car.InGarage,
-                IsPlayer = false,
+                IsPlayer = car.Player,
                 StatusCode = "RUNNING",
                 IsOnline = true
             }).ToList()
