@@ -167,7 +167,7 @@ internal sealed class BridgeEngine
         var game = lmu ? "lmu" : rf2 ? "rf2" : "";
         // Reader state lines switch the form to its no-game view, so they pass only when nothing
         // was read; the full dump is throttled unless heavy logs are on.
-        if (s == null && !rf2)
+        if (s == null)
         {
             if (diagnostic != _lastStateLine || (now - _lastDiagnosticLogUtc).TotalSeconds >= 30)
             {
