@@ -294,7 +294,6 @@ internal sealed class BridgeEngine
         s.StreamAutoReplayActive = _streamReplayActive;
     }
 
-    /// <summary>A session ends when the race finishes, its uid changes or the game goes: archive it and finish RaceGuard.</summary>
     /// <summary>The values only LMU REST gives (game state, start, drivers' nationality, skill and pit state).</summary>
     private static void KeepRestValues(TelemetrySnapshot from, TelemetrySnapshot to)
     {
@@ -304,6 +303,7 @@ internal sealed class BridgeEngine
                 (e.DriverCountryCode, e.DriverSkill, e.PitState) = (p.DriverCountryCode, p.DriverSkill, p.PitState);
     }
 
+    /// <summary>A session ends when the race finishes, its uid changes or the game goes: archive it and finish RaceGuard.</summary>
     private void OnSessionEnded(TelemetrySnapshot last, string reason)
     {
         Archive(last);
@@ -347,7 +347,7 @@ internal sealed class BridgeEngine
         if ((OnlyValidLaps && (!s.ValidLap || s.LapInvalidated)) || s.InPits || s.InGarageStall)
         {
             _hotlapSkippedLapMs = lapMs;
-            _upload.LastUploadMessage = (s.InPits || s.InGarageStall ? "Tour ignoré (stand/garage) " : "Tour ignoré (invalide) ") + FormatLap(lapMs);
+            _upload.LastUploadMessage = (s.InPits || s.InGarageStall ? "Tour ignoré (stand/garage) " : "Tour ignoré (invalide) ") + MainForm.FormatMs(lapMs);
             return;
         }
         if (Interlocked.Exchange(ref _hotlapBusy, 1) != 0) return;
@@ -362,9 +362,9 @@ internal sealed class BridgeEngine
             {
                 var (ok, status, body) = await PostAsync(ApiConfig.SubmitHotlapUrl, payload, false).ConfigureAwait(false);
                 _upload.LastUploadOk = ok;
-                _upload.LastUploadMessage = ok ? "Tour envoyé " + FormatLap(lapMs) : "Erreur " + Describe(status, body);
+                _upload.LastUploadMessage = ok ? "Tour envoyé " + MainForm.FormatMs(lapMs) : "Erreur " + Describe(status, body);
                 _siteLinkState = ok ? "Connecté" : "Erreur";
-                RaiseLog((ok ? "HOTLAP_UPLOAD_OK " : "HOTLAP_UPLOAD_ERR ") + FormatLap(lapMs) + (ok ? "" : " " + Describe(status, body)));
+                RaiseLog((ok ? "HOTLAP_UPLOAD_OK " : "HOTLAP_UPLOAD_ERR ") + MainForm.FormatMs(lapMs) + (ok ? "" : " " + Describe(status, body)));
             }
             finally { Interlocked.Exchange(ref _hotlapBusy, 0); }
         });
@@ -984,8 +984,6 @@ internal sealed class BridgeEngine
         value = (value ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
         return value.Length <= 200 ? value : value[..200] + "...";
     }
-
-    private static string FormatLap(int ms) => TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss\.fff", CultureInfo.InvariantCulture);
 
     private void RaiseLog(string message) => LogMessage?.Invoke(message);
 }

@@ -737,8 +737,7 @@ internal sealed class LmuRestSnapshotApiClient
         if (!replacement.HasValue)
             return (false, $"BROADCAST SAFETY slotID={current.Value} interdit ({safety.Reason}), aucun remplacement valide");
 
-        // The escape uses camera type 0 and forwards the replacement slot only for verification
-        // and the log message.
+        // The escape focuses the replacement slot; camera type 0 only shows in the log message.
         var focus = await FocusSlotWithSinglePutAsync(replacement.Value, $"bridge_watchdog_escape_{current.Value}_{safety.Reason}", 0, cancellationToken, true);
         return (focus.Ok, $"BROADCAST SAFETY ESCAPE {current.Value}->{replacement.Value} ({safety.Reason}) · {focus.Message}");
     }
