@@ -1,9 +1,13 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.IO.MemoryMappedFiles;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using GameStandIn;
+using TalvaVik;
+using TalvaVik.Bridge;
 using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Interop;
 using TalvaVik.Models;
@@ -43,6 +47,7 @@ public class EngineTests
                 _view.Write(Veh(i, "mControl"), (sbyte)(i == 0 ? 0 : 1));
                 _view.Write(Veh(i, "mPlace"), (byte)(i + 1));
                 _view.Write(Veh(i, "mTotalLaps"), (short)3);
+                _view.Write(Veh(i, "mTimeBehindNext"), i * 0.8);
                 _view.Write(Tel(i, "mID"), i + 1);
             }
             _view.Write(Tel(0, "mLapNumber"), 4);
@@ -97,6 +102,8 @@ public class EngineTests
 
         public void Tick() => Engine.TickAsync().GetAwaiter().GetResult();
 
+        public void TickFor(int seconds) => Wait(() => { Tick(); return false; }, seconds);
+
         public bool WaitLog(string token, int seconds = 15) => Wait(() => Log.Any(l => l.Contains(token)), seconds);
     }
 
@@ -127,11 +134,26 @@ public class EngineTests
         Portal.PostAsync("https://portal.example/admin/race-control", new StringContent(body, Encoding.UTF8, "application/json")).GetAwaiter().GetResult().EnsureSuccessStatusCode();
     }
 
+    /// <summary>The game stand-in's LMU REST (localhost:6397) for the two cars of LmuMap, stopped on Dispose.</summary>
+    private sealed class LmuRest : IDisposable
+    {
+        public readonly Scenario Scenario = new() { Game = "lmu", Track = "Test Ring", TrackLength = 4000, SessionMinutes = 600 };
+
+        public LmuRest()
+        {
+            Scenario.Cars.AddRange(new[] { new CarSpec { Slot = 1, Driver = "Test Pilot", Nationality = "PT", Player = true }, new CarSpec { Slot = 2, Driver = "Other Car", Nationality = "DE" } });
+            Sim.Scenario = Scenario;
+            GameRest.Start(Scenario);
+        }
+
+        public void Dispose() => GameRest.Stop();
+    }
+
     private static string Text(JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.ToString() : "";
 
     private static string Unique(string prefix) => prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-    // ---- issue 5: live data, stop, results --------------------------------------------------
+    // ---- live data, stop, results ----------------------------------------------------------
 
     [Fact]
     public void LmuMap_Tick_RaisesSnapshotWithPlayerLapSectorsAndSessionUid()
@@ -170,6 +192,7 @@ public class EngineTests
         using var rest = new System.Net.HttpListener();
         rest.Prefixes.Add("http://127.0.0.1:5397/");
         rest.Start();
+        var player = "false";
         _ = Task.Run(() =>
         {
             while (rest.IsListening)
@@ -179,7 +202,7 @@ public class EngineTests
                 {
                     "/rest/watch/sessionInfo" => "{\"trackName\":\"Silverstone GP\",\"session\":\"RACE1\",\"numberOfVehicles\":2,\"inRealtime\":true,\"gamePhase\":5}",
                     "/rest/watch/standings" => "[{\"slotID\":0,\"driverName\":\"Ana Costa\",\"position\":1,\"carPosition\":{\"x\":1,\"z\":2},\"hasFocus\":true}," +
-                                               "{\"slotID\":1,\"driverName\":\"Jonas Weber\",\"position\":2,\"carPosition\":{\"x\":3,\"z\":4}}]",
+                                               "{\"slotID\":1,\"driverName\":\"Jonas Weber\",\"position\":2,\"carPosition\":{\"x\":3,\"z\":4},\"player\":" + player + "}]",
                     _ => "[]"
                 };
                 var bytes = Encoding.UTF8.GetBytes(body);
@@ -196,6 +219,23 @@ public class EngineTests
         var s = Assert.Single(rig.Snapshots);
         Assert.Equal(("rf2", "Silverstone GP", 2, 0), (s.Game, s.TrackName, s.RaceLiveEntries.Count, s.Rf2OverlayFocusSlotId));
         Assert.StartsWith("rf2_", s.TelemetrySessionUid);
+        player = "true";
+        rig.Tick();
+        Assert.False(rig.Engine.Rf2NativeOverlaySpectatorSafe);
+    }
+
+    [Fact]
+    public void Rf2WithItsRestDown_SendsTheNoSessionState()
+    {
+        using var map = MemoryMappedFile.CreateNew("$rFactor2SMMP_Scoring$", 12 + Marshal.SizeOf<Rf2ScoringInfo>());
+        using (var view = map.CreateViewAccessor())
+            view.Write(12 + Marshal.OffsetOf<Rf2ScoringInfo>("mNumVehicles").ToInt64(), 1);
+        var rig = new Rig(signedIn: false);
+
+        rig.Tick();
+
+        Assert.Equal("rf2", rig.Engine.ActiveGame);
+        Assert.Contains(rig.Log, l => l.Contains("STATE=LMU_Data_missing"));
     }
 
     [Fact]
@@ -211,6 +251,25 @@ public class EngineTests
         var file = Assert.Single(Directory.GetFiles(rig.Engine.RaceResultsExportFolder, "lmu_test-pilot_*.json"));
         Assert.Contains("\"Other Car\"", File.ReadAllText(file));
         Assert.True(rig.WaitLog("RATING_SYNC_OK"), string.Join("\n", rig.Log));
+    }
+
+    [Fact]
+    public void ArchiveError_IsNotShownAsCreatedOnTheResultsPage()
+    {
+        var rig = new Rig(signedIn: false);
+        Directory.CreateDirectory(rig.Folder);
+        File.WriteAllText(rig.Engine.RaceResultsExportFolder, "not a folder");
+        using (new LmuMap("Monza", 100.0))
+            rig.Tick();
+        rig.Tick();
+        SettingsStore.FilePath = Path.Combine(rig.Folder, "settings.json");
+        using var form = new MainForm();
+
+        foreach (var line in rig.Log)
+            typeof(MainForm).GetMethod("Log", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { line });
+
+        Assert.Contains(rig.Log, l => l.Contains("ARCHIVE_ERR"));
+        Assert.DoesNotContain("créée", (string)typeof(MainForm).GetField("_proResultArchiveState", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!);
     }
 
     [Fact]
@@ -231,7 +290,7 @@ public class EngineTests
         Assert.Single(Stored("xml_results"), x => Text(x, "track") == track && Text(x, "user") == "engine-test");
     }
 
-    // ---- issue 6: uploads and portal services ----------------------------------------------
+    // ---- uploads and portal services -------------------------------------------------------
 
     [Fact]
     public void CompletedLap_IsPostedOnce_AndAnInvalidLapIsSkippedWithOnlyValidLaps()
@@ -256,7 +315,7 @@ public class EngineTests
         Assert.Single(rig.Log, l => l.StartsWith("HOTLAP_UPLOAD"));
         Assert.StartsWith("Tour ignoré (invalide)", rig.Snapshots.Last().LastUploadMessage);
         var lap = Assert.Single(Stored("hotlaps"), h => Text(h, "track_name") == track);
-        Assert.Equal(("91234", "Test Pilot"), (Text(lap, "lap_time_ms"), Text(lap, "driver_name")));
+        Assert.Equal(("91234", "3", "Test Pilot"), (Text(lap, "lap_time_ms"), Text(lap, "lap_number"), Text(lap, "driver_name")));
     }
 
     [Fact]
@@ -294,6 +353,68 @@ public class EngineTests
         var session = Assert.Single(Stored("raceguard_sessions"), x => Text(x, "session_uid") == uid);
         Assert.True(session.GetProperty("finished").GetBoolean());
         Assert.Equal(1, session.GetProperty("heartbeats").GetInt32());
+    }
+
+    [Fact]
+    public void RaceEnd_FinishesRaceGuardOnce_AndStartsNoNewSession()
+    {
+        using var rest = new LmuRest();
+        var rig = new Rig();
+        rig.Engine.RestEnrichmentEnabled = true;
+        using var map = new LmuMap(Unique("Losail"), 110.0);
+        Assert.True(Wait(() => { rig.Tick(); return rig.Engine.RaceGuardHasActiveSession; }, 10), string.Join("\n", rig.Log));
+        var uid = rig.Engine.RaceGuardSessionUid;
+
+        rest.Scenario.SessionMinutes = 0.001;
+        Assert.True(Wait(() => { rig.Tick(); return rig.Log.Any(l => l.StartsWith("RACEGUARD_SESSION_FINISH")); }, 15), string.Join("\n", rig.Log));
+        rig.TickFor(3);
+
+        Assert.Equal("RACEGUARD_SESSION_FINISH " + uid + " race_finished", Assert.Single(rig.Log, l => l.StartsWith("RACEGUARD_SESSION_FINISH")));
+        Assert.Single(rig.Log, l => l.StartsWith("RACEGUARD_SESSION_START"));
+        Assert.False(rig.Engine.RaceGuardHasActiveSession);
+        Assert.True(Stored("raceguard_sessions").Single(x => Text(x, "session_uid") == uid).GetProperty("finished").GetBoolean());
+    }
+
+    [Fact]
+    public void RestSnapshot_UploadsTheGameEndpointsReadInTurn()
+    {
+        using var rest = new LmuRest();
+        var rig = new Rig();
+        rig.Engine.SendRestSnapshotEnabled = true;
+        using var map = new LmuMap(Unique("Interlagos"), 100.0);
+        rig.TickFor(8);
+
+        var uid = rig.Snapshots[0].TelemetrySessionUid;
+        Assert.True(Wait(() => Stored("snapshots").Any(x => Text(x, "session_uid") == uid && x.GetProperty("cached_count").GetInt32() >= 10), 3), string.Join("\n", rig.Log));
+    }
+
+    [Fact]
+    public void RaceLive_EverySnapshotCarriesTheRestNationalities()
+    {
+        using var rest = new LmuRest();
+        var rig = new Rig();
+        rig.Engine.RestEnrichmentEnabled = rig.Engine.SendRaceLiveEnabled = true;
+        using var map = new LmuMap(Unique("Zandvoort"), 100.0);
+        rig.TickFor(5);
+
+        var first = rig.Snapshots.FindIndex(s => s.RaceLiveEntries.All(e => e.DriverCountryCode != ""));
+        Assert.InRange(first, 0, 20);
+        Assert.All(rig.Snapshots.Skip(first), s => Assert.Equal(new[] { "PT", "DE" }, s.RaceLiveEntries.Select(e => e.DriverCountryCode)));
+        var live = Stored("race_live").Single(x => Text(x, "session_uid") == rig.Snapshots[0].TelemetrySessionUid);
+        Assert.Equal(new[] { "pt", "de" }, live.GetProperty("entries").EnumerateArray().Select(e => Text(e, "country_code")));
+    }
+
+    [Fact]
+    public void Director_MovesTheGameFocusToTheClosestBattle()
+    {
+        using var rest = new LmuRest();
+        var rig = new Rig();
+        rig.Engine.AutoStreamEnabled = true;
+        using var map = new LmuMap(Unique("Suzuka"), 100.0);
+        rig.Tick();
+
+        Assert.True(rig.WaitLog("BROADCAST_DIRECTOR_AI CAMERA OK Other Car"), string.Join("\n", rig.Log));
+        Assert.Equal("2", Portal.GetStringAsync("http://localhost:6397/rest/watch/focus").GetAwaiter().GetResult());
     }
 
     [Fact]
