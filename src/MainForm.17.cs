@@ -187,7 +187,7 @@ public partial class MainForm : Form
         return $"pos:{row.Position}:{row.CarCategory}";
     }
 
-    private static string FormatMsOrDash(int ms) { return ms > 0 ? FormatMs(ms) : "--:--.---"; }
+    internal static string FormatMsOrDash(int ms) { return ms > 0 ? FormatMs(ms) : "--:--.---"; }
 
     private static string FormatGap(double seconds)
     {

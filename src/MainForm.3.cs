@@ -141,7 +141,7 @@ public partial class MainForm : Form
     /// The value is split into minutes, seconds and milliseconds. Example: 83456 ms becomes
     /// "1:23.456". Negative input is not guarded.
     /// </summary>
-    internal static string FormatMs(int totalMs)
+    private static string FormatMs(int totalMs)
     {
         var minutes = totalMs / 60000;
         var seconds = (totalMs % 60000) / 1000;

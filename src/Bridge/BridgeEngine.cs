@@ -347,7 +347,7 @@ internal sealed class BridgeEngine
         if ((OnlyValidLaps && (!s.ValidLap || s.LapInvalidated)) || s.InPits || s.InGarageStall)
         {
             _hotlapSkippedLapMs = lapMs;
-            _upload.LastUploadMessage = (s.InPits || s.InGarageStall ? "Tour ignoré (stand/garage) " : "Tour ignoré (invalide) ") + MainForm.FormatMs(lapMs);
+            _upload.LastUploadMessage = (s.InPits || s.InGarageStall ? "Tour ignoré (stand/garage) " : "Tour ignoré (invalide) ") + MainForm.FormatMsOrDash(lapMs);
             return;
         }
         if (Interlocked.Exchange(ref _hotlapBusy, 1) != 0) return;
@@ -362,9 +362,9 @@ internal sealed class BridgeEngine
             {
                 var (ok, status, body) = await PostAsync(ApiConfig.SubmitHotlapUrl, payload, false).ConfigureAwait(false);
                 _upload.LastUploadOk = ok;
-                _upload.LastUploadMessage = ok ? "Tour envoyé " + MainForm.FormatMs(lapMs) : "Erreur " + Describe(status, body);
+                _upload.LastUploadMessage = ok ? "Tour envoyé " + MainForm.FormatMsOrDash(lapMs) : "Erreur " + Describe(status, body);
                 _siteLinkState = ok ? "Connecté" : "Erreur";
-                RaiseLog((ok ? "HOTLAP_UPLOAD_OK " : "HOTLAP_UPLOAD_ERR ") + MainForm.FormatMs(lapMs) + (ok ? "" : " " + Describe(status, body)));
+                RaiseLog((ok ? "HOTLAP_UPLOAD_OK " : "HOTLAP_UPLOAD_ERR ") + MainForm.FormatMsOrDash(lapMs) + (ok ? "" : " " + Describe(status, body)));
             }
             finally { Interlocked.Exchange(ref _hotlapBusy, 0); }
         });
