@@ -104,6 +104,9 @@ internal sealed class BridgeEngine
         // A new sign-in (or another account) registers RaceGuard again.
         if (!isAuthenticated || !string.Equals(username, AuthenticatedUser, StringComparison.OrdinalIgnoreCase) || userId != AuthenticatedUserId)
         {
+            // A running session is finished first, signed for the account that started it (the
+            // call reads the account before its first await).
+            if (RaceGuardHasActiveSession && _last != null) _ = RaceGuardFinishAsync(RaceGuardSessionUid, _last, "sign_out");
             RaceGuardRegistered = false;
             RaceGuardHasActiveSession = false;
             RaceGuardSessionUid = "";
@@ -164,7 +167,7 @@ internal sealed class BridgeEngine
         var game = lmu ? "lmu" : rf2 ? "rf2" : "";
         // Reader state lines switch the form to its no-game view, so they pass only when nothing
         // was read; the full dump is throttled unless heavy logs are on.
-        if (s == null && !rf2)
+        if (s == null)
         {
             if (diagnostic != _lastStateLine || (now - _lastDiagnosticLogUtc).TotalSeconds >= 30)
             {
@@ -185,7 +188,8 @@ internal sealed class BridgeEngine
         IsSupportedGameRunning = game.Length > 0;
         ActiveGame = game;
         IsRf2ProcessDetected = rf2;
-        Rf2NativeOverlaySpectatorSafe = rf2Frame;
+        // The rF2 automation drives the focus only while no local player is on track.
+        Rf2NativeOverlaySpectatorSafe = rf2Frame && !s!.RaceLiveEntries.Any(e => e.IsPlayer && !e.InGarage);
         IsLiveSessionActive = s != null;
         RaceOsPostRaceScheduler.SetLmuRunning(lmu);
 
@@ -197,7 +201,9 @@ internal sealed class BridgeEngine
             _lastStateLine = "";
             if (lmu && RestEnrichmentEnabled)
             {
-                try { await LmuRestValuesEnricher.EnrichAsync(s).ConfigureAwait(false); }
+                // The enricher applies its REST values only when it reads or every 3 s; in between
+                // the new snapshot keeps those of the last one.
+                try { if (!(await LmuRestValuesEnricher.EnrichAsync(s).ConfigureAwait(false)).Updated && _last != null) KeepRestValues(_last, s); }
                 catch (Exception ex) { RaiseLog("REST_ENRICH_ERR " + ex.Message); }
             }
             Complete(s, lmu);
@@ -213,7 +219,7 @@ internal sealed class BridgeEngine
                 _lastRaceFinished = s.RaceFinished;
             }
             if (s.RaceFinished && !_lastRaceFinished)
-                Archive(s);
+                OnSessionEnded(s, "race_finished");
             _lastRaceFinished = s.RaceFinished;
             _last = s;
 
@@ -288,7 +294,16 @@ internal sealed class BridgeEngine
         s.StreamAutoReplayActive = _streamReplayActive;
     }
 
-    /// <summary>A session ends when its uid changes or the game goes: archive it and finish RaceGuard.</summary>
+    /// <summary>The values only LMU REST gives (game state, start, drivers' nationality, skill and pit state).</summary>
+    private static void KeepRestValues(TelemetrySnapshot from, TelemetrySnapshot to)
+    {
+        (to.RaceFinished, to.RestGamePhase, to.RaceAllowedToStart, to.StartLightFrame, to.NumRedLights) = (from.RaceFinished, from.RestGamePhase, from.RaceAllowedToStart, from.StartLightFrame, from.NumRedLights);
+        foreach (var e in to.RaceLiveEntries)
+            if (from.RaceLiveEntries.Find(p => p.VehicleUid == e.VehicleUid) is { } p)
+                (e.DriverCountryCode, e.DriverSkill, e.PitState) = (p.DriverCountryCode, p.DriverSkill, p.PitState);
+    }
+
+    /// <summary>A session ends when the race finishes, its uid changes or the game goes: archive it and finish RaceGuard.</summary>
     private void OnSessionEnded(TelemetrySnapshot last, string reason)
     {
         Archive(last);
@@ -317,7 +332,7 @@ internal sealed class BridgeEngine
         }
         catch (Exception ex)
         {
-            RaiseLog("LIVE_RESET_ARCHIVE_ERR " + ex.Message);
+            RaiseLog("RACE_ARCHIVE_ERR " + ex.Message);
         }
     }
 
@@ -332,7 +347,7 @@ internal sealed class BridgeEngine
         if ((OnlyValidLaps && (!s.ValidLap || s.LapInvalidated)) || s.InPits || s.InGarageStall)
         {
             _hotlapSkippedLapMs = lapMs;
-            _upload.LastUploadMessage = (s.InPits || s.InGarageStall ? "Tour ignoré (stand/garage) " : "Tour ignoré (invalide) ") + FormatLap(lapMs);
+            _upload.LastUploadMessage = (s.InPits || s.InGarageStall ? "Tour ignoré (stand/garage) " : "Tour ignoré (invalide) ") + MainForm.FormatMsOrDash(lapMs);
             return;
         }
         if (Interlocked.Exchange(ref _hotlapBusy, 1) != 0) return;
@@ -347,9 +362,9 @@ internal sealed class BridgeEngine
             {
                 var (ok, status, body) = await PostAsync(ApiConfig.SubmitHotlapUrl, payload, false).ConfigureAwait(false);
                 _upload.LastUploadOk = ok;
-                _upload.LastUploadMessage = ok ? "Tour envoyé " + FormatLap(lapMs) : "Erreur " + Describe(status, body);
+                _upload.LastUploadMessage = ok ? "Tour envoyé " + MainForm.FormatMsOrDash(lapMs) : "Erreur " + Describe(status, body);
                 _siteLinkState = ok ? "Connecté" : "Erreur";
-                RaiseLog((ok ? "HOTLAP_UPLOAD_OK " : "HOTLAP_UPLOAD_ERR ") + FormatLap(lapMs) + (ok ? "" : " " + Describe(status, body)));
+                RaiseLog((ok ? "HOTLAP_UPLOAD_OK " : "HOTLAP_UPLOAD_ERR ") + MainForm.FormatMsOrDash(lapMs) + (ok ? "" : " " + Describe(status, body)));
             }
             finally { Interlocked.Exchange(ref _hotlapBusy, 0); }
         });
@@ -382,7 +397,7 @@ internal sealed class BridgeEngine
             team_name = s.TeamName,
             brand,
             brand_logo_url = PayloadHelpers.GetBrandLogoPath(brand, s.VehicleName, s.VehicleModel),
-            lap_number = s.LapNumber,
+            lap_number = s.LapNumber - 1,
             lap_time_ms = s.LapTimeMs,
             best_lap_ms = s.BestLapMs,
             sector1_ms = s.Sector1Ms,
@@ -586,7 +601,9 @@ internal sealed class BridgeEngine
     private void RunRestSnapshot(TelemetrySnapshot s, DateTime now)
     {
         if (!IsAuthenticated || !SendRestSnapshotEnabled) return;
-        if ((now - _lastRestUtc).TotalSeconds < 5 || Interlocked.Exchange(ref _restBusy, 1) != 0) return;
+        // The client reads at most 2 due endpoints per call and its endpoints fall due about 2.7
+        // times a second in all: a call every 500 ms lets every endpoint's own interval hold.
+        if ((now - _lastRestUtc).TotalMilliseconds < 500 || Interlocked.Exchange(ref _restBusy, 1) != 0) return;
         _lastRestUtc = now;
         var user = AuthenticatedUser;
         _ = Task.Run(async () =>
@@ -637,7 +654,7 @@ internal sealed class BridgeEngine
     {
         if (!IsAuthenticated) return;
         var needRegister = !RaceGuardRegistered && now >= _rgNextRegisterUtc;
-        var needSession = RaceGuardRegistered && s != null && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid);
+        var needSession = RaceGuardRegistered && s != null && !s.RaceFinished && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid);
         var needHeartbeat = RaceGuardHasActiveSession && (now - _rgLastHeartbeatUtc).TotalSeconds >= RaceGuardHeartbeatIntervalSeconds;
         var needTelemetry = RaceGuardHasActiveSession && s != null && (now - _rgLastTelemetryUtc).TotalSeconds >= 5;
         if (!(needRegister || needSession || needHeartbeat || needTelemetry)) return;
@@ -672,7 +689,7 @@ internal sealed class BridgeEngine
                     }
                 }
 
-                if (RaceGuardRegistered && s != null && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid))
+                if (RaceGuardRegistered && s != null && !s.RaceFinished && (!RaceGuardHasActiveSession || RaceGuardSessionUid != s.TelemetrySessionUid))
                 {
                     if (RaceGuardHasActiveSession)
                     {
@@ -967,8 +984,6 @@ internal sealed class BridgeEngine
         value = (value ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
         return value.Length <= 200 ? value : value[..200] + "...";
     }
-
-    private static string FormatLap(int ms) => TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss\.fff", CultureInfo.InvariantCulture);
 
     private void RaiseLog(string message) => LogMessage?.Invoke(message);
 }
