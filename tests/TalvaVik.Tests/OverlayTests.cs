@@ -2,6 +2,7 @@ using System.Reflection;
 using TalvaVik.Bridge;
 using TalvaVik.Models;
 using TalvaVik.Overlay;
+using static TestUi;
 
 namespace TalvaVik.Tests;
 
@@ -66,10 +67,6 @@ public class OverlayTests
         manager.UpdateSnapshot(Race("GREEN"));
         Assert.Empty(Shown());
     }
-
-    private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
-
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     /// <summary>The program with overlays live on LMU (master on, a snapshot just in) and its overlay settings dialog open.</summary>
     private static (MainForm Form, InGameOverlayManager Manager, OverlayControlForm Dialog) SettingsDialog()

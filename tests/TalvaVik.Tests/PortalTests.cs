@@ -7,6 +7,7 @@ using TalvaVik.Bridge;
 using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Models;
 using Xunit;
+using static TestUi;
 
 /// <summary>
 /// Account and portal jobs through the program's own clients, against the portal stand-in
@@ -183,14 +184,6 @@ public class PortalFormTests : IDisposable
             Directory.Delete(_dir, true);
     }
 
-    private static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, Flags)!.GetValue(form)!;
-
-    private static void PumpUntil(Func<bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < until; Thread.Sleep(10))
-            Application.DoEvents();
-    }
-
     // Shown with the session-time overlay on; the poll timer is stopped, so only the test's snapshots
     // reach the form, not a game running on this machine.
     private MainForm ShownForm()
@@ -209,7 +202,7 @@ public class PortalFormTests : IDisposable
         Field<TextBox>(form, "txtBridgeLogin").Text = user;
         Field<TextBox>(form, "txtBridgePassword").Text = password;
         var login = (Task)typeof(MainForm).GetMethod("TryBridgeLoginAsync", Flags)!.Invoke(form, new object[] { true })!;
-        PumpUntil(() => login.IsCompleted);
+        PumpUntil(() => login.IsCompleted, 10000);
     }
 
     private static bool OverlaysShown() => Application.OpenForms.OfType<TalvaVik.Overlay.OverlayBlockForm>().Any(f => f.Visible);
@@ -244,10 +237,10 @@ public class PortalFormTests : IDisposable
         var form = ShownForm();
         var header = Field<Label>(form, "_proHeaderAccount");
         SignIn(form, "pilote", "pilote-pass");
-        PumpUntil(() => header.Text == "Camille Pilote");
+        PumpUntil(() => header.Text == "Camille Pilote", 10000);
         Field<Button>(form, "_proLogoutButton").PerformClick();
         SignIn(form, "admin", "admin-pass");
-        PumpUntil(() => header.Text == "Alex Admin");
+        PumpUntil(() => header.Text == "Alex Admin", 10000);
 
         Assert.Equal("Alex Admin", header.Text);
     }

@@ -4,6 +4,7 @@ using TalvaVik;
 using TalvaVik.Bridge;
 using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Models;
+using static TestUi;
 
 /// <summary>In the engine collection: the rF2 REST stand-in must not be seen by the engine tests.</summary>
 [Collection("engine")]
@@ -35,8 +36,6 @@ public class Rf2BroadcastTests
     }
 
     private const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
-
-    private static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, Flags)!.GetValue(form)!;
 
     private static MainForm NewForm()
     {
@@ -83,7 +82,6 @@ public class Rf2BroadcastTests
     {
         using var form = NewForm();
         typeof(MainForm).GetMethod("ShowProPage", Flags)!.Invoke(form, new object[] { 6, false });
-        static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
         var live = All(form).OfType<Button>().First(b => b.Text == "Retour LIVE rF2");
         typeof(Control).GetMethod("OnClick", Flags)!.Invoke(live, new object[] { EventArgs.Empty });
 

@@ -7,6 +7,7 @@ using TalvaVik.Bridge;
 using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Models;
 using Xunit;
+using static TestUi;
 
 // The telemetry page of MainForm, driven frame by frame as UpdateSnapshot does. The tests that talk to the
 // portal need stubs/portal/start running (portal.example on this machine).
@@ -37,9 +38,6 @@ public class TelemetryTests : IDisposable
 
     private static object? Call(MainForm form, string name, params object?[] args)
         => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, args);
-
-    private static T Field<T>(MainForm form, string name)
-        => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
 
     private TelemetrySnapshot Frame(int lap, double pct, int elapsedMs, string driver, double lastLapSeconds = 0, bool valid = true) => new()
     {
@@ -83,16 +81,6 @@ public class TelemetryTests : IDisposable
         var reloaded = Assert.Single(Field<List<TelemetryLocalLap>>(restarted, "_proTelemetryCompletedLaps"));
         Assert.Equal(92345, reloaded.LapTimeMs);
         Assert.Equal(25, reloaded.Samples.Count);
-    }
-
-    private static void PumpUntil(Func<bool> done, int timeoutMs = 15000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!done() && DateTime.UtcNow < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
     }
 
     private static T Await<T>(Task<T> task)
