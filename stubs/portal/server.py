@@ -8,10 +8,10 @@ wss://portal.example/ws/bridge/realtime/. Python 3 standard library only.
 
 - Serves HTTPS on 127.0.0.1:443 (certificate made by ./start) and routes on Host + path (ROUTES below).
 - Reads its data from the JSON files in ./data on every request (edits show up at once; those of users,
-  schedule, events, hotlaps, release and plugin are also announced on the websocket): users.json (logins, roles, module permissions, profile stats),
-  schedule.json (recurring upcoming races), events.json (events and awards; "start_in_hours" here and in
-  schedule.json counts from the stand-in's start hour), hotlaps.json (laps
-  already on the site), release.json (latest bridge release; its zip is built here), plugin.json
+  schedule, events, hotlaps, release and plugin are also announced on the websocket): users.json (logins,
+  roles, module permissions, profile stats), schedule.json (recurring upcoming races), events.json (events
+  and awards; "start_in_hours" here and in schedule.json counts from the stand-in's start hour), hotlaps.json
+  (laps already on the site), release.json (latest bridge release; its zip is built here), plugin.json
   (+ the plugin file it names; "sha256" empty = computed from the file), shared_laps.json (shared telemetry
   laps already on the site, with their points), brands.json (brand logo files served).
 - Stores everything the program posts in ./state/store.json (git-ignored) and answers the read
