@@ -253,7 +253,7 @@ public class EngineTests
         Assert.True(rig.WaitLog("RATING_SYNC_OK"), string.Join("\n", rig.Log));
     }
 
-    [Fact]
+    [UiFact]
     public void ArchiveError_IsNotShownAsCreatedOnTheResultsPage()
     {
         var rig = new Rig(signedIn: false);

@@ -33,7 +33,7 @@ public class OverlayTests
     private static List<string> Lines(OverlayBlockForm form)
         => ((List<OverlayBlockForm.Row>)typeof(OverlayBlockForm).GetField("_rows", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!).Select(r => string.Join("  ", r.Cells.Where(c => c.Length > 0))).ToList();
 
-    [Fact]
+    [UiFact]
     public void Snapshot_ShowsEnabledBlocksWithLeaderGapsAndFlag()
     {
         using var manager = new InGameOverlayManager();
@@ -54,7 +54,7 @@ public class OverlayTests
         }
     }
 
-    [Fact]
+    [UiFact]
     public void MasterOff_HidesEveryBlock()
     {
         var settings = MasterOn();
@@ -90,7 +90,7 @@ public class OverlayTests
         return (CheckBox)table.GetControlFromPosition(1, table.GetRow(label))!;
     }
 
-    [Fact]
+    [UiFact]
     public void SettingsDialog_BlockSwitchedOff_ClosesOnlyItsWindow()
     {
         var (form, manager, dialog) = SettingsDialog();
@@ -106,7 +106,7 @@ public class OverlayTests
     }
 
     /// <summary>Placing shows every block; once placed, the quali lap cards hide again and stay off screen through lock and unlock.</summary>
-    [Fact]
+    [UiFact]
     public void LockAndUnlock_LeaveHiddenBlocksOffScreen()
     {
         var (form, manager, dialog) = SettingsDialog();

@@ -207,7 +207,7 @@ public class PortalFormTests : IDisposable
 
     private static bool OverlaysShown() => Application.OpenForms.OfType<TalvaVik.Overlay.OverlayBlockForm>().Any(f => f.Visible);
 
-    [Fact]
+    [UiFact]
     public void SignOut_LocksTheDashboard_AndHidesItsButtonAndTheOverlays()
     {
         var form = ShownForm();
@@ -231,7 +231,7 @@ public class PortalFormTests : IDisposable
         Assert.False(OverlaysShown());
     }
 
-    [Fact]
+    [UiFact]
     public void SignInAsAnotherAccount_ShowsItsOwnProfileAtOnce()
     {
         var form = ShownForm();
@@ -245,7 +245,7 @@ public class PortalFormTests : IDisposable
         Assert.Equal("Alex Admin", header.Text);
     }
 
-    [Fact]
+    [UiFact]
     public void PluginInstall_WritesTheSiteCopyIntoTheChosenFolder()
     {
         var dir = Path.Combine(Path.GetTempPath(), "talvavik-plugin-" + Guid.NewGuid().ToString("N"));

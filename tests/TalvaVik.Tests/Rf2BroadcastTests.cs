@@ -48,7 +48,7 @@ public class Rf2BroadcastTests
     /// start) laps twice as fast and pulls away, slots 1 and 2 run 0.6 s apart. The automation focuses the
     /// chaser of that duel in the game; once REST reports it, the native 1V1 BATTLE follows.
     /// </summary>
-    [Fact]
+    [UiFact]
     public async Task Automation_FocusesTheClosestBattle_OnTheRf2StandIn()
     {
         var scenario = new Scenario { Game = "rf2", Track = "Test Ring", TrackLength = 4000, Session = "race", SessionMinutes = 600, GamePhase = 5, TimeScale = 20 };
@@ -77,7 +77,7 @@ public class Rf2BroadcastTests
     }
 
     /// <summary>A manual command from the OBS page answers on the page's status line (no WebView2 here: not sent).</summary>
-    [Fact]
+    [UiFact]
     public void ManualCommand_AnswerShowsOnThePage()
     {
         using var form = NewForm();
@@ -92,7 +92,7 @@ public class Rf2BroadcastTests
     /// The official theme on an rF2 folder found through the remembered game path: confirmed, the shipped
     /// profile is checked against its manifest and copied to overlays/BrinoDex.
     /// </summary>
-    [Fact]
+    [UiFact]
     public void OfficialTheme_InstallsTheShippedProfile()
     {
         var userFolder = (string)typeof(Rf2OverlayStudioIntegration).GetField("UserFolder", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;

@@ -24,7 +24,7 @@ public class SettingsTests
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control
         => root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null)!;
 
-    [Fact]
+    [UiFact]
     public void StartWithWindows_WritesRunValueWithExeAndMinimizedFlag_UntickRemovesIt()
     {
         UseTempSettings(new AppSettings());
@@ -43,7 +43,7 @@ public class SettingsTests
         Assert.False(SettingsStore.Load().StartWithWindows);
     }
 
-    [Fact]
+    [UiFact]
     public void ChoosingALanguage_TranslatesTheNavigationAtOnce_IsSaved_AndTheStatusRefreshFollowsIt()
     {
         UseTempSettings(new AppSettings { UiLanguage = "fr" });
@@ -79,7 +79,7 @@ public class SettingsTests
         }
     }
 
-    [Theory]
+    [UiTheory]
     [InlineData(false)]
     [InlineData(true)]
     public void HeavyDebugLogsSetting_GatesTheDebugLogFile(bool heavyLogs)

@@ -27,7 +27,7 @@ public class StartupTests
     private static void Click(Button button)
         => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(button, new object[] { EventArgs.Empty });
 
-    [Fact]
+    [UiFact]
     public void MainForm_BuildsEveryPageFromTheSidebar()
     {
         using var form = NewForm();
@@ -40,7 +40,7 @@ public class StartupTests
         Assert.Equal(12, ((IDictionary)Field(form, "_proPages")!).Count);
     }
 
-    [Fact]
+    [UiFact]
     public void XmlProgressLogLine_MovesTheResultsPageBar()
     {
         using var form = NewForm();

@@ -61,7 +61,7 @@ public class TelemetryTests : IDisposable
         Call(form, "UpdateProTelemetryPage", Frame(lap + 1, 0.001, 40, driver, lapMs / 1000d, validAtLine));
     }
 
-    [Fact]
+    [UiFact]
     public void DrivenLap_BecomesOneLocalLap_KeptAcrossCacheReload()
     {
         using (var form = new MainForm())
@@ -113,7 +113,7 @@ public class TelemetryTests : IDisposable
         return form;
     }
 
-    [Fact]
+    [UiFact]
     public void VerifiedLap_IsPublished_ListedBackAndLoadedWithItsPoints()
     {
         using var form = SharingForm(out var feed);
@@ -135,7 +135,7 @@ public class TelemetryTests : IDisposable
         Assert.True(shared.Points.Count >= 20);
     }
 
-    [Fact]
+    [UiFact]
     public void InvalidatedLap_IsNeitherKeptNorSharedAutomatically()
     {
         using var form = SharingForm(out var feed);
@@ -146,7 +146,7 @@ public class TelemetryTests : IDisposable
         Assert.Empty(Await(new TelemetryShareApiClient().ListAsync("lmu", _track, "", "", 0, 60)));
     }
 
-    [Fact]
+    [UiFact]
     public void SharedLap_IsNotPublishedTwice()
     {
         using var form = SharingForm(out var feed);
