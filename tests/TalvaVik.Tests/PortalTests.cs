@@ -251,14 +251,12 @@ public class PortalFormTests : IDisposable
         var dir = Path.Combine(Path.GetTempPath(), "talvavik-plugin-" + Guid.NewGuid().ToString("N"));
         SettingsStore.FilePath = Path.Combine(dir, "settings.json");
         using var form = new MainForm();
-        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-        ((TextBox)typeof(MainForm).GetField("txtPluginPath", flags)!.GetValue(form)!).Text = dir;
+        Field<TextBox>(form, "txtPluginPath").Text = dir;
 
-        var install = (Task)typeof(MainForm).GetMethod("SyncSharedMemoryPluginFromSiteAsync", flags)!.Invoke(form, new object[] { true, false })!;
-        for (var until = DateTime.UtcNow.AddSeconds(20); !install.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
-            Application.DoEvents();
+        var install = (Task)typeof(MainForm).GetMethod("SyncSharedMemoryPluginFromSiteAsync", Flags)!.Invoke(form, new object[] { true, false })!;
+        PumpUntil(() => install.IsCompleted, 20000);
 
         Assert.True(File.Exists(Path.Combine(dir, "rFactor2SharedMemoryMapPlugin64.dll")));
-        Assert.StartsWith("Shared memory installée • ", ((Label)typeof(MainForm).GetField("lblPluginStatusValue", flags)!.GetValue(form)!).Text);
+        Assert.StartsWith("Shared memory installée • ", Field<Label>(form, "lblPluginStatusValue").Text);
     }
 }

@@ -6,6 +6,7 @@ using TalvaVik.Bridge;
 using TalvaVik.Bridge.DorsanexLmu;
 using TalvaVik.Utils;
 using Xunit;
+using static TestUi;
 
 [CollectionDefinition("settings", DisableParallelization = true)]
 public class SettingsCollection { }
@@ -21,16 +22,13 @@ public class SettingsTests
         return dir;
     }
 
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control
-        => root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null)!;
-
     [UiFact]
     public void StartWithWindows_WritesRunValueWithExeAndMinimizedFlag_UntickRemovesIt()
     {
         UseTempSettings(new AppSettings());
         using var form = new MainForm();
-        var startup = Find<CheckBox>(form, c => c.Text == "Démarrer avec Windows");
-        var minimized = Find<CheckBox>(form, c => c.Text == "Démarrer réduit");
+        var startup = All(form).OfType<CheckBox>().First(c => c.Text == "Démarrer avec Windows");
+        var minimized = All(form).OfType<CheckBox>().First(c => c.Text == "Démarrer réduit");
 
         minimized.Checked = true;
         startup.Checked = true;
@@ -50,11 +48,10 @@ public class SettingsTests
         try
         {
             using var form = new MainForm();
-            object? Field(string name) => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
             object? Call(string name, params object[] args) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, args);
             Call("ShowProPage", 7, false);
-            var sidebarSettings = Find<Button>(form, b => b.Text == "Paramètres");
-            var languages = Find<ComboBox>(form, c => c.Items.Contains("de"));
+            var sidebarSettings = All(form).OfType<Button>().First(b => b.Text == "Paramètres");
+            var languages = All(form).OfType<ComboBox>().First(c => c.Items.Contains("de"));
 
             languages.SelectedIndex = languages.Items.IndexOf("de");
 
@@ -63,15 +60,14 @@ public class SettingsTests
 
             // Signed in, the status refresh writes its French text; the next poll, past the 850 ms
             // between two localization passes, puts it in the chosen language.
-            ((BridgeEngine)Field("_bridge")!).SetAuthenticationState(true, "pilote", 2, "user:2");
+            Field<BridgeEngine>(form, "_bridge").SetAuthenticationState(true, "pilote", 2, "user:2");
             Call("UpdateNoGameState");
             Thread.Sleep(900);
             var poll = (Task)Call("PollAsync")!;
-            for (var until = DateTime.UtcNow.AddSeconds(10); !poll.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10))
-                Application.DoEvents();
-            ((System.Windows.Forms.Timer)Field("_timer")!).Stop();
+            PumpUntil(() => poll.IsCompleted, 10000);
+            Field<System.Windows.Forms.Timer>(form, "_timer").Stop();
 
-            Assert.Equal("● Verbunden", ((Label)Field("_proHeaderConnectionState")!).Text);
+            Assert.Equal("● Verbunden", Field<Label>(form, "_proHeaderConnectionState").Text);
         }
         finally
         {
