@@ -269,7 +269,7 @@ public class EngineTests
             typeof(MainForm).GetMethod("Log", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { line });
 
         Assert.Contains(rig.Log, l => l.Contains("ARCHIVE_ERR"));
-        Assert.DoesNotContain("créée", (string)typeof(MainForm).GetField("_proResultArchiveState", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!);
+        Assert.DoesNotContain("créée", TestUi.Field<string>(form, "_proResultArchiveState"));
     }
 
     [Fact]

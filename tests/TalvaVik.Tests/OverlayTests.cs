@@ -31,7 +31,7 @@ public class OverlayTests
 
     /// <summary>The rows the block paints, one string per row (cells joined by two spaces).</summary>
     private static List<string> Lines(OverlayBlockForm form)
-        => ((List<OverlayBlockForm.Row>)typeof(OverlayBlockForm).GetField("_rows", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!).Select(r => string.Join("  ", r.Cells.Where(c => c.Length > 0))).ToList();
+        => Field<List<OverlayBlockForm.Row>>(form, "_rows").Select(r => string.Join("  ", r.Cells.Where(c => c.Length > 0))).ToList();
 
     [UiFact]
     public void Snapshot_ShowsEnabledBlocksWithLeaderGapsAndFlag()
