@@ -1662,7 +1662,7 @@ namespace TalvaVik.Bridge
             for (int i = 0; i < 104; i++)
             {
                 var scoring = data.scoring.vehScoringInfo[i];
-                if (scoring.mIsPlayer || scoring.mControl == 0)
+                if (scoring.mIsPlayer || (scoring.mControl == 0 && HasScoringEntry(scoring)))
                 {
                     reason = scoring.mIsPlayer ? "mIsPlayer" : "mControl";
                     return i;

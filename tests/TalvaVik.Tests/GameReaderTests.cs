@@ -98,6 +98,14 @@ public class GameReaderTests
             for (int i = 0; i < 104; i++) d.scoring.vehScoringInfo[i].mControl = 2;
         };
         Assert.Equal("Ben Ode", Read(reader, allRemote, "ben ode").Snap.DriverName);
+
+        // Spectating: both cars are remote and the empty slots stay zeroed, control value 0 included.
+        Edit spectating = (ref LMUObjectOut d) =>
+        {
+            noGameIndex(ref d);
+            d.scoring.vehScoringInfo[1].mControl = 2;
+        };
+        Assert.Equal("Ben Ode", Read(reader, spectating, "ben ode").Snap.DriverName);
         var (ok, _, diag) = Read(reader, allRemote, "Nobody");
         Assert.False(ok);
         Assert.Contains("STATE=no_player", diag);
