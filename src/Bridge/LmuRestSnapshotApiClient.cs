@@ -160,9 +160,9 @@ internal sealed class LmuRestSnapshotApiClient
             var verified = actualAfter.HasValue && actualAfter.Value == slotId;
             var mismatch = actualAfter.HasValue && actualAfter.Value != slotId;
 
-            // Ok follows the HTTP status of the PUT alone. The verified and mismatch flags appear
-            // only in the message text.
-            return (res.IsSuccessStatusCode, $"FOCUS_ONLY_STRICT slot={slotId} actual={(actualAfter.HasValue ? actualAfter.Value.ToString() : "?")} verified={verified} mismatch={mismatch} cameraType={cameraType} putStart=0 put={(int)res.StatusCode} camera=unchanged reason={reason}");
+            // Ok follows the HTTP status of the PUT and is false when the focus read back shows
+            // another slot. Both flags also appear in the message text.
+            return (res.IsSuccessStatusCode && !mismatch, $"FOCUS_ONLY_STRICT slot={slotId} actual={(actualAfter.HasValue ? actualAfter.Value.ToString() : "?")} verified={verified} mismatch={mismatch} cameraType={cameraType} putStart=0 put={(int)res.StatusCode} camera=unchanged reason={reason}");
         }
         catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
         {
