@@ -7,6 +7,7 @@ namespace TalvaVik;
 internal static partial class BridgeLocalizer
 {
     private static readonly ConditionalWeakTable<Control, TextState> ControlStates = new();
+    private static readonly ConditionalWeakTable<DataGridViewColumn, TextState> ColumnStates = new();
     private static readonly string[] Supported = { "fr", "en", "de", "es", "it", "pt" };
     private static string _selection = "auto";
     private static string _language = "fr";
@@ -54,12 +55,20 @@ internal static partial class BridgeLocalizer
         if (root is null || root.IsDisposed) return;
         ApplyOne(root);
         // Children are handled after their parent, so the whole tree follows the current language.
-        // Grid column headers are not tracked, so they are translated from whatever they show now.
+        // Grid column headers keep their French source too, so they are translated from the original.
         foreach (Control child in root.Controls) Apply(child);
         if (root is DataGridView grid)
         {
             foreach (DataGridViewColumn column in grid.Columns)
-                column.HeaderText = T(column.HeaderText);
+            {
+                var state = ColumnStates.GetValue(column, static _ => new TextState());
+                if (string.IsNullOrEmpty(state.Source)) state.Source = column.HeaderText;
+                else if (!string.Equals(column.HeaderText, state.LastTranslated, StringComparison.Ordinal)
+                         && !string.Equals(column.HeaderText, state.Source, StringComparison.Ordinal))
+                    state.Source = column.HeaderText;
+                state.LastTranslated = T(state.Source);
+                if (!string.Equals(column.HeaderText, state.LastTranslated, StringComparison.Ordinal)) column.HeaderText = state.LastTranslated;
+            }
         }
     }
 
