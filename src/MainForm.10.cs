@@ -109,7 +109,14 @@ public partial class MainForm : Form
             // Bindings are cleared together with the rows they point at, so the clock timer never
             // updates rows that have been removed.
             _proUpcomingClockBindings.Clear();
+            var oldRows = _proUpcomingRacesList.Controls.Cast<Control>().ToArray();
             _proUpcomingRacesList.Controls.Clear();
+            foreach (var oldRow in oldRows)
+            {
+                var oldFont = oldRow is Label ? oldRow.Font : null;
+                oldRow.Dispose();
+                oldFont?.Dispose();
+            }
             UpdateUpcomingRaceTabButtons();
             // TryGetValue leaves group null when the active tab key has no entry; that null is
             // handled below.
