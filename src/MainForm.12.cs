@@ -61,10 +61,9 @@ public partial class MainForm : Form
         else
         {
             var text = (race.Countdown ?? string.Empty).Trim();
-            // The first test already covers the second, and it is a plain substring match, so
-            // "DANS 10 MIN" or "20 MIN" also contain "0 MIN" and show DÉPART / MAINT. instead of a
-            // countdown.
-            if (text.Contains("0 MIN", StringComparison.OrdinalIgnoreCase) || text.Equals("DANS 0 MIN", StringComparison.OrdinalIgnoreCase))
+            // Only an exact zero-minute countdown shows DÉPART / MAINT.; "DANS 10 MIN" or "20 MIN"
+            // fall through to the countdown branches below.
+            if (text.Equals("0 MIN", StringComparison.OrdinalIgnoreCase) || text.Equals("DANS 0 MIN", StringComparison.OrdinalIgnoreCase))
             {
                 topText = "DÉPART";
                 bottomText = "MAINT.";
