@@ -51,8 +51,10 @@ public partial class MainForm : Form
         try
         {
             // Clearing removes the child controls but does not dispose them or the fonts they were
-            // given.
+            // given, so they are disposed once removed.
+            var previousControls = _proClassBestLapsPanel.Controls.Cast<Control>().ToList();
             _proClassBestLapsPanel.Controls.Clear();
+            foreach (var previous in previousControls) DisposeControlTree(previous);
             if (classes.Count == 0)
             {
                 _proClassBestLapsPanel.Controls.Add(new Label
@@ -136,6 +138,14 @@ public partial class MainForm : Form
         {
             _proClassBestLapsPanel.ResumeLayout();
         }
+    }
+
+    private static void DisposeControlTree(Control control)
+    {
+        foreach (var child in control.Controls.Cast<Control>().ToList()) DisposeControlTree(child);
+        var font = control is Label ? control.Font : null;
+        control.Dispose();
+        font?.Dispose();
     }
 
     private static string ResolveLiveTimingTeamName(RaceLiveEntrySnapshot? entry)
