@@ -358,7 +358,8 @@ public partial class MainForm : Form
                 using Stream? stream = assembly.GetManifestResourceStream(resource);
                 if (stream is null) continue;
 
-                picBanner.Image = Image.FromStream(stream);
+                using Image loaded = Image.FromStream(stream);
+                picBanner.Image = new Bitmap(loaded);
                 return;
             }
         }
