@@ -106,7 +106,7 @@ public partial class MainForm : Form
         txtPluginPath.BorderStyle = BorderStyle.FixedSingle;
         txtPluginPath.ForeColor = Color.White;
         txtPluginPath.Font = new Font("Segoe UI", 10f, FontStyle.Regular);
-        txtPluginPath.Location = new Point(20, ProTelemetryMaxLaps);
+        txtPluginPath.Location = new Point(20, 50);
         txtPluginPath.Size = new Size(780, 27);
         txtPluginPath.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         txtPluginPath.TextChanged += txtPluginPath_TextChanged;
