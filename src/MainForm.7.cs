@@ -418,7 +418,7 @@ public partial class MainForm : Form
         // Update forces an immediate repaint after Invalidate, so the switch reflects the new
         // state without waiting for the message queue.
         source.CheckedChanged += (_, _) => { btn.Invalidate(); btn.Update(); };
-        source.EnabledChanged += (_, _) => btn.Invalidate();
+        source.EnabledChanged += (_, _) => { btn.Enabled = source.Enabled; btn.Invalidate(); };
         return btn;
     }
 }

@@ -245,6 +245,25 @@ public class PortalFormTests : IDisposable
         Assert.Equal("Alex Admin", header.Text);
     }
 
+    // The broadcast page opened before sign-in; the director switch follows the permission that the
+    // site then grants.
+    [UiFact]
+    public void Broadcaster_SwitchesTheDirectorOnFromTheBroadcastPage()
+    {
+        var form = ShownForm();
+        var showPage = typeof(MainForm).GetMethod("ShowProPage", Flags)!;
+        showPage.Invoke(form, new object[] { 6, false });
+        var director = All(Field<Dictionary<int, Control>>(form, "_proPages")[6]).OfType<Button>().First(b => Equals(b.Tag, "site-toggle-card"));
+        var source = Field<CheckBox>(form, "chkAutoStream");
+        SignIn(form, "diffuseur", "diffuseur-pass");
+        PumpUntil(() => source.Enabled, 10000);
+        showPage.Invoke(form, new object[] { 6, false });
+
+        director.PerformClick();
+
+        Assert.True(source.Checked);
+    }
+
     [UiFact]
     public void PluginInstall_WritesTheSiteCopyIntoTheChosenFolder()
     {
