@@ -518,7 +518,7 @@ internal sealed class InGameOverlayManager : IDisposable
                     var onboard_has_valid_focus = _config.PlacementMode || OverlayBlockForm.HasRenderableDriverCardFocus(snapshot, onboard_display_slot);
 
                     // Keep showing the onboard-specific card if focus briefly drops back to trackside/global.
-                    if (_config.MasterEnabled && _config.OnboardDriverCardEnabled && (_config.PlacementMode || (onboard_now && (onboard_display_slot > 0 || (_simulatorGame == "rf2" && onboard_display_slot == 0)) && onboard_has_valid_focus)))
+                    if (_config.MasterEnabled && _config.OnboardDriverCardEnabled && (_config.PlacementMode || (onboard_now && onboard_display_slot >= 0 && onboard_has_valid_focus)))
                     {
                         if (_forms.TryGetValue(OverlayBlockKind.DriverCard, out var globalDriverForm) && !globalDriverForm.IsDisposed && globalDriverForm.Visible && !_config.PlacementMode)
                         {
