@@ -213,7 +213,7 @@ internal sealed class Rf2NativeBroadcastAutomationPlanner
                 if (cfg.Rf2NativeBroadcastAutoCycle && !_cycleRequested && CanTry("autocycleon")) return Available("autocycleon");
                 if (!cfg.Rf2NativeBroadcastAutoCycle && _cycleRequested && CanTry("autocycleoff")) return Available("autocycleoff");
                 // Tower and Timing are re-asserted every 12 s once sent. Battles and mid-race push
-                // these timestamps 4 s past the send to delay the next re-assert.
+                // these timestamps 4 s (6 s for extended) past the send to delay the next re-assert.
                 if (managedStandings && _baseSent.Contains("tower") && (_lastTowerEnsureAt == DateTime.MinValue || now - _lastTowerEnsureAt >= TimeSpan.FromSeconds(12)) && CanTry("towerensure")) return Available("towerensure");
                 if (managedStandings && _baseSent.Contains("timing") && (_lastTimingEnsureAt == DateTime.MinValue || now - _lastTimingEnsureAt >= TimeSpan.FromSeconds(12)) && CanTry("timingensure")) return Available("timingensure");
                 if (cfg.Rf2NativeBroadcastAutoRaceUpdate && (_lastRaceUpdateAt == DateTime.MinValue || now - _lastRaceUpdateAt >= TimeSpan.FromMinutes(12)) && CanTry("raceupdate")) return Available("raceupdate");
@@ -476,7 +476,7 @@ internal sealed class Rf2NativeBroadcastAutomationPlanner
         if (command == "midrace") { _midRacePreparing = _midRaceReady = false; _midRacePaging = true; _midRaceMoves = 1; _midRacePageAt = now.AddSeconds(6); _midRaceDeadline = now.AddSeconds(150); }
         // Keep the opposite scene for the entire native duration. TOWER/TIMING remain hidden by
         // real sent native overlays, while the Bridge must not re-enter until the exclusive slot ends.
-        if (command is "battle" or "extended" or "midrace") { _lastTowerEnsureAt = _lastTimingEnsureAt = now.AddSeconds(4); _feature = command; _featureUntil = now.AddSeconds(command == "battle" ? 12 : command == "extended" ? 18 : command == "driverbox" ? 9 : 14); _lastFeaturedFocus = _focus; if (command == "midrace") _lastMidRaceAt = now; _featureSequence++; }
+        if (command is "battle" or "extended" or "midrace") { _lastTowerEnsureAt = _lastTimingEnsureAt = now.AddSeconds(command == "extended" ? 6 : 4); _feature = command; _featureUntil = now.AddSeconds(command == "battle" ? 12 : command == "extended" ? 18 : command == "driverbox" ? 9 : 14); _lastFeaturedFocus = _focus; if (command == "midrace") _lastMidRaceAt = now; _featureSequence++; }
         LastDecision = command + " : clic natif envoye (verifier affichage rF2)";
     }
 }

@@ -141,6 +141,23 @@ public class Rf2BroadcastTests
     }
 
     [Fact]
+    public void ExtendedBattle_KeepsTowerAndTimingAwayForItsWholeHold()
+    {
+        var p = new Rf2NativeBroadcastAutomationPlanner(); var cfg = Cfg(); cfg.Rf2NativeBroadcastAutoTower = true; var s = Race(-1);
+        var t = 0;
+        foreach (var scene in new[] { "live", "tower", "timing" })
+        {
+            var r = FirstCommand(p, s, cfg, t + 1, t + 30);
+            Assert.Equal(scene, r.Cmd);
+            t = r.At;
+            p.Record(scene, true, T0.AddSeconds(t));
+        }
+        p.Record("extended", true, T0.AddSeconds(t));
+        Assert.Null(FirstCommand(p, s, cfg, t + 1, t + 17).Cmd);
+        Assert.Equal("towerensure", FirstCommand(p, s, cfg, t + 18, t + 18).Cmd);
+    }
+
+    [Fact]
     public void MidRace_PanelPageTokens_EndRewindAndPaging()
     {
         var p = new Rf2NativeBroadcastAutomationPlanner(); var cfg = Cfg(midRace: true);
