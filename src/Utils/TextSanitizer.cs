@@ -55,7 +55,7 @@ internal static class TextSanitizer
     {
         try
         {
-            byte[] bytes = Encoding.Latin1.GetBytes(text);
+            byte[] bytes = Encoding.GetEncoding(28591, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback).GetBytes(text);
             string decoded = Encoding.UTF8.GetString(bytes);
             return decoded.Replace("\0", string.Empty).Trim();
         }
