@@ -111,12 +111,7 @@ public partial class MainForm : Form
             _proUpcomingClockBindings.Clear();
             var oldRows = _proUpcomingRacesList.Controls.Cast<Control>().ToArray();
             _proUpcomingRacesList.Controls.Clear();
-            foreach (var oldRow in oldRows)
-            {
-                var oldFont = oldRow is Label ? oldRow.Font : null;
-                oldRow.Dispose();
-                oldFont?.Dispose();
-            }
+            foreach (var oldRow in oldRows) DisposeControlTree(oldRow);
             UpdateUpcomingRaceTabButtons();
             // TryGetValue leaves group null when the active tab key has no entry; that null is
             // handled below.

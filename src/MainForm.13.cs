@@ -79,7 +79,9 @@ public partial class MainForm : Form
         var smooth = BeginSmoothFeedUpdate(list);
         try
         {
+            var oldRows = list.Controls.Cast<Control>().ToArray();
             list.Controls.Clear();
+            foreach (var oldRow in oldRows) DisposeControlTree(oldRow);
             populate();
         }
         finally
