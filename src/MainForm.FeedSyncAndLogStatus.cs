@@ -260,7 +260,7 @@ public partial class MainForm : Form
         _proBottomState.SendToBack();
     }
 
-    private void HandleV1150Navigation(int index)
+    private void HandleNavigation(int index)
     {
         if (_proShell == null) return;
         ShowProPage(index, true);

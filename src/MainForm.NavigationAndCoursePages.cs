@@ -251,7 +251,7 @@ public partial class MainForm : Form
             };
             btn.FlatAppearance.BorderColor = pageIndex == 0 ? UiOrange : UiBorder;
             btn.FlatAppearance.BorderSize = 1;
-            btn.Click += (_, _) => HandleV1150Navigation(pageIndex);
+            btn.Click += (_, _) => HandleNavigation(pageIndex);
             nav.Controls.Add(btn);
             x += btn.Width + 8;
         }

@@ -216,7 +216,7 @@ public partial class MainForm : Form
         return $"{ts.Minutes:00}:{ts.Seconds:00}";
     }
 
-    private void UpdateV1150NoGameStatus()
+    private void UpdateStatusDeckWithoutGame()
     {
         if (_proLogoutButton != null) _proLogoutButton.Visible = _bridge.IsAuthenticated;
         if (_proHeaderConnectionState != null)
@@ -555,7 +555,7 @@ public partial class MainForm : Form
 
         if (snapshot == null || IsDisposed) return;
 
-        UpdateV1150StatusDeck(snapshot);
+        UpdateStatusDeck(snapshot);
         if (_proCurrentPage == 11) RefreshTelemetryCharts();
     }
 

@@ -98,7 +98,7 @@ public partial class MainForm
                 Cursor = Cursors.Hand
             };
             button.FlatAppearance.BorderSize = 1;
-            button.Click += (_, _) => HandleV1150Navigation(pageIndex);
+            button.Click += (_, _) => HandleNavigation(pageIndex);
             sidebar.Controls.Add(button);
         }
         ApplySidebarSelection(sidebar);

@@ -19,7 +19,7 @@ public partial class MainForm : Form
     /// because a card may not exist, and page-specific cards (pages 1 to 6) are only rewritten
     /// while that page is the current one, so hidden pages keep their last text until revisited.
     /// </summary>
-    private void UpdateV1150StatusDeck(TelemetrySnapshot s)
+    private void UpdateStatusDeck(TelemetrySnapshot s)
     {
         // The authentication flag is read once, so every card in this pass agrees even if the
         // bridge changes state meanwhile.

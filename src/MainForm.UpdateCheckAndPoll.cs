@@ -564,7 +564,7 @@ public partial class MainForm : Form
         }
 
         // The status deck is updated even when none of the panels above are visible.
-        UpdateV1150StatusDeck(s);
+        UpdateStatusDeck(s);
     }
     /// <summary>
     /// Called when no game is running. Overlays are hidden first, before the authentication check,
@@ -580,7 +580,7 @@ public partial class MainForm : Form
             return;
         }
 
-        UpdateV1150NoGameStatus();
+        UpdateStatusDeckWithoutGame();
 
         // The labels below are written only when at least one of these panels is visible.
         if (!(scrollHost.Visible || dashboardFlow.Visible || logsPanel.Visible || pluginPanel.Visible || optionsPanel.Visible)) return;
