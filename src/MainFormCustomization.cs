@@ -220,7 +220,7 @@ namespace TalvaVik
 
             // While the WebSocket is connected, HTTP polling only runs as a slower safety net.
             // Without it, polling falls back to every 5 seconds.
-            int minimumSeconds = _proRealtimeClient.IsConnected ? HomeDynamicWebSocketSafetyPollSeconds : 5;
+            int minimumSeconds = _proRealtimeClient.IsConnected ? HomeDynamicWebSocketSafetyPollSeconds : HomeDynamicPollSeconds;
 
             if (!force && (DateTime.UtcNow - _proHomeDynamicLastFetchUtc).TotalSeconds < minimumSeconds)
                 return;
@@ -385,7 +385,7 @@ namespace TalvaVik
             // is not recorded, so it is picked up again on a later poll once the window has
             // passed.
             bool shouldApplyEvents = _proEventsLastAppliedUtc == DateTime.MinValue ||
-                                      (DateTime.UtcNow - _proEventsLastAppliedUtc).TotalMinutes >= 5.0;
+                                      (DateTime.UtcNow - _proEventsLastAppliedUtc).TotalMinutes >= EventsRefreshMinutes;
             if (eventsChanged && shouldApplyEvents && _proEventsList != null)
             {
                 _proEventsSignature = newEvents;
