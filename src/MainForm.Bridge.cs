@@ -87,15 +87,13 @@ namespace TalvaVik
             chkRememberBridgePassword.CheckedChanged += (_, __) => SaveSettings();
 
             btnBridgeLogin = CreateButton("Connexion", true);
-            // The button row uses MainUiRenderMs as its Y coordinate, so changing that value also
-            // moves both buttons.
-            btnBridgeLogin.Location = new Point(250, MainUiRenderMs);
+            btnBridgeLogin.Location = new Point(250, 220);
             btnBridgeLogin.Size = new Size(120, 34);
             btnBridgeLogin.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnBridgeLogin.Click += async (_, __) => await TryBridgeLoginAsync(true);
 
             btnBridgeLogout = CreateButton("Déconnexion", false);
-            btnBridgeLogout.Location = new Point(380, MainUiRenderMs);
+            btnBridgeLogout.Location = new Point(380, 220);
             btnBridgeLogout.Size = new Size(120, 34);
             btnBridgeLogout.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnBridgeLogout.Click += (_, __) => LogoutBridge();
@@ -200,7 +198,7 @@ namespace TalvaVik
                 txtBridgePassword.Location = new Point(214, 180);
                 txtBridgePassword.Width = 210;
                 chkRememberBridgePassword.Location = new Point(438, 181);
-                btnBridgeLogin.Location = new Point(250, MainUiRenderMs);
+                btnBridgeLogin.Location = new Point(250, 220);
 
                 authPanel.BringToFront();
                 return;

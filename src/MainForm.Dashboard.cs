@@ -331,7 +331,7 @@ namespace TalvaVik
             var titleText = new Label
             {
                 Location = new Point(38, 0),
-                Size = new Size(MainUiRenderMs, 34),
+                Size = new Size(220, 34),
                 Text = "HOTLAPS",
                 ForeColor = UiText,
                 Font = new Font("Segoe UI Black", 13F, FontStyle.Bold),

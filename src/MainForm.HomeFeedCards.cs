@@ -11,7 +11,7 @@ public partial class MainForm : Form
     {
         _proEventsFeedHost = new Panel { Dock = DockStyle.Fill, Margin = new Padding(5), BackColor = UiPanel, Padding = new Padding(12, 7, 12, 7) };
         _proEventsFeedHost.Paint += (_, e) => DrawCardChrome(e.Graphics, _proEventsFeedHost.ClientRectangle, UiOrange, true);
-        var header = new Panel { Dock = DockStyle.Top, Height = DwmwaBorderColor, BackColor = Color.Transparent };
+        var header = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Color.Transparent };
         var title = new Label { Dock = DockStyle.Left, Width = 320, Text = "ÉVÉNEMENTS SIMRACE HUB  •  SRH EVENTS", ForeColor = UiText, Font = new Font("Segoe UI Black", 10.7f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
         var openAll = new Button { Dock = DockStyle.Right, Width = 112, Text = "VOIR TOUS  ›", FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(45, 25, 8), ForeColor = UiOrange, Font = new Font("Segoe UI Semibold", 8.4f, FontStyle.Bold), Cursor = Cursors.Hand };
         openAll.FlatAppearance.BorderSize = 0;

@@ -113,7 +113,7 @@ public partial class MainForm
             // The list is rebuilt only after the dropdown closes, so items are not replaced while
             // the user is picking one. It is skipped when the form is closing or another page is
             // showing.
-            if (!IsDisposed && !_isClosing && _proCurrentPage == WmSetRedraw)
+            if (!IsDisposed && !_isClosing && _proCurrentPage == 11)
                 RefreshTelemetryOwnLapCombo(false);
         };
         localTelemetryEditor.Controls.Add(_proTelemetryOwnLapCombo, 0, 1);
@@ -273,7 +273,7 @@ public partial class MainForm
         };
         _proTelemetryCompareCombo.DropDownClosed += (_, _) =>
         {
-            if (!IsDisposed && !_isClosing && _proCurrentPage == WmSetRedraw)
+            if (!IsDisposed && !_isClosing && _proCurrentPage == 11)
                 RefreshTelemetryCompareCombo();
         };
         var compareBar = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
@@ -333,9 +333,9 @@ public partial class MainForm
         // earlier build.
         _proTelemetryCharts.Clear();
         AddTelemetryChart("speed", "VITESSE • TOUR COMPLET", " km/h", 0);
-        AddTelemetryChart("inputs", "ACCÉLÉRATEUR / FREIN", "%", 0, LiveBridgePollMs);
+        AddTelemetryChart("inputs", "ACCÉLÉRATEUR / FREIN", "%", 0, 100);
         AddTelemetryChart("rpm", "RÉGIME MOTEUR", " rpm", 0);
-        AddTelemetryChart("steering", "VOLANT", "%", -100, LiveBridgePollMs);
+        AddTelemetryChart("steering", "VOLANT", "%", -100, 100);
         AddTelemetryChart("g", "G LATÉRAL / LONGITUDINAL", " G");
         AddTelemetryChart("susp", "SUSPENSION", " mm");
         AddTelemetryChart("tyretemp", "TEMPÉRATURES PNEUS", " °C");

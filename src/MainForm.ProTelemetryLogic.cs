@@ -110,7 +110,7 @@ public partial class MainForm
             // never lost.
             if (_proTelemetrySamples.Count > 12000)
                 CompactTelemetrySamplesPreservingLap();
-            if (_proCurrentPage == WmSetRedraw && GetSelectedLocalTelemetryLap() == null)
+            if (_proCurrentPage == 11 && GetSelectedLocalTelemetryLap() == null)
                 RefreshTelemetryCharts();
         }
 
@@ -119,7 +119,7 @@ public partial class MainForm
         {
             _proTelemetryLibraryContext = library;
             _proTelemetryComparison = null;
-            if (_proCurrentPage == WmSetRedraw)
+            if (_proCurrentPage == 11)
                 RefreshSharedTelemetryLibraryAsync(true);
         }
 
@@ -148,7 +148,7 @@ public partial class MainForm
     {
         // The snapshot is taken just after the line was crossed, and its validity, pit and garage
         // flags decide whether the finished lap is kept.
-        if (completedLapNumber <= 0 || _proTelemetrySamples.Count < DwmwaUseImmersiveDarkMode)
+        if (completedLapNumber <= 0 || _proTelemetrySamples.Count < 20)
             return;
         if (!snapshotAfterLine.HasTelemetry || !snapshotAfterLine.ValidLap || snapshotAfterLine.LapInvalidated ||
             snapshotAfterLine.InPits || snapshotAfterLine.InGarageStall ||
@@ -160,7 +160,7 @@ public partial class MainForm
             .OrderBy(x => x.TimeMs)
             .ThenBy(x => x.X)
             .ToList();
-        if (orderedSamples.Count < DwmwaUseImmersiveDarkMode)
+        if (orderedSamples.Count < 20)
             return;
 
         var firstX = orderedSamples.Min(x => Math.Clamp(x.X, 0d, 1d));

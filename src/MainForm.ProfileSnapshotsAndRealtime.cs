@@ -409,7 +409,7 @@ public partial class MainForm : Form
         if (value is "b0" or "b1" or "b2" or "bronze") return Color.FromArgb(195, 121, 68);
         // Rank matching is case-insensitive and ignores surrounding spaces. Unrecognised ranks
         // fall back to grey.
-        if (value is "s1" or "s2" or "s3" or "silver") return Color.FromArgb(196, 207, MainUiRenderMs);
+        if (value is "s1" or "s2" or "s3" or "silver") return Color.FromArgb(196, 207, 220);
         if (value is "g1" or "g2" or "g3" or "gold") return Color.FromArgb(231, 184, 76);
         if (value is "p1" or "p2" or "p3" or "platinum") return Color.FromArgb(86, 214, 224);
         return Color.FromArgb(146, 153, 174);

@@ -129,10 +129,9 @@ public partial class MainForm : Form
         // fire before the field is assigned.
         syncButton.Click += (_, _) => { if (_bridge.SyncLocalResultsNow() && _dorsanexXmlUploadState is not null) _dorsanexXmlUploadState.Text = "Scan local demandé • progression réelle à suivre"; };
         _dorsanexXmlUploadState = new Label { Dock = DockStyle.Top, Height = 30, Text = "En attente du premier scan local (tous les XML stables)", ForeColor = UiMuted, Font = new Font("Segoe UI", 8.8f) };
-        // Maximum is LiveBridgePollMs rather than a file count, so whatever updates this bar has
-        // to scale its progress into 0..LiveBridgePollMs. Any Value outside that range makes
-        // ProgressBar throw.
-        _dorsanexXmlUploadBar = new ProgressBar { Dock = DockStyle.Top, Height = 15, Minimum = 0, Maximum = LiveBridgePollMs, Value = 0, Style = ProgressBarStyle.Continuous };
+        // Maximum is 100 rather than a file count, so whatever updates this bar has to scale its
+        // progress into 0..100. Any Value outside that range makes ProgressBar throw.
+        _dorsanexXmlUploadBar = new ProgressBar { Dock = DockStyle.Top, Height = 15, Minimum = 0, Maximum = 100, Value = 0, Style = ProgressBarStyle.Continuous };
         var syncHelp = new Label { Dock = DockStyle.Fill, Text = "Barre = XML acceptés + XML examinés (422). Les refus restent sans points. " +
             "Après correction des alias/XML, clique SCANNER pour les retenter.", ForeColor = UiMuted, Font = new Font("Segoe UI", 8.0f) };
         // WinForms docks controls in reverse order of addition, so the Fill help text goes in

@@ -33,7 +33,7 @@ public partial class MainForm : Form
         lblStreamAutoStatusValue.ForeColor = Color.FromArgb(255, 193, 7);
         lblLiveReplayBlock.Text = "LIVE";
         lblLiveReplayBlock.ForeColor = Color.FromArgb(16, 255, 124);
-        lblLiveReplayBlock.BackColor = Color.FromArgb(DwmwaUseImmersiveDarkMode, 0, 80, DwmwaBorderColor);
+        lblLiveReplayBlock.BackColor = Color.FromArgb(20, 0, 80, 34);
         lblStreamAutoReasonValue.Text = "Connexion requise";
         lblStreamAutoReasonValue.ForeColor = Color.FromArgb(255, 193, 7);
         lblStreamAutoTargetValue.Text = "-";

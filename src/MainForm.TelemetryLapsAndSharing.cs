@@ -445,12 +445,12 @@ public partial class MainForm : Form
         _proTelemetryLastLibraryFetchUtc = DateTime.UtcNow;
         if (_proTelemetryCompareStatus != null)
             _proTelemetryCompareStatus.Text = "Recherche des tours partagés...";
-        var laps = await _proTelemetryShareApi.ListAsync(requestedGame, circuit, car, category, 0, HomeDynamicWebSocketSafetyPollSeconds);
+        var laps = await _proTelemetryShareApi.ListAsync(requestedGame, circuit, car, category, 0, 60);
         // Widened search when nothing matches the exact car: the same track and category are
         // queried again with the car filter left empty. Only done when a category is known, so an
         // empty category never widens past the car.
         if (laps.Count == 0 && !string.IsNullOrWhiteSpace(category))
-            laps = await _proTelemetryShareApi.ListAsync(requestedGame, circuit, string.Empty, category, 0, HomeDynamicWebSocketSafetyPollSeconds);
+            laps = await _proTelemetryShareApi.ListAsync(requestedGame, circuit, string.Empty, category, 0, 60);
         int currentUid = _bridge.AuthenticatedUserId;
         foreach (var l in laps) l.IsOwnLap = currentUid > 0 && l.UserId == currentUid;
         var ranked = laps.Where(x => string.Equals(x.Game, requestedGame, StringComparison.OrdinalIgnoreCase))
