@@ -79,9 +79,7 @@ public partial class MainForm : Form
         var smooth = BeginSmoothFeedUpdate(list);
         try
         {
-            var oldRows = list.Controls.Cast<Control>().ToArray();
-            list.Controls.Clear();
-            foreach (var oldRow in oldRows) DisposeControlTree(oldRow);
+            ClearAndDisposeControls(list);
             populate();
         }
         finally

@@ -109,9 +109,7 @@ public partial class MainForm : Form
             // Bindings are cleared together with the rows they point at, so the clock timer never
             // updates rows that have been removed.
             _proUpcomingClockBindings.Clear();
-            var oldRows = _proUpcomingRacesList.Controls.Cast<Control>().ToArray();
-            _proUpcomingRacesList.Controls.Clear();
-            foreach (var oldRow in oldRows) DisposeControlTree(oldRow);
+            ClearAndDisposeControls(_proUpcomingRacesList);
             UpdateUpcomingRaceTabButtons();
             // TryGetValue leaves group null when the active tab key has no entry; that null is
             // handled below.

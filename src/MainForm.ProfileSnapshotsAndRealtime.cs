@@ -52,9 +52,7 @@ public partial class MainForm : Form
         {
             // Clearing removes the child controls but does not dispose them or the fonts they were
             // given, so they are disposed once removed.
-            var previousControls = _proClassBestLapsPanel.Controls.Cast<Control>().ToList();
-            _proClassBestLapsPanel.Controls.Clear();
-            foreach (var previous in previousControls) DisposeControlTree(previous);
+            ClearAndDisposeControls(_proClassBestLapsPanel);
             if (classes.Count == 0)
             {
                 _proClassBestLapsPanel.Controls.Add(new Label
@@ -138,6 +136,13 @@ public partial class MainForm : Form
         {
             _proClassBestLapsPanel.ResumeLayout();
         }
+    }
+
+    private static void ClearAndDisposeControls(Control parent)
+    {
+        var previous = parent.Controls.Cast<Control>().ToArray();
+        parent.Controls.Clear();
+        foreach (var control in previous) DisposeControlTree(control);
     }
 
     private static void DisposeControlTree(Control control)
