@@ -61,13 +61,8 @@ internal static partial class BridgeLocalizer
         {
             foreach (DataGridViewColumn column in grid.Columns)
             {
-                var state = ColumnStates.GetValue(column, static _ => new TextState());
-                if (string.IsNullOrEmpty(state.Source)) state.Source = column.HeaderText;
-                else if (!string.Equals(column.HeaderText, state.LastTranslated, StringComparison.Ordinal)
-                         && !string.Equals(column.HeaderText, state.Source, StringComparison.Ordinal))
-                    state.Source = column.HeaderText;
-                state.LastTranslated = T(state.Source);
-                if (!string.Equals(column.HeaderText, state.LastTranslated, StringComparison.Ordinal)) column.HeaderText = state.LastTranslated;
+                var translated = Translate(ColumnStates.GetValue(column, static _ => new TextState()), column.HeaderText);
+                if (!string.Equals(column.HeaderText, translated, StringComparison.Ordinal)) column.HeaderText = translated;
             }
         }
     }
@@ -78,17 +73,22 @@ internal static partial class BridgeLocalizer
         // the original, not from the previous translation. Text boxes and combo boxes are skipped
         // because their text is user data.
         if (control is TextBoxBase || control is ComboBox || control is PictureBox || string.IsNullOrWhiteSpace(control.Text)) return;
-        var state = ControlStates.GetValue(control, static _ => new TextState());
-        // If the text differs from both the stored source and the last translation, code has set
-        // new French text since the last pass, so it becomes the new source.
-        if (string.IsNullOrEmpty(state.Source)) state.Source = control.Text;
-        else if (!string.Equals(control.Text, state.LastTranslated, StringComparison.Ordinal)
-                 && !string.Equals(control.Text, state.Source, StringComparison.Ordinal))
-            state.Source = control.Text;
-        var translated = T(state.Source);
-        state.LastTranslated = translated;
+        var translated = Translate(ControlStates.GetValue(control, static _ => new TextState()), control.Text);
         // Assigning only on change avoids needless TextChanged events and repaints.
         if (!string.Equals(control.Text, translated, StringComparison.Ordinal)) control.Text = translated;
+    }
+
+    private static string Translate(TextState state, string shown)
+    {
+        // If the text differs from both the stored source and the last translation, code has set
+        // new French text since the last pass, so it becomes the new source.
+        if (string.IsNullOrEmpty(state.Source)) state.Source = shown;
+        else if (!string.Equals(shown, state.LastTranslated, StringComparison.Ordinal)
+                 && !string.Equals(shown, state.Source, StringComparison.Ordinal))
+            state.Source = shown;
+        var translated = T(state.Source);
+        state.LastTranslated = translated;
+        return translated;
     }
 
     public static IReadOnlyList<(string Code, string Label)> LanguageChoices() => new[]
