@@ -55,7 +55,10 @@ internal static class TextSanitizer
     {
         try
         {
-            byte[] bytes = Encoding.GetEncoding(28591, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback).GetBytes(text);
+            // A character outside Latin-1 has no byte to re-read, so such text is left as it is.
+            if (text.Any(c => c > '\u00FF'))
+                return text;
+            byte[] bytes = Encoding.Latin1.GetBytes(text);
             string decoded = Encoding.UTF8.GetString(bytes);
             return decoded.Replace("\0", string.Empty).Trim();
         }
